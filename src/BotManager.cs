@@ -262,7 +262,7 @@ namespace RepoBots
             foreach (BotInfo bot in BotRegistry.Bots)
             {
                 if (!bot.Alive) continue;
-                BotSpeech.Say(bot, "I can't do this alone...", replaceExisting: true);
+                BotSpeech.Say(bot, "I can't do this alone...", force: true);
                 // The random 2–6 s delay staggers the bots, so they don't all go at once.
                 BotSelfDestruct.Begin(bot, Random.Range(2f, 6f));
             }
@@ -276,9 +276,9 @@ namespace RepoBots
             Plugin.Debug($"Player #{actorNumber} has RepoBots {version}");
 
             // A version mismatch is only logged. The player still counts as modded.
-            if (version != Plugin.ModVersion)
+            if (version != Plugin.Version)
             {
-                Plugin.Log.LogWarning($"Player #{actorNumber} runs RepoBots {version}, you run {Plugin.ModVersion}. Versions should match.");
+                Plugin.Log.LogWarning($"Player #{actorNumber} runs RepoBots {version}, you run {Plugin.Version}. Versions should match.");
             }
         }
 
@@ -324,7 +324,7 @@ namespace RepoBots
 
             EnsureStyle();
             var sb = new System.Text.StringBuilder();
-            sb.AppendLine($"RepoBots {Plugin.ModVersion}  host:{BotNet.IsHost}  bots:{BotRegistry.Bots.Count}  [{BotConfig.SpawnKey.Value}] add  [{BotConfig.DespawnKey.Value}] remove");
+            sb.AppendLine($"RepoBots {Plugin.Version}  host:{BotNet.IsHost}  bots:{BotRegistry.Bots.Count}  [{BotConfig.SpawnKey.Value}] add  [{BotConfig.DespawnKey.Value}] remove");
             foreach (BotInfo bot in BotRegistry.Bots)
             {
                 // Only the host has a Brain; other clients show the simpler line.

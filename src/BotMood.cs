@@ -5,5 +5,5 @@ namespace RepoBots
     /// </summary>
     internal enum BotMode { Loot, Follow, Stay, Truck }
 
-    internal enum BotMood { None, Happy, Scared, Angry, Sad, Silly }
+    internal enum BotMood { None, Happy, Scared, Angry, Sad, Silly, Calm, Curious, Pain }
 }

@@ -74,7 +74,7 @@ namespace RepoBots
         {
             List<BotInfo> l = new List<BotInfo>();
             foreach (BotInfo b in BotRegistry.Bots)
-                if (b.Alive && b.Brain && b.Brain.Mode == BotMode.Explore && b.Brain.CanChat) l.Add(b);
+                if (b.Alive && b.Brain && b.Brain.Mode == BotMode.Loot && b.Brain.CanChat) l.Add(b);
             return l;
         }
 

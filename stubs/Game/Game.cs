@@ -1,0 +1,628 @@
+// Stand-in for the host game's own types (global namespace, one assembly), with the members the mod uses
+// and the plain behaviour it waits on: singletons, the player avatar and its parts, health, grabbing,
+// extraction, the level's points and the run's state. Not the game: what nothing in the mod waits on is
+// left out.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using UnityEngine;
+
+// ----- the run and its singletons -----
+
+public class GameManager : MonoBehaviour
+{
+    public static GameManager instance;
+    /// <summary>0 singleplayer, 1 multiplayer.</summary>
+    public int gameMode;
+    void Awake() { instance = this; }
+}
+
+public class RunManager : MonoBehaviour
+{
+    public static RunManager instance;
+    public List<PlayerVoiceChat> voiceChats = new List<PlayerVoiceChat>();
+    /// <summary>What the run shows now: "level", "shop", "lobby", "lobbymenu" or "arena".</summary>
+    public string levelCurrent = "level";
+    void Awake() { instance = this; }
+}
+
+public class GameDirector : MonoBehaviour
+{
+    public enum gameState { Load, Start, Main, Outro, End }
+    public static GameDirector instance;
+    public gameState currentState = gameState.Main;
+    public List<PlayerAvatar> PlayerList = new List<PlayerAvatar>();
+    void Awake() { instance = this; }
+}
+
+public class NetworkManager : MonoBehaviour
+{
+    public static NetworkManager instance;
+    public GameObject playerAvatarPrefab;
+    void Awake() { instance = this; }
+}
+
+public class AssetManager : MonoBehaviour
+{
+    public static AssetManager instance;
+    public List<Color> playerColors = new List<Color>();
+    void Awake() { instance = this; }
+}
+
+public class StatsManager : MonoBehaviour
+{
+    public static StatsManager instance;
+    public Dictionary<string, string> playerNames = new Dictionary<string, string>();
+    public Dictionary<string, int> playerHealth = new Dictionary<string, int>();
+    public Dictionary<string, int> playerUpgradeHealth = new Dictionary<string, int>();
+    public Dictionary<string, int> playerUpgradeStamina = new Dictionary<string, int>();
+    /// <summary>Where SaveGame writes; the program sets it.</summary>
+    public string saveFilePath;
+    void Awake() { instance = this; }
+
+    public void PlayerAdd(string steamID, string playerName)
+    {
+        playerNames[steamID] = playerName;
+        if (!playerHealth.ContainsKey(steamID)) playerHealth[steamID] = 100;
+        if (!playerUpgradeHealth.ContainsKey(steamID)) playerUpgradeHealth[steamID] = 0;
+        if (!playerUpgradeStamina.ContainsKey(steamID)) playerUpgradeStamina[steamID] = 0;
+    }
+
+    public int GetPlayerHealth(string steamID) => playerHealth.TryGetValue(steamID, out var h) ? h : 100;
+    public int GetPlayerMaxHealth(string steamID) => playerUpgradeHealth.TryGetValue(steamID, out var u) ? u * 20 : 0;
+    public void SetPlayerHealth(string steamID, int health, bool setInShop) { playerHealth[steamID] = health; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SaveGame(string fileName)
+    {
+        if (string.IsNullOrEmpty(saveFilePath)) return;
+        var lines = new List<string>();
+        foreach (var kv in playerNames) lines.Add(kv.Key + "=" + kv.Value);
+        System.IO.File.WriteAllLines(saveFilePath, lines);
+    }
+}
+
+public class RoundDirector : MonoBehaviour
+{
+    public static RoundDirector instance;
+    public int currentHaul;
+    public int haulGoal;
+    public bool extractionPointActive;
+    public ExtractionPoint extractionPointCurrent;
+    public bool allExtractionPointsCompleted;
+    void Awake() { instance = this; }
+}
+
+public class EnemyDirector : MonoBehaviour
+{
+    public static EnemyDirector instance;
+    public List<EnemyParent> enemiesSpawned = new List<EnemyParent>();
+    void Awake() { instance = this; }
+}
+
+public static class SemiFunc
+{
+    public static bool IsMultiplayer() => GameManager.instance && GameManager.instance.gameMode == 1;
+    public static bool IsMasterClient() => IsMultiplayer() && PhotonNetwork.IsMasterClient;
+    public static bool IsMasterClientOrSingleplayer() => !IsMultiplayer() || PhotonNetwork.IsMasterClient;
+
+    static bool RunIs(string what) => RunManager.instance && RunManager.instance.levelCurrent == what;
+    public static bool RunIsLevel() => RunIs("level");
+    public static bool RunIsShop() => RunIs("shop");
+    public static bool RunIsLobby() => RunIs("lobby");
+    public static bool RunIsLobbyMenu() => RunIs("lobbymenu");
+    public static bool RunIsArena() => RunIs("arena");
+
+    public static LayerMask LayerMaskGetVisionObstruct() => LayerMask.GetMask("Default");
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static string PlayerGetName(PlayerAvatar player) => player ? player.playerName : "";
+
+    public static int EnemyGetIndex(Enemy enemy) => EnemyDirector.instance ? EnemyDirector.instance.enemiesSpawned.FindIndex(p => p && p.Enemy == enemy) : -1;
+
+    public static Enemy EnemyGetFromIndex(int index)
+    {
+        var list = EnemyDirector.instance ? EnemyDirector.instance.enemiesSpawned : null;
+        return list != null && index >= 0 && index < list.Count && list[index] ? list[index].Enemy : null;
+    }
+}
+
+// ----- the level -----
+
+public class LevelGenerator : MonoBehaviour
+{
+    public static LevelGenerator Instance;
+    public bool Generated;
+    public List<LevelPoint> LevelPathPoints = new List<LevelPoint>();
+    public LevelPoint LevelPathTruck;
+    public GameObject PlayerDeathHeadPrefab;
+    public GameObject PlayerTumblePrefab;
+    void Awake() { Instance = this; }
+
+    /// <summary>Places every player around the truck point.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlayerSpawn()
+    {
+        if (!GameDirector.instance) return;
+        var origin = LevelPathTruck ? LevelPathTruck.transform.position : transform.position;
+        int i = 0;
+        foreach (var p in GameDirector.instance.PlayerList)
+        {
+            if (!p) continue;
+            p.Spawn(origin + new Vector3((i % 3 - 1) * 1.5f, 0f, i / 3 * 1.5f), Quaternion.identity);
+            i++;
+        }
+    }
+}
+
+public class LevelPoint : MonoBehaviour
+{
+    public bool Truck;
+    public List<LevelPoint> ConnectedPoints = new List<LevelPoint>();
+    public RoomVolume Room;
+}
+
+public class RoomVolume : MonoBehaviour
+{
+    public bool Truck;
+    public bool Extraction;
+}
+
+/// <summary>Which room volumes the object stands in, followed from its position.</summary>
+public class RoomVolumeCheck : MonoBehaviour
+{
+    public bool inTruck;
+    public bool inExtractionPoint;
+    public List<RoomVolume> CurrentRooms = new List<RoomVolume>();
+
+    void Update()
+    {
+        inTruck = false;
+        inExtractionPoint = false;
+        CurrentRooms.Clear();
+        var p = transform.position;
+        foreach (var v in FindObjectsOfType<RoomVolume>())
+        {
+            var c = v.GetComponent<Collider>();
+            if (!c || !c.bounds.Contains(p)) continue;
+            CurrentRooms.Add(v);
+            inTruck |= v.Truck;
+            inExtractionPoint |= v.Extraction;
+        }
+    }
+}
+
+public class ExtractionPoint : MonoBehaviour
+{
+    public enum State { Idle, Active, Warning, Extracting, Complete }
+    public State currentState = State.Idle;
+    public bool isLocked;
+    public bool isShop;
+    public Transform platform;
+
+    /// <summary>Pressing the button: an idle point becomes the active one.</summary>
+    public void OnClick()
+    {
+        if (isLocked || currentState != State.Idle) return;
+        var rd = RoundDirector.instance;
+        if (rd && rd.extractionPointActive) return;
+        currentState = State.Active;
+        if (rd) { rd.extractionPointActive = true; rd.extractionPointCurrent = this; }
+    }
+}
+
+// ----- the player -----
+
+public class PlayerController : MonoBehaviour
+{
+    public static PlayerController instance;
+    public GameObject playerAvatar;
+    public PlayerAvatar playerAvatarScript;
+    void Awake() { instance = this; }
+}
+
+public class PlayerAvatar : MonoBehaviour
+{
+    public static PlayerAvatar instance;
+    public PhotonView photonView;
+    public PlayerHealth playerHealth;
+    public PhysGrabber physGrabber;
+    public PlayerVoiceChat voiceChat;
+    public bool voiceChatFetched;
+    public PlayerTumble tumble;
+    public PlayerDeathHead playerDeathHead;
+    public PlayerVisionTarget PlayerVisionTarget;
+    public RoomVolumeCheck RoomVolumeCheck;
+    public PlayerAvatarVisuals playerAvatarVisuals;
+    public FlashlightLightAim flashlightLightAim;
+
+    public string playerName;
+    public string steamID;
+    public bool isLocal;
+    public bool isDisabled;
+    public bool deadSet;
+    public bool isTumbling;
+    public bool isCrouching, isCrawling, isSprinting, isMoving, isGrounded, isSliding;
+    public bool levelAnimationCompleted;
+    public bool outroDone;
+    public bool Interact;
+    public bool clientPhysRiding;
+    public Vector3 InputDirection;
+    public Vector3 rbVelocity, rbVelocityRaw;
+    public Vector3 clientPosition, clientPositionCurrent;
+    public float clientPositionDelta;
+    public Quaternion clientRotation = Quaternion.identity, clientRotationCurrent = Quaternion.identity;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Awake()
+    {
+        if (!photonView) photonView = GetComponent<PhotonView>();
+        clientPosition = clientPositionCurrent = transform.position;
+        clientRotation = clientRotationCurrent = transform.rotation;
+        if (!SemiFunc.IsMultiplayer() || (photonView && photonView.IsMine))
+        {
+            isLocal = true;
+            instance = this;
+            if (PlayerController.instance)
+            {
+                PlayerController.instance.playerAvatar = gameObject;
+                PlayerController.instance.playerAvatarScript = this;
+            }
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start()
+    {
+        if (GameDirector.instance && !GameDirector.instance.PlayerList.Contains(this)) GameDirector.instance.PlayerList.Add(this);
+        if (LevelGenerator.Instance && LevelGenerator.Instance.Generated) LevelGenerator.Instance.PlayerSpawn();
+    }
+
+    /// <summary>Someone else's avatar follows what the network says of it.</summary>
+    void Update()
+    {
+        if (isLocal) return;
+        transform.position = clientPosition;
+        transform.rotation = clientRotation;
+    }
+
+    public void Spawn(Vector3 position, Quaternion rotation)
+    {
+        if (photonView && SemiFunc.IsMultiplayer()) photonView.RPC("SpawnRPC", RpcTarget.All, position, rotation);
+        else SpawnRPC(position, rotation);
+    }
+
+    [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SpawnRPC(Vector3 position, Quaternion rotation)
+    {
+        transform.position = clientPosition = clientPositionCurrent = position;
+        transform.rotation = clientRotation = clientRotationCurrent = rotation;
+        isDisabled = false;
+    }
+
+    [PunRPC]
+    public void AddToStatsManagerRPC(string name, string steamID)
+    {
+        playerName = name;
+        this.steamID = steamID;
+        if (StatsManager.instance) StatsManager.instance.PlayerAdd(steamID, name);
+        if (GameDirector.instance && !GameDirector.instance.PlayerList.Contains(this)) GameDirector.instance.PlayerList.Add(this);
+    }
+
+    public void PlayerDeath(int enemyIndex)
+    {
+        if (deadSet) return;
+        deadSet = true;
+        if (photonView && SemiFunc.IsMultiplayer()) photonView.RPC("PlayerDeathRPC", RpcTarget.All, enemyIndex);
+        else PlayerDeathRPC(enemyIndex);
+    }
+
+    [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlayerDeathRPC(int enemyIndex)
+    {
+        deadSet = true;
+        isDisabled = true;
+        if (playerDeathHead)
+        {
+            playerDeathHead.transform.position = transform.position + Vector3.up;
+            playerDeathHead.triggered = true;
+            playerDeathHead.playerAvatar = this;
+        }
+    }
+
+    [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ReviveRPC(bool revivedByTruck)
+    {
+        deadSet = false;
+        isDisabled = false;
+        if (playerDeathHead)
+        {
+            transform.position = clientPosition = playerDeathHead.transform.position;
+            playerDeathHead.triggered = false;
+            playerDeathHead.inExtractionPoint = false;
+        }
+        if (playerHealth) playerHealth.health = 1;
+    }
+
+    [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OutroStartRPC() { }
+
+    /// <summary>The local player's chat line goes to everyone.</summary>
+    public void ChatMessageSend(string message)
+    {
+        if (photonView && SemiFunc.IsMultiplayer()) photonView.RPC("ChatMessageSendRPC", RpcTarget.All, message, false);
+        else ChatMessageSendRPC(message, false);
+    }
+
+    /// <summary>Called whenever a chat line is said, with who said it and what.</summary>
+    public static Action<PlayerAvatar, string> ChatLineSaid;
+
+    [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ChatMessageSendRPC(string message, bool crouching)
+    {
+        ChatLineSaid?.Invoke(this, message);
+    }
+
+    [PunRPC]
+    public void UpdateMyPlayerVoiceChat(int photonViewID)
+    {
+        var v = PhotonView.Find(photonViewID);
+        voiceChat = v ? v.GetComponent<PlayerVoiceChat>() : null;
+        voiceChatFetched = voiceChat;
+        if (voiceChat) voiceChat.playerAvatar = this;
+    }
+}
+
+public class PlayerAvatarVisuals : MonoBehaviour
+{
+    public Transform TTSTransform;
+}
+
+public class PlayerVisionTarget : MonoBehaviour
+{
+    public Transform VisionTransform;
+}
+
+public class FlashlightLightAim : MonoBehaviour
+{
+    public Vector3 clientAimPoint;
+}
+
+public class PlayerHealth : MonoBehaviour
+{
+    public PhotonView photonView;
+    public PlayerAvatar playerAvatar;
+    public int health = 100;
+    public int maxHealth = 100;
+    public bool healthSet;
+    public float invincibleTimer;
+    public bool godMode;
+
+    void Awake()
+    {
+        if (!photonView) photonView = GetComponent<PhotonView>();
+        if (!playerAvatar) playerAvatar = GetComponent<PlayerAvatar>();
+    }
+
+    void Update() { if (invincibleTimer > 0f) invincibleTimer -= Time.deltaTime; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Hurt(int damage, bool savingGrace, int enemyIndex = -1)
+    {
+        if (godMode || invincibleTimer > 0f || damage <= 0 || !playerAvatar || playerAvatar.deadSet) return;
+        health = Mathf.Max(0, health - damage);
+        if (health <= 0) playerAvatar.PlayerDeath(enemyIndex);
+    }
+
+    public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1)
+    {
+        if (photonView && SemiFunc.IsMultiplayer()) photonView.RPC("HurtOtherRPC", RpcTarget.All, damage, hurtPosition, savingGrace, enemyIndex);
+        else HurtOtherRPC(damage, hurtPosition, savingGrace, enemyIndex);
+    }
+
+    [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HurtOtherRPC(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex)
+    {
+        if (playerAvatar && playerAvatar.isLocal) Hurt(damage, savingGrace, enemyIndex);
+    }
+
+    public void HealOther(int healAmount, bool effect)
+    {
+        if (photonView && SemiFunc.IsMultiplayer()) photonView.RPC("HealOtherRPC", RpcTarget.All, healAmount, effect);
+        else HealOtherRPC(healAmount, effect);
+    }
+
+    [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HealOtherRPC(int healAmount, bool effect)
+    {
+        if (playerAvatar && playerAvatar.isLocal) health = Mathf.Min(maxHealth, health + healAmount);
+    }
+
+    [PunRPC]
+    public void UpdateHealthRPC(int healthNew, int healthMax, bool effect)
+    {
+        health = healthNew;
+        maxHealth = healthMax;
+    }
+}
+
+public class PlayerTumble : MonoBehaviour
+{
+    public PhotonView photonView;
+    public PlayerAvatar playerAvatar;
+    void Awake() { if (!photonView) photonView = GetComponent<PhotonView>(); }
+}
+
+public class PlayerDeathHead : MonoBehaviour
+{
+    public PhotonView photonView;
+    public PlayerAvatar playerAvatar;
+    public PhysGrabObject physGrabObject;
+    public bool triggered;
+    public bool inExtractionPoint;
+    void Awake()
+    {
+        if (!photonView) photonView = GetComponent<PhotonView>();
+        if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>();
+    }
+}
+
+public class PlayerVoiceChat : MonoBehaviour
+{
+    public PhotonView photonView;
+    public PlayerAvatar playerAvatar;
+    public bool recordingEnabled;
+    public bool TTSinstantiated;
+    public TTSVoice ttsVoice;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Awake()
+    {
+        photonView = GetComponent<PhotonView>();
+        if (RunManager.instance && !RunManager.instance.voiceChats.Contains(this)) RunManager.instance.voiceChats.Add(this);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void Start() { }
+}
+
+public class TTSVoice : MonoBehaviour { }
+
+// ----- grabbing and valuables -----
+
+public class PhysGrabber : MonoBehaviour
+{
+    public PhotonView photonView;
+    public PlayerAvatar playerAvatar;
+    public bool grabbed;
+    public Rigidbody grabbedObject;
+    public Transform grabbedObjectTransform;
+    public PhysGrabObject grabbedPhysGrabObject;
+    public int grabbedPhysGrabObjectColliderID;
+    public Transform physGrabPointPlane;
+    public Transform physGrabPointPuller;
+    public Vector3 physGrabPointPullerPosition;
+
+    void Awake()
+    {
+        if (!photonView) photonView = GetComponent<PhotonView>();
+        if (!playerAvatar) playerAvatar = GetComponent<PlayerAvatar>();
+    }
+}
+
+public class PhysGrabObjectImpactDetector : MonoBehaviour
+{
+    public bool inCart;
+}
+
+public class PhysGrabObjectCollider : MonoBehaviour
+{
+    public int colliderID;
+}
+
+public class PhysGrabObject : MonoBehaviour
+{
+    public PhotonView photonView;
+    public Rigidbody rb;
+    public bool dead;
+    public Vector3 centerPoint;
+    public List<PhysGrabber> playerGrabbing = new List<PhysGrabber>();
+    public List<Transform> colliders = new List<Transform>();
+    public PhysGrabObjectImpactDetector impactDetector;
+
+    void Awake()
+    {
+        if (!photonView) photonView = GetComponent<PhotonView>();
+        if (!rb) rb = GetComponent<Rigidbody>();
+        if (!impactDetector) impactDetector = GetComponent<PhysGrabObjectImpactDetector>();
+        centerPoint = transform.position;
+    }
+
+    void Update() { centerPoint = transform.position; }
+
+    public void GrabLink(int playerPhotonID, int colliderID, Vector3 point, Vector3 cameraRelativeGrabbedForward, Vector3 cameraRelativeGrabbedUp)
+    {
+        var v = PhotonView.Find(playerPhotonID);
+        var grabber = v ? v.GetComponent<PhysGrabber>() : null;
+        if (!grabber) return;
+        grabber.grabbed = true;
+        grabber.grabbedObject = rb;
+        grabber.grabbedObjectTransform = transform;
+        grabber.grabbedPhysGrabObject = this;
+        grabber.grabbedPhysGrabObjectColliderID = colliderID;
+    }
+
+    [PunRPC]
+    public void GrabStartedRPC(int playerPhotonID)
+    {
+        var v = PhotonView.Find(playerPhotonID);
+        var grabber = v ? v.GetComponent<PhysGrabber>() : null;
+        if (grabber && !playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber);
+    }
+
+    [PunRPC]
+    public void GrabEndedRPC(int playerPhotonID)
+    {
+        var v = PhotonView.Find(playerPhotonID);
+        var grabber = v ? v.GetComponent<PhysGrabber>() : null;
+        if (grabber) playerGrabbing.Remove(grabber);
+    }
+}
+
+public class StaticGrabObject : MonoBehaviour
+{
+    public PhotonView photonView;
+    public List<PhysGrabber> playerGrabbing = new List<PhysGrabber>();
+}
+
+public class ValuableObject : MonoBehaviour
+{
+    public bool discovered;
+    public float dollarValueCurrent;
+    public PhysGrabObject physGrabObject;
+    public RoomVolumeCheck roomVolumeCheck;
+
+    void Awake()
+    {
+        if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>();
+        if (!roomVolumeCheck) roomVolumeCheck = GetComponent<RoomVolumeCheck>();
+    }
+}
+
+public class PhysGrabCart : MonoBehaviour { }
+
+// ----- monsters -----
+
+public class EnemyParent : MonoBehaviour
+{
+    public string enemyName;
+    public bool Spawned = true;
+    public Enemy Enemy;
+}
+
+public class Enemy : MonoBehaviour
+{
+    public EnemyParent EnemyParent;
+    public Transform CenterTransform;
+    public PlayerAvatar TargetPlayerAvatar;
+}
+
+// ----- the truck -----
+
+public class TruckScreenText : MonoBehaviour
+{
+    public static TruckScreenText instance;
+    void Awake() { instance = this; }
+
+    [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SelfDestructPlayersOutsideTruckRPC() { }
+}
