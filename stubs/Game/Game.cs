@@ -91,6 +91,7 @@ public class RoundDirector : MonoBehaviour
     public bool extractionPointActive;
     public ExtractionPoint extractionPointCurrent;
     public bool allExtractionPointsCompleted;
+    public int extractionPoints, extractionPointsCompleted, extractionPointSurplus;
     void Awake() { instance = this; }
 }
 
@@ -236,6 +237,8 @@ public class PlayerAvatar : MonoBehaviour
     public RoomVolumeCheck RoomVolumeCheck;
     public PlayerAvatarVisuals playerAvatarVisuals;
     public FlashlightLightAim flashlightLightAim;
+    public PlayerLocalCamera localCamera;
+    public int playerColorIndex;
 
     public string playerName;
     public string steamID;
@@ -301,6 +304,9 @@ public class PlayerAvatar : MonoBehaviour
         transform.rotation = clientRotation = clientRotationCurrent = rotation;
         isDisabled = false;
     }
+
+    /// <summary>The game's colour hook: the body colour from the asset manager's list.</summary>
+    public void PlayerAvatarSetColor(int colorID) => playerColorIndex = colorID;
 
     [PunRPC]
     public void AddToStatsManagerRPC(string name, string steamID)
@@ -387,6 +393,14 @@ public class PlayerAvatarVisuals : MonoBehaviour
 public class PlayerVisionTarget : MonoBehaviour
 {
     public Transform VisionTransform;
+    public float TargetPosition = 1.5f, StandPosition = 1.5f, CrouchPosition = 1f, CrawlPosition = 0.5f;
+    public Quaternion TargetRotation = Quaternion.identity;
+}
+
+public class PlayerLocalCamera : MonoBehaviour
+{
+    public Vector3 clientPosition;
+    public Quaternion clientRotation = Quaternion.identity;
 }
 
 public class FlashlightLightAim : MonoBehaviour
@@ -599,6 +613,12 @@ public class ValuableObject : MonoBehaviour
 
 public class PhysGrabCart : MonoBehaviour { }
 
+/// <summary>A door or lid on a hinge.</summary>
+public class PhysGrabHinge : MonoBehaviour
+{
+    public bool closed, broken, dead;
+}
+
 // ----- monsters -----
 
 public class EnemyParent : MonoBehaviour
@@ -613,6 +633,24 @@ public class Enemy : MonoBehaviour
     public EnemyParent EnemyParent;
     public Transform CenterTransform;
     public PlayerAvatar TargetPlayerAvatar;
+}
+
+/// <summary>A monster's strike area: what it does to a player it touches.</summary>
+public class HurtCollider : MonoBehaviour
+{
+    public Enemy enemyHost;
+    public int playerDamage = 10;
+    public bool playerKill;
+    public float playerDamageCooldown = 0.25f;
+    public float playerTumbleTime, playerTumbleForce, playerHitForce;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlayerHurt(PlayerAvatar player)
+    {
+        if (!player || !player.playerHealth) return;
+        int index = enemyHost ? SemiFunc.EnemyGetIndex(enemyHost) : -1;
+        player.playerHealth.Hurt(playerKill ? player.playerHealth.health : playerDamage, true, index);
+    }
 }
 
 // ----- the truck -----

@@ -1,0 +1,63 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using RepoBots;
+using UnityEngine;
+
+namespace Example;
+
+/// <summary>The typed commands, one a line.</summary>
+public static class Commands
+{
+    public static void Run(GameWorld world, string line)
+    {
+        var parts = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+        string arg = parts.Length > 1 ? parts[1].Trim() : "";
+        switch (parts[0])
+        {
+            case "key":
+                Input.PressKey(Enum.Parse<KeyCode>(arg, true));
+                world.Frame();
+                break;
+            case "say":
+                world.Me.ChatMessageSend(arg);
+                world.Frame();
+                break;
+            case "wait":
+                world.Wait(float.Parse(arg, CultureInfo.InvariantCulture));
+                break;
+            case "level":
+                world.GoTo(arg.Length == 0 ? "level" : arg);
+                world.Frame();
+                break;
+            case "show":
+                world.Lines.AddRange(Show().Split('\n', StringSplitOptions.RemoveEmptyEntries));
+                break;
+            default:
+                world.Lines.Add("unknown command: " + parts[0] + " (key, say, wait, level, show, quit)");
+                break;
+        }
+    }
+
+    static string P(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.0}, {1:0.0}, {2:0.0})", v.x, v.y, v.z);
+
+    public static string Show()
+    {
+        var sb = new StringBuilder();
+        foreach (var p in GameDirector.instance.PlayerList.Where(p => p))
+        {
+            var bot = BotRegistry.Get(p);
+            var held = p.physGrabber && p.physGrabber.grabbed && p.physGrabber.grabbedPhysGrabObject ? " holding " + p.physGrabber.grabbedPhysGrabObject.name : "";
+            string what = bot?.Brain ? $"{bot.Brain.Mode} {bot.Brain.Current} {bot.Brain.Note}".TrimEnd() : bot != null ? "bot" : "human";
+            sb.AppendLine($"player {SemiFunc.PlayerGetName(p)} at {P(p.transform.position)} health {(p.playerHealth ? p.playerHealth.health : 0)}{(p.deadSet ? " dead" : "")} {what}{held}");
+        }
+        foreach (var v in UnityEngine.Object.FindObjectsOfType<ValuableObject>())
+            sb.AppendLine($"valuable {v.name} ${v.dollarValueCurrent:0} at {P(v.transform.position)}{(v.roomVolumeCheck && v.roomVolumeCheck.inExtractionPoint ? " in extraction" : "")}");
+        foreach (var e in UnityEngine.Object.FindObjectsOfType<ExtractionPoint>())
+            sb.AppendLine($"extraction {e.name} {e.currentState}");
+        var rd = RoundDirector.instance;
+        if (rd) sb.AppendLine($"haul {rd.currentHaul} of {rd.haulGoal}");
+        return sb.ToString();
+    }
+}

@@ -1,0 +1,261 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using BepInEx.Logging;
+using Photon.Pun;
+using UnityEngine;
+
+namespace Example;
+
+/// <summary>
+/// The host game's part: its singletons, the local player, the networked prefabs and a generated level,
+/// with frames stepped at 60 a simulated second. What happens is collected in <see cref="Lines"/>.
+/// </summary>
+public sealed class GameWorld
+{
+    public const float FrameTime = 1f / 60f;
+
+    /// <summary>Log lines, GUI labels and chat lines, in the order they happened.</summary>
+    public readonly List<string> Lines = new List<string>();
+    public readonly bool Multiplayer;
+    public PlayerAvatar Me { get; private set; }
+    public GameObject Level { get; private set; }
+    string _gui = "";
+
+    public GameWorld(bool multiplayer, string level = "level")
+    {
+        Multiplayer = multiplayer;
+        ManualLogSource.Output = Lines.Add;
+        UnityEngine.Debug.Sink = Lines.Add;
+        PlayerAvatar.ChatLineSaid = (who, text) => Lines.Add($"[chat] {SemiFunc.PlayerGetName(who)}: {text}");
+
+        // A fresh game: whatever an earlier world left (other than what outlives scenes) goes.
+        Engine.UnloadScene();
+        foreach (var old in UnityEngine.Object.FindObjectsOfType<GameManager>()) UnityEngine.Object.Destroy(old.gameObject);
+        Engine.Step(0f);
+        PhotonNetwork.LeaveRoom();
+        if (multiplayer) PhotonNetwork.CreateRoom("local", "Host");
+        RegisterPrefabs();
+
+        var game = new GameObject("Game");
+        UnityEngine.Object.DontDestroyOnLoad(game);
+        game.AddComponent<GameManager>().gameMode = multiplayer ? 1 : 0;
+        game.AddComponent<RunManager>();
+        game.AddComponent<StatsManager>().saveFilePath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "run.sav");
+        game.AddComponent<PlayerController>();
+        var assets = game.AddComponent<AssetManager>();
+        for (int i = 0; i < 12; i++) assets.playerColors.Add(new Color(i / 12f, 1f - i / 12f, 0.5f));
+        var prefab = new GameObject("PlayerAvatar");
+        prefab.SetActive(false);
+        prefab.transform.SetParent(game.transform);
+        game.AddComponent<NetworkManager>().playerAvatarPrefab = prefab;
+        GoTo(level);
+    }
+
+    // ----- the networked prefabs -----
+
+    static void RegisterPrefabs()
+    {
+        PhotonNetwork.Prefabs["PlayerAvatar"] = BuildAvatar;
+        PhotonNetwork.Prefabs["PlayerDeathHead"] = () => BuildGrabbable("PlayerDeathHead", 0.4f, 1f, typeof(PlayerDeathHead));
+        PhotonNetwork.Prefabs["PlayerTumble"] = () => Inactive("PlayerTumble", typeof(PhotonView), typeof(Rigidbody), typeof(PlayerTumble));
+    }
+
+    static GameObject Inactive(string name, params Type[] components)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        foreach (var t in components) go.AddComponent(t);
+        return go;
+    }
+
+    static GameObject BuildAvatar()
+    {
+        var go = Inactive("PlayerAvatar", typeof(PhotonView));
+        go.layer = LayerMask.NameToLayer("Player");
+        var body = go.AddComponent<CapsuleCollider>();
+        body.center = Vector3.up;
+        var a = go.AddComponent<PlayerAvatar>();
+        a.photonView = go.GetComponent<PhotonView>();
+        a.playerHealth = go.AddComponent<PlayerHealth>();
+        a.playerHealth.photonView = a.photonView;
+        a.playerHealth.playerAvatar = a;
+        a.physGrabber = go.AddComponent<PhysGrabber>();
+        a.physGrabber.photonView = a.photonView;
+        a.physGrabber.playerAvatar = a;
+        a.physGrabber.physGrabPointPuller = Child(go, "GrabPointPuller", Vector3.forward);
+        a.physGrabber.physGrabPointPlane = Child(go, "GrabPointPlane", Vector3.forward);
+        a.RoomVolumeCheck = go.AddComponent<RoomVolumeCheck>();
+        a.PlayerVisionTarget = go.AddComponent<PlayerVisionTarget>();
+        a.PlayerVisionTarget.VisionTransform = Child(go, "Vision", Vector3.up * 1.5f);
+        a.localCamera = Child(go, "Camera", Vector3.up * 1.6f).gameObject.AddComponent<PlayerLocalCamera>();
+        var visuals = Child(go, "Visuals", Vector3.zero).gameObject.AddComponent<PlayerAvatarVisuals>();
+        visuals.TTSTransform = Child(visuals.gameObject, "TTS", Vector3.up * 1.8f);
+        a.playerAvatarVisuals = visuals;
+        return go;
+    }
+
+    static Transform Child(GameObject parent, string name, Vector3 local)
+    {
+        var t = new GameObject(name).transform;
+        t.SetParent(parent.transform, false);
+        t.localPosition = local;
+        return t;
+    }
+
+    static GameObject BuildGrabbable(string name, float size, float mass, params Type[] extra)
+    {
+        var go = Inactive(name, typeof(PhotonView));
+        go.AddComponent<BoxCollider>().size = Vector3.one * size;
+        go.AddComponent<Rigidbody>().mass = mass;
+        go.AddComponent<PhysGrabObjectImpactDetector>();
+        go.AddComponent<RoomVolumeCheck>();
+        var pgo = go.AddComponent<PhysGrabObject>();
+        var col = Child(go, "Collider", Vector3.zero);
+        col.gameObject.AddComponent<BoxCollider>().size = Vector3.one * size;
+        col.gameObject.AddComponent<PhysGrabObjectCollider>().colliderID = 0;
+        pgo.colliders.Add(col);
+        foreach (var t in extra) go.AddComponent(t);
+        return go;
+    }
+
+    // ----- the level -----
+
+    /// <summary>The run moves on: the old level goes and a new one is generated.</summary>
+    public void GoTo(string kind)
+    {
+        Engine.UnloadScene();
+        RunManager.instance.levelCurrent = kind;
+        Level = new GameObject("Level");
+        Level.AddComponent<GameDirector>();
+        Level.AddComponent<RoundDirector>().haulGoal = 6000;
+        Level.AddComponent<EnemyDirector>();
+        var gen = Level.AddComponent<LevelGenerator>();
+        gen.PlayerDeathHeadPrefab = Prefab("PlayerDeathHead");
+        gen.PlayerTumblePrefab = Prefab("PlayerTumble");
+
+        var floor = Place("Floor", new Vector3(0f, -0.5f, 0f));
+        floor.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 60f);
+
+        // A 4 x 4 grid of connected level points, and the truck point beside it.
+        var grid = new LevelPoint[4, 4];
+        for (int x = 0; x < 4; x++)
+            for (int z = 0; z < 4; z++)
+            {
+                grid[x, z] = Place($"LevelPoint {x},{z}", new Vector3(-9f + 6f * x, 0f, -9f + 6f * z)).AddComponent<LevelPoint>();
+                gen.LevelPathPoints.Add(grid[x, z]);
+                if (x > 0) Connect(grid[x, z], grid[x - 1, z]);
+                if (z > 0) Connect(grid[x, z], grid[x, z - 1]);
+            }
+        var truckPoint = Place("LevelPoint Truck", new Vector3(0f, 0f, -16f)).AddComponent<LevelPoint>();
+        truckPoint.Truck = true;
+        Connect(truckPoint, grid[1, 0]);
+        Connect(truckPoint, grid[2, 0]);
+        gen.LevelPathPoints.Add(truckPoint);
+        gen.LevelPathTruck = truckPoint;
+
+        var truck = Volume("Truck", new Vector3(0f, 1f, -16f), new Vector3(6f, 3f, 6f));
+        truck.Truck = true;
+        truckPoint.Room = truck;
+        var screen = Place("Truck Screen", new Vector3(0f, 1.5f, -18.5f));
+        View(screen.AddComponent<PhotonView>());
+        screen.AddComponent<TruckScreenText>();
+
+        if (kind == "level")
+        {
+            RoundDirector.instance.extractionPoints = 2;
+            Extraction("Extraction A", new Vector3(-9f, 0f, 13f));
+            Extraction("Extraction B", new Vector3(9f, 0f, 13f));
+            Valuable("Valuable Vase", new Vector3(-6f, 0.3f, -3f), 1200f, 1.5f);
+            Valuable("Valuable Clock", new Vector3(5f, 0.3f, 4f), 900f, 2f);
+            Valuable("Valuable Ring", new Vector3(-3f, 0.3f, 8f), 400f, 0.5f);
+            Valuable("Valuable Piano", new Vector3(8f, 0.5f, -4f), 3500f, 6f);
+            Networked(BuildGrabbable("Cart", 1.2f, 5f, typeof(PhysGrabCart)), new Vector3(2f, 0.4f, -11f));
+            var door = Place("Door", new Vector3(-4.5f, 1f, 3f));
+            door.AddComponent<BoxCollider>().size = new Vector3(0.2f, 2f, 1.2f);
+            door.AddComponent<Rigidbody>().mass = 3f;
+            door.AddComponent<PhysGrabHinge>().closed = true;
+        }
+        gen.Generated = true;
+
+        // The local player's avatar, as the game instantiates it each level.
+        var avatarGo = PhotonNetwork.Instantiate("PlayerAvatar", truckPoint.transform.position, Quaternion.identity, 0);
+        Me = avatarGo.GetComponent<PlayerAvatar>();
+        Me.playerName = PhotonNetwork.LocalPlayer?.NickName ?? "Host";
+        Me.steamID = "76561190000000001";
+        Me.photonView.RPC("AddToStatsManagerRPC", RpcTarget.AllBuffered, Me.playerName, Me.steamID);
+    }
+
+    GameObject Place(string name, Vector3 position)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(Level.transform, false);
+        go.transform.position = position;
+        return go;
+    }
+
+    static GameObject Prefab(string name)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        return go;
+    }
+
+    static void Connect(LevelPoint a, LevelPoint b) { a.ConnectedPoints.Add(b); b.ConnectedPoints.Add(a); }
+
+    static void View(PhotonView v) => v.ViewID = PhotonNetwork.AllocateViewID(0);
+
+    RoomVolume Volume(string name, Vector3 center, Vector3 size)
+    {
+        var go = Place(name, center);
+        var box = go.AddComponent<BoxCollider>();
+        box.size = size;
+        box.isTrigger = true;
+        return go.AddComponent<RoomVolume>();
+    }
+
+    void Extraction(string name, Vector3 position)
+    {
+        var go = Place(name, position);
+        var ep = go.AddComponent<ExtractionPoint>();
+        ep.platform = go.transform;
+        var v = Volume(name + " Volume", position + Vector3.up, new Vector3(4f, 3f, 4f));
+        v.Extraction = true;
+    }
+
+    GameObject Networked(GameObject go, Vector3 position)
+    {
+        go.transform.SetParent(Level.transform, false);
+        go.transform.position = position;
+        foreach (var v in go.GetComponentsInChildren<PhotonView>(true)) View(v);
+        go.SetActive(true);
+        return go;
+    }
+
+    void Valuable(string name, Vector3 position, float value, float mass)
+    {
+        var go = BuildGrabbable(name, 0.5f, mass);
+        go.AddComponent<ValuableObject>().dollarValueCurrent = value;
+        Networked(go, position);
+    }
+
+    // ----- time -----
+
+    /// <summary>Steps the game by that many simulated seconds, noting GUI labels when they change.</summary>
+    public void Wait(float seconds)
+    {
+        int frames = Math.Max(1, (int)Math.Round(seconds / FrameTime));
+        for (int i = 0; i < frames; i++) Frame();
+    }
+
+    public void Frame()
+    {
+        Engine.Step(FrameTime);
+        var gui = string.Join("\n", GUI.Drawn);
+        if (gui == _gui) return;
+        _gui = gui;
+        foreach (var label in GUI.Drawn) Lines.Add("[gui] " + label.TrimEnd().Replace("\n", "\n      "));
+        if (GUI.Drawn.Count == 0) Lines.Add("[gui] (nothing drawn)");
+    }
+}
