@@ -50,7 +50,7 @@ public static class Commands
             var bot = BotRegistry.Get(p);
             var held = p.physGrabber && p.physGrabber.grabbed && p.physGrabber.grabbedPhysGrabObject ? " holding " + p.physGrabber.grabbedPhysGrabObject.name : "";
             string what = bot?.Brain ? $"{bot.Brain.Mode} {bot.Brain.Current} {bot.Brain.Note}".TrimEnd() : bot != null ? "bot" : "human";
-            sb.AppendLine($"player {SemiFunc.PlayerGetName(p)} at {P(p.transform.position)} health {(p.playerHealth ? p.playerHealth.health : 0)}{(p.deadSet ? " dead" : "")} {what}{held}");
+            sb.AppendLine($"player {SemiFunc.PlayerGetName(p)} at {P(p.transform.position)} colour {p.playerColorIndex} health {(p.playerHealth ? p.playerHealth.health : 0)}{(p.deadSet ? " dead" : "")} {what}{held}");
         }
         foreach (var v in UnityEngine.Object.FindObjectsOfType<ValuableObject>())
             sb.AppendLine($"valuable {v.name} ${v.dollarValueCurrent:0} at {P(v.transform.position)}{(v.roomVolumeCheck && v.roomVolumeCheck.inExtractionPoint ? " in extraction" : "")}");

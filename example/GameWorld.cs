@@ -252,9 +252,11 @@ public sealed class GameWorld
     public void Frame()
     {
         Engine.Step(FrameTime);
-        var gui = string.Join("\n", GUI.Drawn);
-        if (gui == _gui) return;
-        _gui = gui;
+        // A label counts as new when its first line was not drawn the frame before, so a label whose
+        // figures tick every frame (the overlay) is printed when it appears, not sixty times a second.
+        var keys = string.Join("\n", GUI.Drawn.Select(l => l.Split('\n')[0]));
+        if (keys == _gui) return;
+        _gui = keys;
         foreach (var label in GUI.Drawn) Lines.Add("[gui] " + label.TrimEnd().Replace("\n", "\n      "));
         if (GUI.Drawn.Count == 0) Lines.Add("[gui] (nothing drawn)");
     }

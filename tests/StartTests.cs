@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using Example;
 using UnityEngine;
@@ -38,7 +39,7 @@ public class StartTests
 
         // An edited file is read at the next start; a count out of range comes back clamped.
         var edited = Path.Combine(Path.GetTempPath(), "repobots-edited.cfg");
-        File.WriteAllText(edited, text.Replace("BotCount = 1", "BotCount = 9").Replace("SpawnDelay = 3", "SpawnDelay = 7.5"));
+        File.WriteAllText(edited, Regex.Replace(Regex.Replace(text, @"BotCount = \d+", "BotCount = 9"), @"SpawnDelay = [\d.]+", "SpawnDelay = 7.5"));
         try
         {
             BotConfig.Bind(new ConfigFile(edited, true));

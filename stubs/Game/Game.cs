@@ -238,6 +238,7 @@ public class PlayerAvatar : MonoBehaviour
     public PlayerAvatarVisuals playerAvatarVisuals;
     public FlashlightLightAim flashlightLightAim;
     public PlayerLocalCamera localCamera;
+    public Transform spectatePoint;
     public int playerColorIndex;
 
     public string playerName;
