@@ -50,10 +50,15 @@ public static class Commands
             var bot = BotRegistry.Get(p);
             var held = p.physGrabber && p.physGrabber.grabbed && p.physGrabber.grabbedPhysGrabObject ? " holding " + p.physGrabber.grabbedPhysGrabObject.name : "";
             string what = bot?.Brain ? $"{bot.Brain.Mode} {bot.Brain.Current} {bot.Brain.Note}".TrimEnd() : bot != null ? "bot" : "human";
-            sb.AppendLine($"player {SemiFunc.PlayerGetName(p)} at {P(p.transform.position)} colour {p.playerColorIndex} health {(p.playerHealth ? p.playerHealth.health : 0)}{(p.deadSet ? " dead" : "")} {what}{held}");
+            var face = p.playerExpression ? string.Join("+", p.playerExpression.active.Keys.Select(i => p.playerExpression.expressions[i].name)) : "";
+            sb.AppendLine($"player {SemiFunc.PlayerGetName(p)} at {P(p.transform.position)} colour {p.playerColorIndex} health {(p.playerHealth ? p.playerHealth.health : 0)}{(p.deadSet ? " dead" : "")} {what}{held}{(face.Length > 0 ? " face " + face : "")}");
         }
+        foreach (var t in UnityEngine.Object.FindObjectsOfType<TextMesh>())
+            if (t.GetComponent<MeshRenderer>().enabled) sb.AppendLine($"bubble at {P(t.transform.position)}: {t.text.Replace('\n', ' ')}");
         foreach (var v in UnityEngine.Object.FindObjectsOfType<ValuableObject>())
             sb.AppendLine($"valuable {v.name} ${v.dollarValueCurrent:0} at {P(v.transform.position)}{(v.roomVolumeCheck && v.roomVolumeCheck.inExtractionPoint ? " in extraction" : "")}");
+        foreach (var h in UnityEngine.Object.FindObjectsOfType<PhysGrabHinge>())
+            sb.AppendLine($"door {h.name} at {P(h.transform.position)} {(h.closed ? "closed" : "open")}");
         foreach (var e in UnityEngine.Object.FindObjectsOfType<ExtractionPoint>())
             sb.AppendLine($"extraction {e.name} {e.currentState}");
         var rd = RoundDirector.instance;

@@ -46,6 +46,9 @@ public sealed class GameWorld
         game.AddComponent<PlayerController>();
         var assets = game.AddComponent<AssetManager>();
         for (int i = 0; i < 12; i++) assets.playerColors.Add(new Color(i / 12f, 1f - i / 12f, 0.5f));
+        var meta = game.AddComponent<MetaManager>();
+        foreach (var type in (MetaManager.CosmeticType[])Enum.GetValues(typeof(MetaManager.CosmeticType)))
+            for (int i = 0; i < 3; i++) meta.cosmeticAssets.Add(new MetaManager.CosmeticAsset { assetName = type + " " + i, type = type });
         var prefab = new GameObject("PlayerAvatar");
         prefab.SetActive(false);
         prefab.transform.SetParent(game.transform);
@@ -59,6 +62,7 @@ public sealed class GameWorld
     {
         PhotonNetwork.Prefabs["PlayerAvatar"] = BuildAvatar;
         PhotonNetwork.Prefabs["PlayerDeathHead"] = () => BuildGrabbable("PlayerDeathHead", 0.4f, 1f, typeof(PlayerDeathHead));
+        PhotonNetwork.Prefabs["Voice"] = () => Inactive("Voice", typeof(PhotonView), typeof(PlayerVoiceChat));
         PhotonNetwork.Prefabs["PlayerTumble"] = () => Inactive("PlayerTumble", typeof(PhotonView), typeof(Rigidbody), typeof(PlayerTumble));
     }
 
@@ -89,6 +93,12 @@ public sealed class GameWorld
         a.RoomVolumeCheck = go.AddComponent<RoomVolumeCheck>();
         a.PlayerVisionTarget = go.AddComponent<PlayerVisionTarget>();
         a.PlayerVisionTarget.VisionTransform = Child(go, "Vision", Vector3.up * 1.5f);
+        a.playerExpression = go.AddComponent<PlayerExpression>();
+        foreach (var face in new[] { "neutral", "happy", "angry", "sad", "silly tongue", "scared" })
+            a.playerExpression.expressions.Add(new PlayerExpression.Expression { name = face });
+        var cosmetics = go.AddComponent<PlayerCosmetics>();
+        cosmetics.photonView = a.photonView;
+        cosmetics.colorsEquipped = new[] { 0, 0 };
         a.localCamera = Child(go, "Camera", Vector3.up * 1.6f).gameObject.AddComponent<PlayerLocalCamera>();
         var visuals = Child(go, "Visuals", Vector3.zero).gameObject.AddComponent<PlayerAvatarVisuals>();
         visuals.TTSTransform = Child(visuals.gameObject, "TTS", Vector3.up * 1.8f);
@@ -108,7 +118,9 @@ public sealed class GameWorld
     {
         var go = Inactive(name, typeof(PhotonView));
         go.AddComponent<BoxCollider>().size = Vector3.one * size;
-        go.AddComponent<Rigidbody>().mass = mass;
+        var rb = go.AddComponent<Rigidbody>();
+        rb.mass = mass;
+        rb.drag = 4f;
         go.AddComponent<PhysGrabObjectImpactDetector>();
         go.AddComponent<RoomVolumeCheck>();
         var pgo = go.AddComponent<PhysGrabObject>();
@@ -129,7 +141,7 @@ public sealed class GameWorld
         RunManager.instance.levelCurrent = kind;
         Level = new GameObject("Level");
         Level.AddComponent<GameDirector>();
-        Level.AddComponent<RoundDirector>().haulGoal = 6000;
+        Level.AddComponent<RoundDirector>().haulGoal = 3000;
         Level.AddComponent<EnemyDirector>();
         var gen = Level.AddComponent<LevelGenerator>();
         gen.PlayerDeathHeadPrefab = Prefab("PlayerDeathHead");
@@ -170,12 +182,14 @@ public sealed class GameWorld
             Valuable("Valuable Vase", new Vector3(-6f, 0.3f, -3f), 1200f, 1.5f);
             Valuable("Valuable Clock", new Vector3(5f, 0.3f, 4f), 900f, 2f);
             Valuable("Valuable Ring", new Vector3(-3f, 0.3f, 8f), 400f, 0.5f);
-            Valuable("Valuable Piano", new Vector3(8f, 0.5f, -4f), 3500f, 6f);
-            Networked(BuildGrabbable("Cart", 1.2f, 5f, typeof(PhysGrabCart)), new Vector3(2f, 0.4f, -11f));
-            var door = Place("Door", new Vector3(-4.5f, 1f, 3f));
-            door.AddComponent<BoxCollider>().size = new Vector3(0.2f, 2f, 1.2f);
-            door.AddComponent<Rigidbody>().mass = 3f;
-            door.AddComponent<PhysGrabHinge>().closed = true;
+            Valuable("Valuable Piano", new Vector3(6f, 0.5f, -8f), 3500f, 6f);
+            var cart = BuildGrabbable("Cart", 1.2f, 5f).AddComponent<PhysGrabCart>();
+            cart.handlePoint = cart.cartGrabPoint = Child(cart.gameObject, "Handle", Vector3.back * 0.8f);
+            cart.inCart = Child(cart.gameObject, "Inside", Vector3.up * 0.3f);
+            Networked(cart.gameObject, new Vector3(2f, 0.4f, -11f));
+            var door = BuildGrabbable("Door", 1f, 3f, typeof(PhysGrabHinge));
+            door.GetComponent<BoxCollider>().size = new Vector3(0.2f, 2f, 1.2f);
+            Networked(door, new Vector3(-1.5f, 1f, -12.5f));
         }
         gen.Generated = true;
 
@@ -220,7 +234,7 @@ public sealed class GameWorld
         var go = Place(name, position);
         var ep = go.AddComponent<ExtractionPoint>();
         ep.platform = go.transform;
-        var v = Volume(name + " Volume", position + Vector3.up, new Vector3(4f, 3f, 4f));
+        var v = Volume(name + " Volume", position + Vector3.up, new Vector3(5f, 3f, 5f));
         v.Extraction = true;
     }
 

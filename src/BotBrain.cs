@@ -1879,7 +1879,7 @@ namespace RepoBots
                 Current == Task.UseScreen || Current == Task.UseUpgrade || Current == Task.Troll ||
                 Current == Task.OpenHinge) return;
             if (Current != Task.GetLoot && TryStartUseUpgrade(25f)) return;
-            if (Current == Task.GetLoot && _target != null && !_target.dead && !Blacklisted(_target)) return;  // keep going
+            if (Current == Task.GetLoot && _target != null && !_target.dead && (_helping || !Blacklisted(_target))) return;  // keep going
             if (Current == Task.Idle && Time.time < _idleUntil) return;
             if (Current == Task.Explore && Time.time < _nextPick) return;
             // Picks are throttled to one per second because PickLoot may run up to four nav path

@@ -47,7 +47,7 @@ namespace RepoBots
 
             // The nearest-bot fallback needs the plain word "bot". It is skipped once any name or
             // group word has already picked targets.
-            if (targets.Count == 0 && flat.Contains(" bot "))
+            if (targets.Count == 0 && (flat.Contains(" bot ") || flat.Contains(" bot? ")))
             {
                 BotInfo nearest = null;
                 float best = float.MaxValue;

@@ -238,6 +238,7 @@ public class PlayerAvatar : MonoBehaviour
     public PlayerAvatarVisuals playerAvatarVisuals;
     public FlashlightLightAim flashlightLightAim;
     public PlayerLocalCamera localCamera;
+    public PlayerExpression playerExpression;
     public Transform spectatePoint;
     public int playerColorIndex;
 
@@ -305,6 +306,10 @@ public class PlayerAvatar : MonoBehaviour
         transform.rotation = clientRotation = clientRotationCurrent = rotation;
         isDisabled = false;
     }
+
+    /// <summary>Pulls a face: the expression at that index, at that strength.</summary>
+    public void PlayerExpressionSet(int index, float percent) { if (playerExpression) playerExpression.active[index] = percent; }
+    public void PlayerExpressionStop(int index) { if (playerExpression) playerExpression.active.Remove(index); }
 
     /// <summary>The game's colour hook: the body colour from the asset manager's list.</summary>
     public void PlayerAvatarSetColor(int colorID) => playerColorIndex = colorID;
@@ -490,6 +495,39 @@ public class PlayerDeathHead : MonoBehaviour
     }
 }
 
+public class PlayerExpression : MonoBehaviour
+{
+    [Serializable]
+    public class Expression { public string name; }
+    public List<Expression> expressions = new List<Expression>();
+    /// <summary>The faces pulled now, by index, with their strength.</summary>
+    public Dictionary<int, float> active = new Dictionary<int, float>();
+}
+
+public class PlayerCosmetics : MonoBehaviour
+{
+    public PhotonView photonView;
+    public int[] cosmeticsEquipped = new int[0];
+    public int[] colorsEquipped = new int[0];
+    public bool firstSetup = true;
+
+    [PunRPC]
+    public void SetupCosmeticsRPC(int[] cosmetics, bool forced) { cosmeticsEquipped = cosmetics; firstSetup = false; }
+
+    [PunRPC]
+    public void SetupColorsRPC(int[] colors) { colorsEquipped = colors; }
+}
+
+public class MetaManager : MonoBehaviour
+{
+    public enum CosmeticType { Hat, Glasses, Mask, Shirt }
+    [Serializable]
+    public class CosmeticAsset { public string assetName; public CosmeticType type; }
+    public static MetaManager instance;
+    public List<CosmeticAsset> cosmeticAssets = new List<CosmeticAsset>();
+    void Awake() { instance = this; }
+}
+
 public class PlayerVoiceChat : MonoBehaviour
 {
     public PhotonView photonView;
@@ -507,6 +545,16 @@ public class PlayerVoiceChat : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Start() { }
+
+    /// <summary>Once it belongs to a player, the voice gets its text-to-speech.</summary>
+    void Update()
+    {
+        if (TTSinstantiated || !playerAvatar) return;
+        var tts = new GameObject("TTS");
+        tts.transform.SetParent(transform, false);
+        ttsVoice = tts.AddComponent<TTSVoice>();
+        TTSinstantiated = true;
+    }
 }
 
 public class TTSVoice : MonoBehaviour { }
@@ -525,17 +573,38 @@ public class PhysGrabber : MonoBehaviour
     public Transform physGrabPointPlane;
     public Transform physGrabPointPuller;
     public Vector3 physGrabPointPullerPosition;
+    public bool physGrabBeamActive;
 
     void Awake()
     {
         if (!photonView) photonView = GetComponent<PhotonView>();
         if (!playerAvatar) playerAvatar = GetComponent<PlayerAvatar>();
     }
+
+    [PunRPC]
+    public void PhysGrabBeamActivateRPC() => physGrabBeamActive = true;
+
+    [PunRPC]
+    public void PhysGrabBeamDeactivateRPC() => physGrabBeamActive = false;
+
+    internal static PhysGrabber Of(int playerPhotonID)
+    {
+        var v = PhotonView.Find(playerPhotonID);
+        return v ? v.GetComponent<PhysGrabber>() : null;
+    }
 }
 
+/// <summary>Knows whether its object lies in a cart.</summary>
 public class PhysGrabObjectImpactDetector : MonoBehaviour
 {
     public bool inCart;
+
+    void Update()
+    {
+        inCart = false;
+        foreach (var cart in FindObjectsOfType<PhysGrabCart>())
+            if (cart.gameObject != gameObject && cart.inCart && Vector3.Distance(transform.position, cart.inCart.position) < 0.9f) inCart = true;
+    }
 }
 
 public class PhysGrabObjectCollider : MonoBehaviour
@@ -563,10 +632,41 @@ public class PhysGrabObject : MonoBehaviour
 
     void Update() { centerPoint = transform.position; }
 
+    static readonly RaycastHit[] Below = new RaycastHit[16];
+
+    /// <summary>Held, the object is pulled toward where its grabbers' beams point; let go, it falls to what is under it.</summary>
+    void FixedUpdate()
+    {
+        playerGrabbing.RemoveAll(g => !g);
+        if (!rb || rb.isKinematic) return;
+        if (playerGrabbing.Count == 0) { Fall(); return; }
+        var target = Vector3.zero;
+        foreach (var g in playerGrabbing) target += g.physGrabPointPullerPosition;
+        target /= playerGrabbing.Count;
+        rb.velocity = Vector3.ClampMagnitude((target - transform.position) / Time.fixedDeltaTime * 0.5f, 10f);
+    }
+
+    void Fall()
+    {
+        if (!rb.useGravity) return;
+        var own = GetComponent<Collider>();
+        float half = own ? own.bounds.extents.y : 0f;
+        float floor = float.NegativeInfinity;
+        int n = Physics.RaycastNonAlloc(transform.position, Vector3.down, Below, 100f, Physics.AllLayers, QueryTriggerInteraction.Ignore);
+        for (int i = 0; i < n; i++)
+            if (!Below[i].collider.transform.IsChildOf(transform) && Below[i].point.y > floor && Below[i].point.y <= transform.position.y) floor = Below[i].point.y;
+        float above = transform.position.y - half - floor;
+        if (above > 0.01f) rb.velocity += Physics.gravity * Time.fixedDeltaTime;
+        else if (rb.velocity.y <= 0f)
+        {
+            rb.velocity = new Vector3(rb.velocity.x, 0f, rb.velocity.z);
+            transform.position += Vector3.up * -above;
+        }
+    }
+
     public void GrabLink(int playerPhotonID, int colliderID, Vector3 point, Vector3 cameraRelativeGrabbedForward, Vector3 cameraRelativeGrabbedUp)
     {
-        var v = PhotonView.Find(playerPhotonID);
-        var grabber = v ? v.GetComponent<PhysGrabber>() : null;
+        var grabber = PhysGrabber.Of(playerPhotonID);
         if (!grabber) return;
         grabber.grabbed = true;
         grabber.grabbedObject = rb;
@@ -578,24 +678,49 @@ public class PhysGrabObject : MonoBehaviour
     [PunRPC]
     public void GrabStartedRPC(int playerPhotonID)
     {
-        var v = PhotonView.Find(playerPhotonID);
-        var grabber = v ? v.GetComponent<PhysGrabber>() : null;
+        var grabber = PhysGrabber.Of(playerPhotonID);
         if (grabber && !playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber);
     }
 
     [PunRPC]
     public void GrabEndedRPC(int playerPhotonID)
     {
-        var v = PhotonView.Find(playerPhotonID);
-        var grabber = v ? v.GetComponent<PhysGrabber>() : null;
+        var grabber = PhysGrabber.Of(playerPhotonID);
         if (grabber) playerGrabbing.Remove(grabber);
+        if (rb && playerGrabbing.Count == 0) rb.velocity = Vector3.zero;
     }
 }
 
+/// <summary>Something held in place that players grab, such as a health handle or the truck screen.</summary>
 public class StaticGrabObject : MonoBehaviour
 {
     public PhotonView photonView;
     public List<PhysGrabber> playerGrabbing = new List<PhysGrabber>();
+
+    void Awake() { if (!photonView) photonView = GetComponent<PhotonView>(); }
+
+    [PunRPC]
+    public void GrabLinkRPC(int playerPhotonID, Vector3 point)
+    {
+        var grabber = PhysGrabber.Of(playerPhotonID);
+        if (!grabber) return;
+        grabber.grabbed = true;
+        grabber.grabbedObjectTransform = transform;
+    }
+
+    [PunRPC]
+    public void GrabStartedRPC(int playerPhotonID)
+    {
+        var grabber = PhysGrabber.Of(playerPhotonID);
+        if (grabber && !playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber);
+    }
+
+    [PunRPC]
+    public void GrabEndedRPC(int playerPhotonID)
+    {
+        var grabber = PhysGrabber.Of(playerPhotonID);
+        if (grabber) playerGrabbing.Remove(grabber);
+    }
 }
 
 public class ValuableObject : MonoBehaviour
@@ -612,12 +737,37 @@ public class ValuableObject : MonoBehaviour
     }
 }
 
-public class PhysGrabCart : MonoBehaviour { }
+public class PhysGrabCart : MonoBehaviour
+{
+    public Transform handlePoint;
+    public Transform cartGrabPoint;
+    public Transform inCart;
+    public bool isSmallCart;
+    public bool cartBeingPulled;
+    Vector3 _last;
 
-/// <summary>A door or lid on a hinge.</summary>
+    void Start() { _last = transform.position; }
+
+    /// <summary>What lies in the cart rides along with it.</summary>
+    void FixedUpdate()
+    {
+        var moved = transform.position - _last;
+        _last = transform.position;
+        if (moved.sqrMagnitude == 0f || !inCart) return;
+        foreach (var item in FindObjectsOfType<PhysGrabObject>())
+            if (item.gameObject != gameObject && item.playerGrabbing.Count == 0 && item.impactDetector && item.impactDetector.inCart
+                && Vector3.Distance(item.transform.position, inCart.position) < 1.2f)
+                item.transform.position += moved;
+    }
+}
+
+/// <summary>A door or lid on a hinge: open once it has been moved from where it shut.</summary>
 public class PhysGrabHinge : MonoBehaviour
 {
-    public bool closed, broken, dead;
+    public bool closed = true, broken, dead;
+    Vector3 _shut;
+    void Awake() { _shut = transform.position; }
+    void Update() { closed = Vector3.Distance(transform.position, _shut) < 0.3f; }
 }
 
 // ----- monsters -----

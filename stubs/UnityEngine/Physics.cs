@@ -169,7 +169,8 @@ namespace UnityEngine
             {
                 var b = c.bounds;
                 b.extents += grow;
-                if (!b.IntersectRay(ray, out float d) || d > maxDistance) continue;
+                // As in Unity, a cast does not report colliders it starts inside.
+                if (b.Contains(origin) || !b.IntersectRay(ray, out float d) || d > maxDistance) continue;
                 var p = ray.GetPoint(d);
                 hits.Add(new RaycastHit { collider = c, point = c.bounds.ClosestPoint(p), distance = d, normal = -ray.direction });
             }
