@@ -30,7 +30,9 @@ public sealed class GameWorld
         UnityEngine.Debug.Sink = Lines.Add;
         PlayerAvatar.ChatLineSaid = (who, text) => Lines.Add($"[chat] {SemiFunc.PlayerGetName(who)}: {text}");
 
-        // A fresh game: whatever an earlier world left (other than what outlives scenes) goes.
+        // A fresh game: whatever an earlier world left (other than what outlives scenes) goes, and the
+        // same random sequence, so a run with the same input plays out the same way.
+        UnityEngine.Random.InitState(12345);
         Engine.UnloadScene();
         foreach (var old in UnityEngine.Object.FindObjectsOfType<GameManager>()) UnityEngine.Object.Destroy(old.gameObject);
         Engine.Step(0f);
@@ -187,9 +189,7 @@ public sealed class GameWorld
             cart.handlePoint = cart.cartGrabPoint = Child(cart.gameObject, "Handle", Vector3.back * 0.8f);
             cart.inCart = Child(cart.gameObject, "Inside", Vector3.up * 0.3f);
             Networked(cart.gameObject, new Vector3(2f, 0.4f, -11f));
-            var door = BuildGrabbable("Door", 1f, 3f, typeof(PhysGrabHinge));
-            door.GetComponent<BoxCollider>().size = new Vector3(0.2f, 2f, 1.2f);
-            Networked(door, new Vector3(-1.5f, 1f, -12.5f));
+            Door(new Vector3(-1.5f, 1f, -12.5f), new Vector3(0.2f, 2f, 1.2f));
         }
         gen.Generated = true;
 
@@ -247,7 +247,14 @@ public sealed class GameWorld
         return go;
     }
 
-    void Valuable(string name, Vector3 position, float value, float mass)
+    public PhysGrabHinge Door(Vector3 position, Vector3 size)
+    {
+        var door = BuildGrabbable("Door", 1f, 3f, typeof(PhysGrabHinge));
+        door.GetComponent<BoxCollider>().size = size;
+        return Networked(door, position).GetComponent<PhysGrabHinge>();
+    }
+
+    public void Valuable(string name, Vector3 position, float value, float mass)
     {
         var go = BuildGrabbable(name, 0.5f, mass);
         go.AddComponent<ValuableObject>().dollarValueCurrent = value;

@@ -9,6 +9,8 @@ internal static class Bots
 {
     internal static GameWorld World(int botCount = 1, bool multiplayer = true, string level = "level", bool autoSpawn = true)
     {
+        // Every test run starts from the default settings, as a first start of the game does.
+        if (!Loader.Plugin && System.IO.Directory.Exists("BepInEx")) System.IO.Directory.Delete("BepInEx", true);
         var world = new GameWorld(multiplayer, level);
         Loader.Load();
         BotSpawner.Roster.Clear();

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace RepoBots.Tests;
 
+[Collection("Game")]
 public class JoinLeaveTests
 {
     [Fact]

@@ -10,13 +10,13 @@ using Xunit;
 
 namespace RepoBots.Tests;
 
+[Collection("Game")]
 public class StartTests
 {
     [Fact]
     public void LoadChecksTheGamePatchesAndCreatesTheManager()
     {
-        var world = new GameWorld(true);
-        Loader.Load();
+        var world = Bots.World();
         Assert.Empty(Compat.Problems);
         Assert.Contains(Loader.LoadLog, l => l.Contains("Game version 0.1.2, Unity"));
         Assert.Contains(Loader.LoadLog, l => l.Contains($"Compatibility check passed ({Compat.MembersChecked} game references verified)"));
@@ -31,8 +31,8 @@ public class StartTests
     [Fact]
     public void SettingsAreWrittenWithDescriptionsReadBackAndClamped()
     {
-        new GameWorld(true);
-        var plugin = Loader.Load();
+        Bots.World();
+        var plugin = Loader.Plugin;
         var text = File.ReadAllText(plugin.Config.ConfigFilePath);
         foreach (var field in typeof(BotConfig).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic))
             Assert.Matches($@"## .+\n(# .*\n)*{field.Name} = ", text);

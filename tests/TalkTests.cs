@@ -4,6 +4,7 @@ using Xunit;
 
 namespace RepoBots.Tests;
 
+[Collection("Game")]
 public class TalkTests
 {
     [Fact]

@@ -574,6 +574,10 @@ public class PhysGrabber : MonoBehaviour
     public Transform physGrabPointPuller;
     public Vector3 physGrabPointPullerPosition;
     public bool physGrabBeamActive;
+    /// <summary>While above zero, what this grabber holds is not pulled toward its beam.</summary>
+    public float physGrabForcesDisabledTimer;
+
+    void Update() { if (physGrabForcesDisabledTimer > 0f) physGrabForcesDisabledTimer -= Time.deltaTime; }
 
     void Awake()
     {
@@ -640,6 +644,7 @@ public class PhysGrabObject : MonoBehaviour
         playerGrabbing.RemoveAll(g => !g);
         if (!rb || rb.isKinematic) return;
         if (playerGrabbing.Count == 0) { Fall(); return; }
+        if (playerGrabbing.Exists(g => g.physGrabForcesDisabledTimer > 0f)) return;
         var target = Vector3.zero;
         foreach (var g in playerGrabbing) target += g.physGrabPointPullerPosition;
         target /= playerGrabbing.Count;
@@ -725,6 +730,7 @@ public class StaticGrabObject : MonoBehaviour
 
 public class ValuableObject : MonoBehaviour
 {
+    public enum DiscoverHow { Seen }
     public bool discovered;
     public float dollarValueCurrent;
     public PhysGrabObject physGrabObject;
@@ -735,6 +741,8 @@ public class ValuableObject : MonoBehaviour
         if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>();
         if (!roomVolumeCheck) roomVolumeCheck = GetComponent<RoomVolumeCheck>();
     }
+
+    public void Discover(DiscoverHow how) => discovered = true;
 }
 
 public class PhysGrabCart : MonoBehaviour
@@ -748,9 +756,12 @@ public class PhysGrabCart : MonoBehaviour
 
     void Start() { _last = transform.position; }
 
-    /// <summary>What lies in the cart rides along with it.</summary>
+    /// <summary>What lies in the cart rides along with it; a cart nobody holds rolls hard.</summary>
     void FixedUpdate()
     {
+        var rb = GetComponent<Rigidbody>();
+        var body = GetComponent<PhysGrabObject>();
+        if (rb && body && body.playerGrabbing.Count == 0) rb.velocity = new Vector3(rb.velocity.x * 0.5f, rb.velocity.y, rb.velocity.z * 0.5f);
         var moved = transform.position - _last;
         _last = transform.position;
         if (moved.sqrMagnitude == 0f || !inCart) return;
