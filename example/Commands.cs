@@ -31,14 +31,40 @@ public static class Commands
                 world.GoTo(arg.Length == 0 ? "level" : arg);
                 world.Frame();
                 break;
+            case "monster":
+            {
+                var m = arg.Split(' ');
+                world.Monster(m[0], new Vector3(float.Parse(m[1], CultureInfo.InvariantCulture), 0f, float.Parse(m[2], CultureInfo.InvariantCulture)));
+                world.Frame();
+                break;
+            }
+            case "hunt":
+                foreach (var e in UnityEngine.Object.FindObjectsOfType<Enemy>()) e.TargetPlayerAvatar = Player(world, arg);
+                world.Frame();
+                break;
+            case "hit":
+            {
+                var h = arg.Split(' ');
+                world.Hit(Player(world, h[0]), int.Parse(h[1]));
+                world.Frame();
+                break;
+            }
+            case "revive":
+                Player(world, arg).photonView.RPC("ReviveRPC", Photon.Pun.RpcTarget.All, false);
+                world.Frame();
+                break;
             case "show":
                 world.Lines.AddRange(Show().Split('\n', StringSplitOptions.RemoveEmptyEntries));
                 break;
             default:
-                world.Lines.Add("unknown command: " + parts[0] + " (key, say, wait, level, show, quit)");
+                world.Lines.Add("unknown command: " + parts[0] + " (key, say, wait, level, show, monster, hunt, hit, revive, quit)");
                 break;
         }
     }
+
+    /// <summary>A player by name; "me" is the local one.</summary>
+    static PlayerAvatar Player(GameWorld world, string name)
+        => name == "me" ? world.Me : GameDirector.instance.PlayerList.First(p => p && string.Equals(SemiFunc.PlayerGetName(p), name, StringComparison.OrdinalIgnoreCase));
 
     static string P(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.0}, {1:0.0}, {2:0.0})", v.x, v.y, v.z);
 
@@ -59,6 +85,10 @@ public static class Commands
             sb.AppendLine($"valuable {v.name} ${v.dollarValueCurrent:0} at {P(v.transform.position)}{(v.roomVolumeCheck && v.roomVolumeCheck.inExtractionPoint ? " in extraction" : "")}");
         foreach (var h in UnityEngine.Object.FindObjectsOfType<PhysGrabHinge>())
             sb.AppendLine($"door {h.name} at {P(h.transform.position)} {(h.closed ? "closed" : "open")}");
+        foreach (var e in UnityEngine.Object.FindObjectsOfType<Enemy>())
+            sb.AppendLine($"monster {e.EnemyParent.enemyName} at {P(e.transform.position)}{(e.TargetPlayerAvatar ? " hunting " + SemiFunc.PlayerGetName(e.TargetPlayerAvatar) : "")} knows {e.GetComponent<EnemyVision>().playersAdded.Count} players");
+        foreach (var h in UnityEngine.Object.FindObjectsOfType<PlayerDeathHead>())
+            if (h.triggered) sb.AppendLine($"head of {SemiFunc.PlayerGetName(h.playerAvatar)} at {P(h.transform.position)}{(h.inExtractionPoint ? " in extraction" : "")}");
         foreach (var e in UnityEngine.Object.FindObjectsOfType<ExtractionPoint>())
             sb.AppendLine($"extraction {e.name} {e.currentState}");
         var rd = RoundDirector.instance;

@@ -65,7 +65,12 @@ public sealed class GameWorld
         PhotonNetwork.Prefabs["PlayerAvatar"] = BuildAvatar;
         PhotonNetwork.Prefabs["PlayerDeathHead"] = () => BuildGrabbable("PlayerDeathHead", 0.4f, 1f, typeof(PlayerDeathHead));
         PhotonNetwork.Prefabs["Voice"] = () => Inactive("Voice", typeof(PhotonView), typeof(PlayerVoiceChat));
-        PhotonNetwork.Prefabs["PlayerTumble"] = () => Inactive("PlayerTumble", typeof(PhotonView), typeof(Rigidbody), typeof(PlayerTumble));
+        PhotonNetwork.Prefabs["PlayerTumble"] = () =>
+        {
+            var go = Inactive("PlayerTumble", typeof(PhotonView), typeof(Rigidbody), typeof(PlayerTumble));
+            go.GetComponent<Rigidbody>().isKinematic = true;
+            return go;
+        };
     }
 
     static GameObject Inactive(string name, params Type[] components)
@@ -93,6 +98,10 @@ public sealed class GameWorld
         a.physGrabber.physGrabPointPuller = Child(go, "GrabPointPuller", Vector3.forward);
         a.physGrabber.physGrabPointPlane = Child(go, "GrabPointPlane", Vector3.forward);
         a.RoomVolumeCheck = go.AddComponent<RoomVolumeCheck>();
+        var handle = Child(go, "Health Grab", new Vector3(0f, 1.1f, -0.3f)).gameObject;
+        handle.AddComponent<PhotonView>();
+        handle.AddComponent<StaticGrabObject>();
+        a.healthGrab = handle.AddComponent<PlayerHealthGrab>();
         a.PlayerVisionTarget = go.AddComponent<PlayerVisionTarget>();
         a.PlayerVisionTarget.VisionTransform = Child(go, "Vision", Vector3.up * 1.5f);
         a.playerExpression = go.AddComponent<PlayerExpression>();
@@ -199,6 +208,10 @@ public sealed class GameWorld
         Me.playerName = PhotonNetwork.LocalPlayer?.NickName ?? "Host";
         Me.steamID = "76561190000000001";
         Me.photonView.RPC("AddToStatsManagerRPC", RpcTarget.AllBuffered, Me.playerName, Me.steamID);
+        Me.playerDeathHead = PhotonNetwork.Instantiate("PlayerDeathHead", new Vector3(0f, 3000f, 0f), Quaternion.identity, 0).GetComponent<PlayerDeathHead>();
+        Me.playerDeathHead.playerAvatar = Me;
+        Me.tumble = PhotonNetwork.Instantiate("PlayerTumble", new Vector3(0f, 3000f, 0f), Quaternion.identity, 0).GetComponent<PlayerTumble>();
+        Me.tumble.playerAvatar = Me;
     }
 
     GameObject Place(string name, Vector3 position)
@@ -252,6 +265,41 @@ public sealed class GameWorld
         var door = BuildGrabbable("Door", 1f, 3f, typeof(PhysGrabHinge));
         door.GetComponent<BoxCollider>().size = size;
         return Networked(door, position).GetComponent<PhysGrabHinge>();
+    }
+
+    /// <summary>Places a monster, or moves the one of that name.</summary>
+    public Enemy Monster(string name, Vector3 position)
+    {
+        var parent = UnityEngine.Object.FindObjectsOfType<EnemyParent>().FirstOrDefault(p => p.enemyName == name);
+        if (!parent)
+        {
+            parent = Place("Enemy - " + name, position).AddComponent<EnemyParent>();
+            parent.enemyName = name;
+            var body = new GameObject("Enemy");
+            body.transform.SetParent(parent.transform, false);
+            parent.Enemy = body.AddComponent<Enemy>();
+            parent.Enemy.EnemyParent = parent;
+            parent.Enemy.CenterTransform = Child(body, "Center", Vector3.up);
+            body.AddComponent<EnemyVision>();
+            EnemyDirector.instance.enemiesSpawned.Add(parent);
+        }
+        parent.transform.position = position;
+        return parent.Enemy;
+    }
+
+    /// <summary>A monster's strike: a hurt collider at the player that hits them.</summary>
+    public void Hit(PlayerAvatar player, int damage)
+    {
+        var strike = Place("Monster strike", player.transform.position + Vector3.up);
+        strike.AddComponent<BoxCollider>().isTrigger = true;
+        var hurt = strike.AddComponent<HurtCollider>();
+        hurt.playerDamage = damage;
+        hurt.enemyHost = UnityEngine.Object.FindObjectsOfType<Enemy>().OrderBy(e => Vector3.Distance(e.transform.position, player.transform.position)).FirstOrDefault();
+        hurt.playerTumbleTime = damage >= 40 ? 2f : 0f;
+        hurt.playerTumbleForce = 6f;
+        hurt.playerHitForce = 4f;
+        hurt.PlayerHurt(player);
+        UnityEngine.Object.Destroy(strike);
     }
 
     public void Valuable(string name, Vector3 position, float value, float mass)

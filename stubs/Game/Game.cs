@@ -239,6 +239,7 @@ public class PlayerAvatar : MonoBehaviour
     public FlashlightLightAim flashlightLightAim;
     public PlayerLocalCamera localCamera;
     public PlayerExpression playerExpression;
+    public PlayerHealthGrab healthGrab;
     public Transform spectatePoint;
     public int playerColorIndex;
 
@@ -339,10 +340,11 @@ public class PlayerAvatar : MonoBehaviour
         isDisabled = true;
         if (playerDeathHead)
         {
-            playerDeathHead.transform.position = transform.position + Vector3.up;
+            playerDeathHead.transform.position = transform.position + Vector3.up * 0.5f;
             playerDeathHead.triggered = true;
             playerDeathHead.playerAvatar = this;
         }
+        if (tumble) tumble.TumbleSet(false, false);
     }
 
     [PunRPC]
@@ -474,13 +476,61 @@ public class PlayerHealth : MonoBehaviour
     }
 }
 
+/// <summary>A knocked-over player: a body that is thrown about and falls back to the ground.</summary>
 public class PlayerTumble : MonoBehaviour
 {
     public PhotonView photonView;
     public PlayerAvatar playerAvatar;
-    void Awake() { if (!photonView) photonView = GetComponent<PhotonView>(); }
+    public Rigidbody rb;
+    public float tumbleOverrideTime;
+    float _ground;
+
+    void Awake()
+    {
+        if (!photonView) photonView = GetComponent<PhotonView>();
+        if (!rb) rb = GetComponent<Rigidbody>();
+    }
+
+    public void TumbleRequest(bool isTumbling, bool playerInput) => TumbleSet(isTumbling, playerInput);
+
+    public void TumbleSet(bool isTumbling, bool playerInput)
+    {
+        if (!playerAvatar) return;
+        if (isTumbling && !playerAvatar.isTumbling)
+        {
+            _ground = playerAvatar.transform.position.y + 0.3f;
+            transform.position = playerAvatar.transform.position + Vector3.up * 0.3f;
+            if (rb) { rb.isKinematic = false; rb.velocity = Vector3.zero; }
+        }
+        if (!isTumbling && rb) rb.isKinematic = true;
+        playerAvatar.isTumbling = isTumbling;
+    }
+
+    public void TumbleForce(Vector3 force) { if (rb && playerAvatar && playerAvatar.isTumbling) rb.AddForce(force, ForceMode.Impulse); }
+
+    public void TumbleOverrideTime(float time) => tumbleOverrideTime = time;
+
+    void FixedUpdate()
+    {
+        if (!rb || rb.isKinematic) return;
+        if (tumbleOverrideTime > 0f) tumbleOverrideTime -= Time.fixedDeltaTime;
+        if (transform.position.y > _ground) rb.velocity += Physics.gravity * Time.fixedDeltaTime;
+        else
+        {
+            transform.position = new Vector3(transform.position.x, _ground, transform.position.z);
+            rb.velocity = new Vector3(rb.velocity.x * 0.8f, Mathf.Max(0f, rb.velocity.y), rb.velocity.z * 0.8f);
+        }
+    }
 }
 
+/// <summary>The handle on a player's back that a teammate grabs to heal them.</summary>
+public class PlayerHealthGrab : MonoBehaviour
+{
+    public StaticGrabObject staticGrabObject;
+    void Awake() { if (!staticGrabObject) staticGrabObject = GetComponent<StaticGrabObject>(); }
+}
+
+/// <summary>A dead player's head: out of play until its player dies, then a thing to carry to extraction.</summary>
 public class PlayerDeathHead : MonoBehaviour
 {
     public PhotonView photonView;
@@ -492,6 +542,13 @@ public class PlayerDeathHead : MonoBehaviour
     {
         if (!photonView) photonView = GetComponent<PhotonView>();
         if (!physGrabObject) physGrabObject = GetComponent<PhysGrabObject>();
+    }
+
+    void Update()
+    {
+        if (physGrabObject && physGrabObject.rb) physGrabObject.rb.isKinematic = !triggered;
+        var rooms = GetComponent<RoomVolumeCheck>();
+        inExtractionPoint = triggered && rooms && rooms.inExtractionPoint;
     }
 }
 
@@ -795,6 +852,13 @@ public class Enemy : MonoBehaviour
     public EnemyParent EnemyParent;
     public Transform CenterTransform;
     public PlayerAvatar TargetPlayerAvatar;
+}
+
+/// <summary>What a monster knows of the players: each one is added when it joins.</summary>
+public class EnemyVision : MonoBehaviour
+{
+    public List<int> playersAdded = new List<int>();
+    public void PlayerAdded(int photonID) { if (!playersAdded.Contains(photonID)) playersAdded.Add(photonID); }
 }
 
 /// <summary>A monster's strike area: what it does to a player it touches.</summary>
