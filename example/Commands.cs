@@ -53,11 +53,19 @@ public static class Commands
                 Player(world, arg).photonView.RPC("ReviveRPC", Photon.Pun.RpcTarget.All, false);
                 world.Frame();
                 break;
+            case "extract":
+                world.Extract();
+                world.Frame();
+                break;
+            case "slackers":
+                TruckScreenText.instance.GetComponent<Photon.Pun.PhotonView>().RPC("SelfDestructPlayersOutsideTruckRPC", Photon.Pun.RpcTarget.All);
+                world.Frame();
+                break;
             case "show":
                 world.Lines.AddRange(Show().Split('\n', StringSplitOptions.RemoveEmptyEntries));
                 break;
             default:
-                world.Lines.Add("unknown command: " + parts[0] + " (key, say, wait, level, show, monster, hunt, hit, revive, quit)");
+                world.Lines.Add("unknown command: " + parts[0] + " (key, say, wait, level, show, monster, hunt, hit, revive, extract, slackers, quit)");
                 break;
         }
     }
@@ -92,7 +100,9 @@ public static class Commands
         foreach (var e in UnityEngine.Object.FindObjectsOfType<ExtractionPoint>())
             sb.AppendLine($"extraction {e.name} {e.currentState}");
         var rd = RoundDirector.instance;
-        if (rd) sb.AppendLine($"haul {rd.currentHaul} of {rd.haulGoal}");
+        if (rd) sb.AppendLine($"haul {rd.currentHaul} of {rd.haulGoal}{(rd.allExtractionPointsCompleted ? ", all extraction points completed" : "")}");
+        if (TruckScreenText.instance)
+            foreach (var l in TruckScreenText.instance.lines) sb.AppendLine("truck screen: " + l);
         return sb.ToString();
     }
 }

@@ -184,6 +184,10 @@ public sealed class GameWorld
         var screen = Place("Truck Screen", new Vector3(0f, 1.5f, -18.5f));
         View(screen.AddComponent<PhotonView>());
         screen.AddComponent<TruckScreenText>();
+        var screenGrab = new GameObject("Screen Grab");
+        screenGrab.transform.SetParent(screen.transform, false);
+        View(screenGrab.AddComponent<PhotonView>());
+        screenGrab.AddComponent<StaticGrabObject>();
 
         if (kind == "level")
         {
@@ -265,6 +269,28 @@ public sealed class GameWorld
         var door = BuildGrabbable("Door", 1f, 3f, typeof(PhysGrabHinge));
         door.GetComponent<BoxCollider>().size = size;
         return Networked(door, position).GetComponent<PhysGrabHinge>();
+    }
+
+    /// <summary>The active extraction point (or the next idle one) completes: what lies on it goes into the haul.</summary>
+    public void Extract()
+    {
+        var rd = RoundDirector.instance;
+        var ep = rd.extractionPointCurrent ? rd.extractionPointCurrent
+            : UnityEngine.Object.FindObjectsOfType<ExtractionPoint>().FirstOrDefault(e => e.currentState == ExtractionPoint.State.Idle);
+        if (!ep) return;
+        foreach (var v in UnityEngine.Object.FindObjectsOfType<ValuableObject>())
+        {
+            var at = v.transform.position - ep.platform.position;
+            if (Mathf.Abs(at.x) > 2.5f || Mathf.Abs(at.z) > 2.5f) continue;
+            rd.currentHaul += Mathf.RoundToInt(v.dollarValueCurrent);
+            UnityEngine.Object.Destroy(v.gameObject);
+        }
+        ep.currentState = ExtractionPoint.State.Complete;
+        rd.extractionPointActive = false;
+        rd.extractionPointCurrent = null;
+        rd.extractionPointsCompleted++;
+        rd.extractionPointSurplus = Mathf.Max(0, rd.currentHaul - rd.haulGoal);
+        rd.allExtractionPointsCompleted = rd.extractionPointsCompleted >= rd.extractionPoints;
     }
 
     /// <summary>Places a monster, or moves the one of that name.</summary>

@@ -241,6 +241,7 @@ public class PlayerAvatar : MonoBehaviour
     public PlayerExpression playerExpression;
     public PlayerHealthGrab healthGrab;
     public Transform spectatePoint;
+    public bool selfDestructPrevented;
     public int playerColorIndex;
 
     public string playerName;
@@ -881,12 +882,36 @@ public class HurtCollider : MonoBehaviour
 
 // ----- the truck -----
 
+/// <summary>The truck's screen: its chat lines, and the departure that leaves slackers behind.</summary>
 public class TruckScreenText : MonoBehaviour
 {
+    public enum PlayerChatBoxState { Idle, LockedDestroySlackers }
     public static TruckScreenText instance;
+    public bool selfDestructingPlayers;
+    public PlayerChatBoxState playerChatBoxState;
+    /// <summary>The lines the screen shows, oldest first.</summary>
+    public List<string> lines = new List<string>();
     void Awake() { instance = this; }
 
+    /// <summary>A player at the screen sends the truck on its way.</summary>
+    [PunRPC]
+    public void ChatMessageSendRPC(string playerName) => lines.Add(playerName + ": let's go!");
+
+    public void MessageSendCustom(string playerName, string message, int emojiIndex) => lines.Add(playerName + ": " + message);
+
+    /// <summary>Whoever is outside the truck when it leaves is destroyed; whoever is in it is spared.</summary>
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SelfDestructPlayersOutsideTruckRPC() { }
+    public void SelfDestructPlayersOutsideTruckRPC()
+    {
+        selfDestructingPlayers = true;
+        playerChatBoxState = PlayerChatBoxState.LockedDestroySlackers;
+    }
+
+    void Update()
+    {
+        if (!selfDestructingPlayers || !GameDirector.instance) return;
+        foreach (var p in GameDirector.instance.PlayerList)
+            if (p && p.RoomVolumeCheck && p.RoomVolumeCheck.inTruck) p.selfDestructPrevented = true;
+    }
 }
