@@ -161,12 +161,14 @@ public sealed class GameWorld
         var floor = Place("Floor", new Vector3(0f, -0.5f, 0f));
         floor.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 60f);
 
-        // A 4 x 4 grid of connected level points, and the truck point beside it.
+        // A 4 x 4 grid of connected level points in two rooms (west and east), and the truck point beside it.
+        var rooms = new[] { Place("Room West", new Vector3(-6f, 0f, 0f)).AddComponent<RoomVolume>(), Place("Room East", new Vector3(6f, 0f, 0f)).AddComponent<RoomVolume>() };
         var grid = new LevelPoint[4, 4];
         for (int x = 0; x < 4; x++)
             for (int z = 0; z < 4; z++)
             {
                 grid[x, z] = Place($"LevelPoint {x},{z}", new Vector3(-9f + 6f * x, 0f, -9f + 6f * z)).AddComponent<LevelPoint>();
+                grid[x, z].Room = rooms[x / 2];
                 gen.LevelPathPoints.Add(grid[x, z]);
                 if (x > 0) Connect(grid[x, z], grid[x - 1, z]);
                 if (z > 0) Connect(grid[x, z], grid[x, z - 1]);
@@ -192,8 +194,14 @@ public sealed class GameWorld
         if (kind == "level")
         {
             RoundDirector.instance.extractionPoints = 2;
-            Extraction("Extraction A", new Vector3(-9f, 0f, 13f));
-            Extraction("Extraction B", new Vector3(9f, 0f, 13f));
+            // Each extraction point has a room of its own, with a level point off the grid's far corners.
+            foreach (var (name, at, corner) in new[] { ("Extraction A", new Vector3(-9f, 0f, 13f), grid[0, 3]), ("Extraction B", new Vector3(9f, 0f, 13f), grid[3, 3]) })
+            {
+                var point = Place("LevelPoint " + name, at).AddComponent<LevelPoint>();
+                point.Room = Extraction(name, at);
+                Connect(point, corner);
+                gen.LevelPathPoints.Add(point);
+            }
             Valuable("Valuable Vase", new Vector3(-6f, 0.3f, -3f), 1200f, 1.5f);
             Valuable("Valuable Clock", new Vector3(5f, 0.3f, 4f), 900f, 2f);
             Valuable("Valuable Ring", new Vector3(-3f, 0.3f, 8f), 400f, 0.5f);
@@ -246,13 +254,14 @@ public sealed class GameWorld
         return go.AddComponent<RoomVolume>();
     }
 
-    void Extraction(string name, Vector3 position)
+    RoomVolume Extraction(string name, Vector3 position)
     {
         var go = Place(name, position);
         var ep = go.AddComponent<ExtractionPoint>();
         ep.platform = go.transform;
         var v = Volume(name + " Volume", position + Vector3.up, new Vector3(5f, 3f, 5f));
         v.Extraction = true;
+        return v;
     }
 
     GameObject Networked(GameObject go, Vector3 position)
