@@ -61,11 +61,14 @@ public static class Commands
                 TruckScreenText.instance.GetComponent<Photon.Pun.PhotonView>().RPC("SelfDestructPlayersOutsideTruckRPC", Photon.Pun.RpcTarget.All);
                 world.Frame();
                 break;
+            case "money":
+                StatsManager.instance.runStats["currency"] = int.Parse(arg);
+                break;
             case "show":
                 world.Lines.AddRange(Show().Split('\n', StringSplitOptions.RemoveEmptyEntries));
                 break;
             default:
-                world.Lines.Add("unknown command: " + parts[0] + " (key, say, wait, level, show, monster, hunt, hit, revive, extract, slackers, quit)");
+                world.Lines.Add("unknown command: " + parts[0] + " (key, say, wait, level, show, monster, hunt, hit, revive, extract, slackers, money, quit)");
                 break;
         }
     }
@@ -99,6 +102,16 @@ public static class Commands
             if (h.triggered) sb.AppendLine($"head of {SemiFunc.PlayerGetName(h.playerAvatar)} at {P(h.transform.position)}{(h.inExtractionPoint ? " in extraction" : "")}");
         foreach (var e in UnityEngine.Object.FindObjectsOfType<ExtractionPoint>())
             sb.AppendLine($"extraction {e.name} {e.currentState}");
+        foreach (var i in UnityEngine.Object.FindObjectsOfType<ItemAttributes>())
+            sb.AppendLine($"item {i.itemName} ${i.value}k at {P(i.transform.position)}{(ShopManager.instance && ShopManager.instance.shoppingList.Contains(i) ? " on the counter" : "")}");
+        if (ShopManager.instance) sb.AppendLine($"shop: money {SemiFunc.StatGetRunCurrency()}k, on the counter {ShopManager.instance.totalCost}k");
+        foreach (var p in GameDirector.instance.PlayerList.Where(p => p && StatsManager.instance.playerUpgradeHealth.TryGetValue(p.steamID ?? "", out _)))
+        {
+            var st = StatsManager.instance;
+            int H(System.Collections.Generic.Dictionary<string, int> t) => t.TryGetValue(p.steamID, out var n) ? n : 0;
+            if (H(st.playerUpgradeHealth) + H(st.playerUpgradeStamina) + H(st.playerUpgradeSpeed) > 0)
+                sb.AppendLine($"upgrades of {SemiFunc.PlayerGetName(p)}: health {H(st.playerUpgradeHealth)} stamina {H(st.playerUpgradeStamina)} speed {H(st.playerUpgradeSpeed)}");
+        }
         var rd = RoundDirector.instance;
         if (rd) sb.AppendLine($"haul {rd.currentHaul} of {rd.haulGoal}{(rd.allExtractionPointsCompleted ? ", all extraction points completed" : "")}");
         if (TruckScreenText.instance)

@@ -212,6 +212,8 @@ public sealed class GameWorld
             Networked(cart.gameObject, new Vector3(2f, 0.4f, -11f));
             Door(new Vector3(-1.5f, 1f, -12.5f), new Vector3(0.2f, 2f, 1.2f));
         }
+        if (kind == "shop") Shop();
+        if (kind == "level") HandOutPurchases(truck.transform.position);
         gen.Generated = true;
 
         // The local player's avatar, as the game instantiates it each level.
@@ -300,6 +302,51 @@ public sealed class GameWorld
         rd.extractionPointsCompleted++;
         rd.extractionPointSurplus = Mathf.Max(0, rd.currentHaul - rd.haulGoal);
         rd.allExtractionPointsCompleted = rd.extractionPointsCompleted >= rd.extractionPoints;
+    }
+
+    /// <summary>The upgrades the shop offers, by asset name, with their price (thousands) and shop name.</summary>
+    public static readonly (string asset, string name, int price)[] Upgrades =
+    {
+        ("Item Upgrade Player Health", "Strength of Health Upgrade", 5),
+        ("Item Upgrade Player Energy", "Stamina Upgrade", 4),
+        ("Item Upgrade Player Sprint Speed", "Sprint Speed Upgrade", 3),
+        ("Item Upgrade Map Player Count", "Map Player Count Upgrade", 2),
+    };
+
+    /// <summary>The shop: its upgrades on shelves and the counter with its buy button.</summary>
+    void Shop()
+    {
+        var counter = Place("Shop Counter", new Vector3(0f, 0f, -5f));
+        var ep = counter.AddComponent<ExtractionPoint>();
+        ep.isShop = true;
+        ep.platform = counter.transform;
+        Level.AddComponent<ShopManager>().extractionPoint = counter.transform;
+        for (int i = 0; i < Upgrades.Length; i++)
+            Item(Upgrades[i].asset, Upgrades[i].name, Upgrades[i].price, true, new Vector3(-6f + 4f * i, 0.25f, 4f));
+    }
+
+    /// <summary>What the team bought is waiting in the truck at the next level.</summary>
+    void HandOutPurchases(Vector3 truck)
+    {
+        var bought = StatsManager.instance.itemsPurchased;
+        for (int i = 0; i < bought.Count; i++)
+        {
+            var u = Upgrades.First(x => x.asset == bought[i]);
+            Item(u.asset, u.name, u.price, false, truck + new Vector3(-1.5f + i, -0.75f, 1.5f));
+        }
+        bought.Clear();
+    }
+
+    public ItemAttributes Item(string asset, string name, int price, bool shopItem, Vector3 position)
+    {
+        var go = BuildGrabbable(asset, 0.4f, 0.5f, typeof(ItemUpgrade), typeof(ItemToggle));
+        var attr = go.AddComponent<ItemAttributes>();
+        attr.item = new Item { itemName = name, itemAssetName = asset, itemType = global::Item.ItemType.item_upgrade };
+        attr.itemName = name;
+        attr.value = price;
+        attr.shopItem = shopItem;
+        Networked(go, position);
+        return attr;
     }
 
     /// <summary>Places a monster, or moves the one of that name.</summary>

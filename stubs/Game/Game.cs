@@ -57,6 +57,10 @@ public class StatsManager : MonoBehaviour
     public Dictionary<string, int> playerHealth = new Dictionary<string, int>();
     public Dictionary<string, int> playerUpgradeHealth = new Dictionary<string, int>();
     public Dictionary<string, int> playerUpgradeStamina = new Dictionary<string, int>();
+    public Dictionary<string, int> playerUpgradeSpeed = new Dictionary<string, int>();
+    public Dictionary<string, int> runStats = new Dictionary<string, int> { ["currency"] = 0 };
+    /// <summary>What the team bought in the shop, by asset name, handed out at the next level.</summary>
+    public List<string> itemsPurchased = new List<string>();
     /// <summary>Where SaveGame writes; the program sets it.</summary>
     public string saveFilePath;
     void Awake() { instance = this; }
@@ -114,6 +118,8 @@ public static class SemiFunc
     public static bool RunIsLobby() => RunIs("lobby");
     public static bool RunIsLobbyMenu() => RunIs("lobbymenu");
     public static bool RunIsArena() => RunIs("arena");
+
+    public static int StatGetRunCurrency() => StatsManager.instance && StatsManager.instance.runStats.TryGetValue("currency", out var c) ? c : 0;
 
     public static LayerMask LayerMaskGetVisionObstruct() => LayerMask.GetMask("Default");
 
@@ -202,10 +208,15 @@ public class ExtractionPoint : MonoBehaviour
     public bool isShop;
     public Transform platform;
 
-    /// <summary>Pressing the button: an idle point becomes the active one.</summary>
+    /// <summary>Pressing the button: an idle point becomes the active one; in the shop it buys what is on the counter.</summary>
     public void OnClick()
     {
         if (isLocked || currentState != State.Idle) return;
+        if (isShop)
+        {
+            if (ShopManager.instance && ShopManager.instance.Buy()) currentState = State.Complete;
+            return;
+        }
         var rd = RoundDirector.instance;
         if (rd && rd.extractionPointActive) return;
         currentState = State.Active;
@@ -837,6 +848,92 @@ public class PhysGrabHinge : MonoBehaviour
     Vector3 _shut;
     void Awake() { _shut = transform.position; }
     void Update() { closed = Vector3.Distance(transform.position, _shut) < 0.3f; }
+}
+
+// ----- the shop and items -----
+
+public class ShopManager : MonoBehaviour
+{
+    public static ShopManager instance;
+    public Transform extractionPoint;
+    public List<ItemAttributes> shoppingList = new List<ItemAttributes>();
+    public int totalCost;
+    void Awake() { instance = this; }
+
+    /// <summary>What lies on the counter (held by nobody) is on the shopping list.</summary>
+    void Update()
+    {
+        shoppingList.Clear();
+        totalCost = 0;
+        if (!extractionPoint) return;
+        foreach (var item in FindObjectsOfType<ItemAttributes>())
+        {
+            var at = item.transform.position - extractionPoint.position;
+            var body = item.GetComponent<PhysGrabObject>();
+            if (!item.shopItem || Mathf.Abs(at.x) > 2f || Mathf.Abs(at.z) > 2f || (body && body.playerGrabbing.Count > 0)) continue;
+            shoppingList.Add(item);
+            totalCost += item.value;
+        }
+    }
+
+    /// <summary>Pays for the shopping list; the items are handed out at the next level.</summary>
+    public bool Buy()
+    {
+        Update();
+        int money = SemiFunc.StatGetRunCurrency();
+        if (shoppingList.Count == 0 || totalCost > money) return false;
+        StatsManager.instance.runStats["currency"] = money - totalCost;
+        foreach (var item in shoppingList)
+        {
+            StatsManager.instance.itemsPurchased.Add(item.item.itemAssetName);
+            Destroy(item.gameObject);
+        }
+        shoppingList.Clear();
+        return true;
+    }
+}
+
+public class Item
+{
+    public enum ItemType { item_upgrade, health_pack, drone, cart }
+    public string itemName;
+    public string itemAssetName;
+    public ItemType itemType;
+}
+
+public class ItemAttributes : MonoBehaviour
+{
+    public Item item;
+    public string itemName;
+    public int value;
+    public bool shopItem;
+}
+
+public class ItemUpgrade : MonoBehaviour
+{
+    public bool isPlayerUpgrade = true;
+}
+
+/// <summary>Switching an item on; a player upgrade switched on is used up on the player it names.</summary>
+public class ItemToggle : MonoBehaviour
+{
+    public bool toggleState;
+
+    public void ToggleItem(bool toggle, int player = -1)
+    {
+        toggleState = toggle;
+        var upgrade = GetComponent<ItemUpgrade>();
+        var v = PhotonView.Find(player);
+        var avatar = v ? v.GetComponent<PlayerAvatar>() : null;
+        if (!toggle || !upgrade || !upgrade.isPlayerUpgrade || !avatar || !StatsManager.instance) return;
+        var name = GetComponent<ItemAttributes>().item.itemAssetName.ToLowerInvariant();
+        var table = name.Contains("health") ? StatsManager.instance.playerUpgradeHealth
+            : name.Contains("energy") ? StatsManager.instance.playerUpgradeStamina
+            : StatsManager.instance.playerUpgradeSpeed;
+        table.TryGetValue(avatar.steamID, out int level);
+        table[avatar.steamID] = level + 1;
+        Destroy(gameObject);
+    }
 }
 
 // ----- monsters -----
