@@ -65,6 +65,13 @@ public sealed class GameWorld
         PhotonNetwork.Prefabs["PlayerAvatar"] = BuildAvatar;
         PhotonNetwork.Prefabs["PlayerDeathHead"] = () => BuildGrabbable("PlayerDeathHead", 0.4f, 1f, typeof(PlayerDeathHead));
         PhotonNetwork.Prefabs["Voice"] = () => Inactive("Voice", typeof(PhotonView), typeof(PlayerVoiceChat));
+        PhotonNetwork.Prefabs["Items/Item Vehicle Semiscooter Small"] = () =>
+        {
+            var go = Inactive("Item Vehicle Semiscooter Small", typeof(PhotonView));
+            go.AddComponent<Rigidbody>().useGravity = false;
+            go.AddComponent<ItemVehicle>();
+            return go;
+        };
         PhotonNetwork.Prefabs["PlayerTumble"] = () =>
         {
             var go = Inactive("PlayerTumble", typeof(PhotonView), typeof(Rigidbody), typeof(PlayerTumble));
@@ -149,7 +156,9 @@ public sealed class GameWorld
     public void GoTo(string kind)
     {
         Engine.UnloadScene();
-        RunManager.instance.levelCurrent = kind;
+        bool race = kind == "arena race";
+        if (race) kind = "arena";
+        RunManager.instance.levelCurrent = kind == "lobby" ? "lobbymenu" : kind;
         Level = new GameObject("Level");
         Level.AddComponent<GameDirector>();
         Level.AddComponent<RoundDirector>().haulGoal = 3000;
@@ -213,6 +222,7 @@ public sealed class GameWorld
             Door(new Vector3(-1.5f, 1f, -12.5f), new Vector3(0.2f, 2f, 1.2f));
         }
         if (kind == "shop") Shop();
+        if (kind == "arena") ArenaOrRace(race);
         if (kind == "level") HandOutPurchases(truck.transform.position);
         gen.Generated = true;
 
@@ -323,6 +333,30 @@ public sealed class GameWorld
         Level.AddComponent<ShopManager>().extractionPoint = counter.transform;
         for (int i = 0; i < Upgrades.Length; i++)
             Item(Upgrades[i].asset, Upgrades[i].name, Upgrades[i].price, true, new Vector3(-6f + 4f * i, 0.25f, 4f));
+    }
+
+    /// <summary>The arena: weapons around and the crown in the middle; or a race course of pieces.</summary>
+    void ArenaOrRace(bool race)
+    {
+        var host = Place(race ? "Arena Race" : "Arena", Vector3.zero);
+        View(host.AddComponent<PhotonView>());
+        if (race)
+        {
+            var r = host.AddComponent<ArenaRace>();
+            for (int i = 0; i < 4; i++) r.cachedPieceEndPositions[i] = new Vector3(i % 2 == 0 ? 8f : -8f, 0f, -6f + 8f * i);
+            return;
+        }
+        var crown = Place("Crown", new Vector3(0f, 1f, 0f));
+        View(crown.AddComponent<PhotonView>());
+        host.AddComponent<Arena>().crownGrab = crown.AddComponent<StaticGrabObject>();
+        for (int i = 0; i < 4; i++)
+        {
+            var bat = BuildGrabbable("Item Melee Baseball Bat", 0.5f, 1f, typeof(ItemMelee));
+            var hurt = Child(bat, "Hurt", Vector3.zero).gameObject.AddComponent<HurtCollider>();
+            hurt.playerDamage = 25;
+            hurt.playerHitForce = 5f;
+            Networked(bat, new Vector3(-6f + 4f * i, 0.25f, -6f));
+        }
     }
 
     /// <summary>What the team bought is waiting in the truck at the next level.</summary>

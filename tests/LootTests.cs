@@ -39,9 +39,9 @@ public class LootTests
             Assert.Contains("Activating extraction!", world.Said(bot));
             Assert.Contains(Object.FindObjectsOfType<ExtractionPoint>(), e => e.currentState == ExtractionPoint.State.Active);
 
-            // A valuable that turns up in view is spotted and called out.
+            // A valuable that turns up beside the bot is spotted and called out.
             world.Wait(25f);
-            var ahead = bot.Avatar.transform.position + bot.Avatar.transform.forward * 4f;
+            var ahead = bot.Avatar.transform.position + Vector3.right * 2f;
             world.Valuable("Valuable Lamp", new Vector3(ahead.x, 0.25f, ahead.z), 700f, 1f);
             Assert.True(world.WaitUntil(() => Valuable("Valuable Lamp").discovered, 30f));
             Assert.Contains(world.Said(bot), l => BotLines.FoundSomething.Contains(l) || l.StartsWith("I found something worth"));

@@ -267,6 +267,8 @@ public class PlayerAvatar : MonoBehaviour
     public bool Interact;
     public bool clientPhysRiding;
     public Vector3 InputDirection;
+    /// <summary>The raw movement input: x turns, z drives (what a vehicle's driver steers with).</summary>
+    public Vector3 InputDirectionRaw;
     public Vector3 rbVelocity, rbVelocityRaw;
     public Vector3 clientPosition, clientPositionCurrent;
     public float clientPositionDelta;
@@ -933,6 +935,144 @@ public class ItemToggle : MonoBehaviour
         table.TryGetValue(avatar.steamID, out int level);
         table[avatar.steamID] = level + 1;
         Destroy(gameObject);
+    }
+}
+
+/// <summary>A melee weapon: swung fast while held, it hurts the players it passes.</summary>
+public class ItemMelee : MonoBehaviour
+{
+    public int damage = 25;
+    readonly Dictionary<PlayerAvatar, float> _next = new Dictionary<PlayerAvatar, float>();
+
+    void FixedUpdate()
+    {
+        var body = GetComponent<PhysGrabObject>();
+        if (!body || body.playerGrabbing.Count == 0 || !body.rb || body.rb.velocity.magnitude < 1.5f || !GameDirector.instance) return;
+        foreach (var p in GameDirector.instance.PlayerList)
+        {
+            if (!p || p.isDisabled || body.playerGrabbing.Exists(g => g.playerAvatar == p)) continue;
+            if (Vector3.Distance(p.transform.position + Vector3.up, transform.position) > 1.4f) continue;
+            if (_next.TryGetValue(p, out var t) && Time.time < t) continue;
+            _next[p] = Time.time + 1f;
+            var hurt = GetComponentInChildren<HurtCollider>();
+            if (hurt) hurt.PlayerHurt(p);
+        }
+    }
+}
+
+public class ItemGun : MonoBehaviour { }
+
+/// <summary>The arena after a lost run: the last one standing grabs the crown.</summary>
+public class Arena : MonoBehaviour
+{
+    public static Arena instance;
+    public int numberOfPlayers;
+    public StaticGrabObject crownGrab;
+    public PlayerAvatar winnerPlayer;
+    void Awake() { instance = this; }
+
+    [PunRPC]
+    public void CrownGrabRPC(int grabberViewID)
+    {
+        var v = PhotonView.Find(grabberViewID);
+        winnerPlayer = v ? v.GetComponentInParent<PlayerAvatar>() : null;
+    }
+}
+
+/// <summary>A race on scooters along a course of pieces; the first past the last piece wins.</summary>
+public class ArenaRace : MonoBehaviour
+{
+    public enum States { WaitForPlayers, Countdown, RaceActive, Winner, EveryoneLoser }
+    public static ArenaRace instance;
+    public States currentState = States.WaitForPlayers;
+    public int numberOfPlayers;
+    public PlayerAvatar winnerPlayer;
+    public bool crownChasing;
+    public Dictionary<int, Vector3> cachedPieceEndPositions = new Dictionary<int, Vector3>();
+    public Dictionary<ItemVehicle, int> vehicleCurrentPiece = new Dictionary<ItemVehicle, int>();
+    float _stateStart;
+    void Awake() { instance = this; _stateStart = Time.time; }
+
+    public void StateSet(States state) { currentState = state; _stateStart = Time.time; }
+
+    /// <summary>Waiting for players: after a second the countdown starts.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StateWaitForPlayers() { if (Time.time - _stateStart > 1f) StateSet(States.Countdown); }
+
+    void Update()
+    {
+        if (currentState == States.WaitForPlayers) StateWaitForPlayers();
+        else if (currentState == States.Countdown && Time.time - _stateStart > 3f) StateSet(States.RaceActive);
+        else if (currentState == States.RaceActive)
+            foreach (var v in new List<ItemVehicle>(vehicleCurrentPiece.Keys))
+            {
+                if (!v || !cachedPieceEndPositions.TryGetValue(vehicleCurrentPiece[v], out var end)) continue;
+                var flat = end - v.transform.position;
+                flat.y = 0f;
+                if (flat.magnitude > 3f) continue;
+                if (cachedPieceEndPositions.ContainsKey(vehicleCurrentPiece[v] + 1)) vehicleCurrentPiece[v]++;
+                else if (!winnerPlayer) winnerPlayer = v.seats[0].seatedPlayer;
+            }
+    }
+
+    [PunRPC]
+    public void AssignVehiclesRPC(int[] vehicleViewIDs, int[] playerViewIDs)
+    {
+        for (int i = 0; i < vehicleViewIDs.Length && i < playerViewIDs.Length; i++)
+        {
+            var vv = PhotonView.Find(vehicleViewIDs[i]);
+            var pv = PhotonView.Find(playerViewIDs[i]);
+            var vehicle = vv ? vv.GetComponent<ItemVehicle>() : null;
+            if (!vehicle || !pv) continue;
+            vehicle.seats[0].seatedPlayer = pv.GetComponent<PlayerAvatar>();
+            vehicleCurrentPiece[vehicle] = 0;
+        }
+    }
+
+    [PunRPC]
+    public void CrownChaseRPC() => crownChasing = true;
+
+    [PunRPC]
+    public void CrownExplodeRPC() => crownChasing = false;
+}
+
+/// <summary>A vehicle: its driver's raw input turns it and drives it; the seated carry along.</summary>
+public class ItemVehicle : MonoBehaviour
+{
+    [Serializable]
+    public class Seat { public PlayerAvatar seatedPlayer; }
+    public Seat[] seats = { new Seat(), new Seat() };
+    public Rigidbody rb;
+    public float topSpeed = 6f;
+    void Awake()
+    {
+        if (!rb) rb = GetComponent<Rigidbody>();
+        if (transform.position.y < 0f) transform.position = new Vector3(transform.position.x, 0f, transform.position.z);   // on its wheels
+    }
+
+    public static ItemVehicle GetVehicleForPlayer(PlayerAvatar player)
+    {
+        foreach (var v in FindObjectsOfType<ItemVehicle>())
+            foreach (var seat in v.seats)
+                if (seat.seatedPlayer && seat.seatedPlayer == player) return v;
+        return null;
+    }
+
+    void FixedUpdate()
+    {
+        var driver = seats[0].seatedPlayer;
+        if (!rb || !driver) return;
+        var input = driver.InputDirectionRaw;
+        transform.rotation = Quaternion.Euler(0f, transform.eulerAngles.y + input.x * 90f * Time.fixedDeltaTime, 0f);
+        var v = transform.forward * (Mathf.Clamp(input.z, -1f, 1f) * topSpeed);
+        rb.velocity = new Vector3(v.x, 0f, v.z);
+        foreach (var seat in seats)
+        {
+            var p = seat.seatedPlayer;
+            if (!p) continue;
+            if (p.tumble) p.tumble.transform.position = transform.position + Vector3.up * 0.6f;
+            p.clientPosition = transform.position + Vector3.up * 0.3f;
+        }
     }
 }
 
