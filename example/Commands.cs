@@ -61,6 +61,9 @@ public static class Commands
                 TruckScreenText.instance.GetComponent<Photon.Pun.PhotonView>().RPC("SelfDestructPlayersOutsideTruckRPC", Photon.Pun.RpcTarget.All);
                 world.Frame();
                 break;
+            case "join":
+                Photon.Pun.PhotonNetwork.AddPlayer(arg);
+                break;
             case "money":
                 StatsManager.instance.runStats["currency"] = int.Parse(arg);
                 break;
@@ -68,7 +71,7 @@ public static class Commands
                 world.Lines.AddRange(Show().Split('\n', StringSplitOptions.RemoveEmptyEntries));
                 break;
             default:
-                world.Lines.Add("unknown command: " + parts[0] + " (key, say, wait, level, show, monster, hunt, hit, revive, extract, slackers, money, quit)");
+                world.Lines.Add("unknown command: " + parts[0] + " (key, say, wait, level, show, monster, hunt, hit, revive, extract, slackers, money, join, quit)");
                 break;
         }
     }

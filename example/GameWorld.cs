@@ -23,7 +23,8 @@ public sealed class GameWorld
     public GameObject Level { get; private set; }
     string _gui = "";
 
-    public GameWorld(bool multiplayer, string level = "level")
+    /// <param name="joinPort">Above zero: join the room another run serves on this port, as a client.</param>
+    public GameWorld(bool multiplayer, string level = "level", int joinPort = 0)
     {
         Multiplayer = multiplayer;
         ManualLogSource.Output = Lines.Add;
@@ -37,7 +38,8 @@ public sealed class GameWorld
         foreach (var old in UnityEngine.Object.FindObjectsOfType<GameManager>()) UnityEngine.Object.Destroy(old.gameObject);
         Engine.Step(0f);
         PhotonNetwork.LeaveRoom();
-        if (multiplayer) PhotonNetwork.CreateRoom("local", "Host");
+        if (joinPort > 0) PhotonNetwork.Join(joinPort, "Client");
+        else if (multiplayer) PhotonNetwork.CreateRoom("local", "Host");
         RegisterPrefabs();
 
         var game = new GameObject("Game");
@@ -230,7 +232,7 @@ public sealed class GameWorld
         var avatarGo = PhotonNetwork.Instantiate("PlayerAvatar", truckPoint.transform.position, Quaternion.identity, 0);
         Me = avatarGo.GetComponent<PlayerAvatar>();
         Me.playerName = PhotonNetwork.LocalPlayer?.NickName ?? "Host";
-        Me.steamID = "76561190000000001";
+        Me.steamID = "7656119000000000" + (PhotonNetwork.LocalPlayer?.ActorNumber ?? 1);
         Me.photonView.RPC("AddToStatsManagerRPC", RpcTarget.AllBuffered, Me.playerName, Me.steamID);
         Me.playerDeathHead = PhotonNetwork.Instantiate("PlayerDeathHead", new Vector3(0f, 3000f, 0f), Quaternion.identity, 0).GetComponent<PlayerDeathHead>();
         Me.playerDeathHead.playerAvatar = Me;
@@ -436,7 +438,10 @@ public sealed class GameWorld
 
     public void Frame()
     {
+        PhotonNetwork.Service();
         Engine.Step(FrameTime);
+        Lines.AddRange(PhotonNetwork.Traffic);
+        PhotonNetwork.Traffic.Clear();
         // A label counts as new when its first line was not drawn the frame before, so a label whose
         // figures tick every frame (the overlay) is printed when it appears, not sixty times a second.
         var keys = string.Join("\n", GUI.Drawn.Select(l => l.Split('\n')[0]));

@@ -5,7 +5,11 @@ using Example;
 
 // The example: the loader loads the mod into the stand-in game, then one command a line from standard input.
 bool multiplayer = !args.Contains("--singleplayer");
-var world = new GameWorld(multiplayer);
+int Option(string name, int fallback) { int i = Array.IndexOf(args, name); return i >= 0 && i + 1 < args.Length ? int.Parse(args[i + 1]) : fallback; }
+int join = Option("--join", 0);
+var world = new GameWorld(multiplayer, joinPort: join);
+// The host serves its room on this machine's loopback port, for a second run to join.
+if (multiplayer && join == 0) Photon.Pun.PhotonNetwork.Serve(Option("--port", 27555));
 Loader.Load();
 world.Wait(0.1f);
 Flush();

@@ -1,6 +1,7 @@
 // Stand-in for Photon PUN 2 and Photon Realtime (Photon.Pun, Photon.Realtime, ExitGames.Client.Photon):
-// one room on this machine. Views, ownership, instantiation from registered prefabs, RPC dispatch to
-// [PunRPC] methods and RaiseEvent to the callback targets its receiver group names.
+// one room on this machine (shared with other runs through Loopback.cs). Views, ownership, instantiation
+// from registered prefabs, RPC dispatch to [PunRPC] methods and RaiseEvent to the callback targets its
+// receiver group names.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -140,7 +141,7 @@ namespace Photon.Pun
         void OnDestroy() { if (_viewId != 0 && PhotonNetwork.Views.TryGetValue(_viewId, out var v) && v == this) PhotonNetwork.Views.Remove(_viewId); }
     }
 
-    public static class PhotonNetwork
+    public static partial class PhotonNetwork
     {
         public const int MaxViewIds = 1000;
         internal static readonly Dictionary<int, PhotonView> Views = new Dictionary<int, PhotonView>();
@@ -155,6 +156,7 @@ namespace Photon.Pun
 
         public static Room CurrentRoom { get; private set; }
         public static Player LocalPlayer { get; private set; }
+        static bool Networked => CurrentRoom != null;
         public static bool InRoom => CurrentRoom != null;
         public static bool IsMasterClient => CurrentRoom != null && LocalPlayer != null && CurrentRoom.MasterClientId == LocalPlayer.ActorNumber;
         public static bool OfflineMode => CurrentRoom == null;
@@ -165,6 +167,7 @@ namespace Photon.Pun
         public static void CreateRoom(string roomName, string nickName)
         {
             CurrentRoom = new Room(roomName);
+            Buffered.Clear();
             LocalPlayer = new Player(1, nickName, true);
             CurrentRoom.Players[1] = LocalPlayer;
             CurrentRoom.MasterClientId = 1;
@@ -197,7 +200,7 @@ namespace Photon.Pun
         public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
             => Build(prefabName, position, rotation, data, 0);
 
-        static GameObject Build(string prefabName, Vector3 position, Quaternion rotation, object[] data, int owner)
+        static GameObject Build(string prefabName, Vector3 position, Quaternion rotation, object[] data, int owner, int[] given = null)
         {
             if (!Prefabs.TryGetValue(prefabName, out var make))
             {
@@ -209,7 +212,7 @@ namespace Photon.Pun
             go.transform.position = position;
             go.transform.rotation = rotation;
             var views = go.GetComponentsInChildren<PhotonView>(true);
-            var ids = views.Select(_ => AllocateViewID(owner)).ToArray();
+            var ids = given ?? views.Select(_ => AllocateViewID(owner)).ToArray();
             for (int i = 0; i < views.Length; i++)
             {
                 views[i].InstantiationId = ids[0];
@@ -217,6 +220,7 @@ namespace Photon.Pun
                 views[i].ViewID = ids[i];
             }
             go.SetActive(true);
+            if (given == null && Networked) Broadcast(new object[] { (byte)Msg.Instantiate, prefabName, position, rotation, data, ids }, null, true);
             return go;
         }
 
@@ -230,6 +234,11 @@ namespace Photon.Pun
                 return;
             }
             UnityEngine.Object.Destroy(target);
+            if (view && Networked)
+            {
+                Buffered.RemoveAll(b => (Msg)(byte)b[0] == Msg.Instantiate && ((int[])b[5]).Contains(view.ViewID));
+                Broadcast(new object[] { (byte)Msg.Destroy, view.ViewID });
+            }
         }
 
         public static void Destroy(PhotonView targetView) { if (targetView) Destroy(targetView.gameObject); }
@@ -241,8 +250,11 @@ namespace Photon.Pun
         {
             var receivers = raiseEventOptions?.Receivers ?? ReceiverGroup.Others;
             SentEvents.Add((eventCode, eventContent, receivers));
+            if (sendOptions.Reliability) Traffic.Add($"[net] sent event {eventCode} to {receivers}: {Describe(eventContent)}");
             bool local = receivers == ReceiverGroup.All || (receivers == ReceiverGroup.MasterClient && IsMasterClient);
             if (local) Deliver(new EventData { Code = eventCode, CustomData = eventContent, Sender = LocalPlayer?.ActorNumber ?? 0 });
+            if (Networked && !(receivers == ReceiverGroup.MasterClient && IsMasterClient))
+                Broadcast(new object[] { (byte)Msg.Event, eventCode, eventContent, LocalPlayer.ActorNumber, (int)receivers, sendOptions.Reliability });
             return true;
         }
 
@@ -257,6 +269,13 @@ namespace Photon.Pun
             bool local = target != RpcTarget.Others && target != RpcTarget.OthersBuffered
                          && (target != RpcTarget.MasterClient || IsMasterClient || !InRoom);
             if (local) Invoke(view, methodName, parameters, LocalPlayer);
+            if (!Networked || (target == RpcTarget.MasterClient && IsMasterClient)) return;
+            try
+            {
+                Broadcast(new object[] { (byte)Msg.Rpc, view.ViewID, methodName, parameters ?? new object[0], (int)target, LocalPlayer.ActorNumber },
+                    null, target == RpcTarget.AllBuffered || target == RpcTarget.OthersBuffered);
+            }
+            catch (NotSupportedException e) { Debug.LogWarning($"RPC {methodName} not sent: {e.Message}"); }
         }
 
         /// <summary>Runs the [PunRPC] method of that name on the view's GameObject.</summary>
