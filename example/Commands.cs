@@ -64,6 +64,10 @@ public static class Commands
             case "join":
                 Photon.Pun.PhotonNetwork.AddPlayer(arg);
                 break;
+            case "save":
+                StatsManager.instance.SaveGame("run");
+                world.Lines.Add("saved " + StatsManager.instance.saveFilePath + ": " + string.Join(", ", System.IO.File.ReadAllLines(StatsManager.instance.saveFilePath)));
+                break;
             case "money":
                 StatsManager.instance.runStats["currency"] = int.Parse(arg);
                 break;
@@ -71,7 +75,7 @@ public static class Commands
                 world.Lines.AddRange(Show().Split('\n', StringSplitOptions.RemoveEmptyEntries));
                 break;
             default:
-                world.Lines.Add("unknown command: " + parts[0] + " (key, say, wait, level, show, monster, hunt, hit, revive, extract, slackers, money, join, quit)");
+                world.Lines.Add("unknown command: " + parts[0] + " (key, say, wait, level, show, monster, hunt, hit, revive, extract, slackers, money, join, save, quit)");
                 break;
         }
     }
