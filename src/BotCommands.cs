@@ -45,7 +45,7 @@ namespace RepoBots
                     targets.Add(info);
             }
 
-            // The nearest-bot fallback needs the plain word "bot". It is skipped once any name or
+            // The nearest-bot fallback needs the plain word "bot" (also closing a question, "bot?"). It is skipped once any name or
             // group word has already picked targets.
             if (targets.Count == 0 && (flat.Contains(" bot ") || flat.Contains(" bot? ")))
             {

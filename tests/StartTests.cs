@@ -25,7 +25,11 @@ public class StartTests
         var manager = Object.FindObjectOfType<BotManager>();
         Assert.Equal("RepoBots.Manager", manager.name);
         Assert.NotNull(manager.GetComponent<BotNet>());
-        world.Wait(0.1f);
+
+        // Had the check failed, this notice is what the player would see.
+        new GameObject("notice").AddComponent<CompatNotice>();
+        world.Frame();
+        Assert.Contains(GUI.Drawn, l => l.StartsWith("RepoBots 0.7.2 is OFF: it doesn't match this game version"));
     }
 
     [Fact]

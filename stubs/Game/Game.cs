@@ -667,6 +667,15 @@ public class PhysGrabber : MonoBehaviour
         var v = PhotonView.Find(playerPhotonID);
         return v ? v.GetComponent<PhysGrabber>() : null;
     }
+
+    /// <summary>The grabber of that player starts or stops holding: what the grab RPCs of both kinds of object keep.</summary>
+    internal static void Holding(List<PhysGrabber> grabbing, int playerPhotonID, bool holds)
+    {
+        var grabber = Of(playerPhotonID);
+        if (!grabber) return;
+        if (!holds) grabbing.Remove(grabber);
+        else if (!grabbing.Contains(grabber)) grabbing.Add(grabber);
+    }
 }
 
 /// <summary>Knows whether its object lies in a cart.</summary>
@@ -752,17 +761,12 @@ public class PhysGrabObject : MonoBehaviour
     }
 
     [PunRPC]
-    public void GrabStartedRPC(int playerPhotonID)
-    {
-        var grabber = PhysGrabber.Of(playerPhotonID);
-        if (grabber && !playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber);
-    }
+    public void GrabStartedRPC(int playerPhotonID) => PhysGrabber.Holding(playerGrabbing, playerPhotonID, true);
 
     [PunRPC]
     public void GrabEndedRPC(int playerPhotonID)
     {
-        var grabber = PhysGrabber.Of(playerPhotonID);
-        if (grabber) playerGrabbing.Remove(grabber);
+        PhysGrabber.Holding(playerGrabbing, playerPhotonID, false);
         if (rb && playerGrabbing.Count == 0) rb.velocity = Vector3.zero;
     }
 }
@@ -785,18 +789,10 @@ public class StaticGrabObject : MonoBehaviour
     }
 
     [PunRPC]
-    public void GrabStartedRPC(int playerPhotonID)
-    {
-        var grabber = PhysGrabber.Of(playerPhotonID);
-        if (grabber && !playerGrabbing.Contains(grabber)) playerGrabbing.Add(grabber);
-    }
+    public void GrabStartedRPC(int playerPhotonID) => PhysGrabber.Holding(playerGrabbing, playerPhotonID, true);
 
     [PunRPC]
-    public void GrabEndedRPC(int playerPhotonID)
-    {
-        var grabber = PhysGrabber.Of(playerPhotonID);
-        if (grabber) playerGrabbing.Remove(grabber);
-    }
+    public void GrabEndedRPC(int playerPhotonID) => PhysGrabber.Holding(playerGrabbing, playerPhotonID, false);
 }
 
 public class ValuableObject : MonoBehaviour
