@@ -75,6 +75,26 @@ public class TalkTests
     }
 
     [Fact]
+    public void WithoutTheGameVoiceABotSpeaksInABubbleThatIsSentToTheOthers()
+    {
+        var world = Bots.World(botCount: 1);
+        BotConfig.UseGameChat.Value = false;
+        try
+        {
+            world.Wait(7f);
+            var bot = BotRegistry.Bots.Single();
+            int sent = Photon.Pun.PhotonNetwork.SentEvents.Count;
+            world.Say("bot status");
+            Assert.Empty(world.Said(bot));
+            var bubble = Object.FindObjectsOfType<TextMesh>().Single(t => t.GetComponent<MeshRenderer>().enabled);
+            Assert.StartsWith("Haul zero of three", bubble.text);
+            Assert.Contains(Photon.Pun.PhotonNetwork.SentEvents.Skip(sent), e => e.code == BotConfig.EventCodeBase.Value + 1
+                && ((object[])e.content)[0] is int id && id == bot.ViewId && ((object[])e.content)[1] is string text && text.StartsWith("Haul zero"));
+        }
+        finally { BotConfig.UseGameChat.Value = true; }
+    }
+
+    [Fact]
     public void ABotGetsItsColourCosmeticsAndFaces()
     {
         var world = Bots.World(botCount: 3);
