@@ -218,7 +218,7 @@ public sealed class GameWorld
             Valuable("Valuable Ring", new Vector3(-3f, 0.3f, 8f), 400f, 0.5f);
             Valuable("Valuable Piano", new Vector3(6f, 0.5f, -8f), 3500f, 6f);
             var cart = BuildGrabbable("Cart", 1.2f, 5f).AddComponent<PhysGrabCart>();
-            cart.handlePoint = cart.cartGrabPoint = Child(cart.gameObject, "Handle", Vector3.back * 0.8f);
+            cart.handlePoint = cart.cartGrabPoint = Child(cart.gameObject, "Handle", new Vector3(0f, 0f, -0.8f));
             cart.inCart = Child(cart.gameObject, "Inside", Vector3.up * 0.3f);
             Networked(cart.gameObject, new Vector3(2f, 0.4f, -11f));
             Door(new Vector3(-1.5f, 1f, -12.5f), new Vector3(0.2f, 2f, 1.2f));

@@ -31,12 +31,10 @@ namespace ExitGames.Client.Photon
 namespace Photon.Realtime
 {
     public enum ReceiverGroup : byte { Others = 0, All = 1, MasterClient = 2 }
-    public enum EventCaching : byte { DoNotCache = 0, AddToRoomCache = 4 }
 
     public class RaiseEventOptions
     {
         public ReceiverGroup Receivers { get; set; }
-        public EventCaching CachingOption { get; set; }
     }
 
     public interface IOnEventCallback
@@ -81,19 +79,11 @@ namespace Photon.Pun
 
     public class PhotonStream
     {
-        public bool IsWriting { get; set; }
-        public void SendNext(object obj) { }
-        public object ReceiveNext() => null;
     }
 
     public interface IPunObservable
     {
         void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info);
-    }
-
-    public class MonoBehaviourPun : MonoBehaviour
-    {
-        public PhotonView photonView => GetComponent<PhotonView>();
     }
 
     public class PhotonView : MonoBehaviour
@@ -106,7 +96,6 @@ namespace Photon.Pun
         public int OwnerActorNr { get; set; }
         public bool IsMine { get; private set; }
         public bool AmOwner { get; private set; }
-        public Player Owner => PhotonNetwork.CurrentRoom?.GetPlayer(OwnerActorNr);
 
         /// <summary>Setting the id registers the view and gives it to the local actor.</summary>
         public int ViewID
@@ -133,7 +122,6 @@ namespace Photon.Pun
             set => _controller = value;
         }
 
-        public static PhotonView Get(Component c) => c ? c.GetComponent<PhotonView>() : null;
         public static PhotonView Find(int viewId) => PhotonNetwork.GetPhotonView(viewId);
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters) => PhotonNetwork.SendRpc(this, methodName, target, parameters);
@@ -159,7 +147,6 @@ namespace Photon.Pun
         static bool Networked => CurrentRoom != null;
         public static bool InRoom => CurrentRoom != null;
         public static bool IsMasterClient => CurrentRoom != null && LocalPlayer != null && CurrentRoom.MasterClientId == LocalPlayer.ActorNumber;
-        public static bool OfflineMode => CurrentRoom == null;
         public static Player[] PlayerList => CurrentRoom == null ? new Player[0] : CurrentRoom.Players.Values.OrderBy(p => p.ActorNumber).ToArray();
         public static Player[] PlayerListOthers => PlayerList.Where(p => !p.IsLocal).ToArray();
 

@@ -27,7 +27,6 @@ namespace UnityEngine.AI
     {
         public Vector3[] corners { get; internal set; } = new Vector3[0];
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public void ClearCorners() { corners = new Vector3[0]; status = NavMeshPathStatus.PathInvalid; }
     }
 
     public class NavMeshAgent : Behaviour
@@ -37,8 +36,6 @@ namespace UnityEngine.AI
 
     public static class NavMesh
     {
-        public const int AllAreas = -1;
-
         public static int GetSettingsCount() => 1;
         public static NavMeshBuildSettings GetSettingsByIndex(int index) => new NavMeshBuildSettings { agentTypeID = 0 };
 
@@ -47,9 +44,6 @@ namespace UnityEngine.AI
             hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, hit = true };
             return true;
         }
-
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
-            => SamplePosition(sourcePosition, out hit, maxDistance, default(NavMeshQueryFilter));
 
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path)
         {

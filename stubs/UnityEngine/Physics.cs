@@ -72,12 +72,6 @@ namespace UnityEngine
         internal override Vector3 LocalSize => size;
     }
 
-    public class SphereCollider : Collider
-    {
-        public float radius { get; set; } = 0.5f;
-        internal override Vector3 LocalSize => Vector3.one * (radius * 2f);
-    }
-
     public class CapsuleCollider : Collider
     {
         public float radius { get; set; } = 0.5f;
@@ -92,21 +86,14 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
         public void WakeUp() { }
-        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
@@ -122,10 +109,6 @@ namespace UnityEngine
         }
 
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) => AddForce(force, mode);
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (!isKinematic) angularVelocity += mode == ForceMode.Force ? torque * (Time.fixedDeltaTime / Math.Max(mass, 1e-4f)) : torque;
-        }
 
         internal void Integrate(float dt)
         {
@@ -142,14 +125,9 @@ namespace UnityEngine
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public const int DefaultRaycastLayers = ~(1 << 2);
         public const int AllLayers = ~0;
-        static readonly HashSet<(int, int)> Ignored = new HashSet<(int, int)>();
 
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true)
-        {
-            if (ignore) { Ignored.Add((a, b)); Ignored.Add((b, a)); }
-            else { Ignored.Remove((a, b)); Ignored.Remove((b, a)); }
-        }
-        public static bool GetIgnoreLayerCollision(int a, int b) => Ignored.Contains((a, b));
+        /// <summary>Every layer collides with every other here.</summary>
+        public static bool GetIgnoreLayerCollision(int a, int b) => false;
 
         static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {

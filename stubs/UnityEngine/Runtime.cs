@@ -37,7 +37,6 @@ namespace UnityEngine
         /// <summary>The key is down for exactly the next frame.</summary>
         public static void PressKey(KeyCode key) => Next.Add(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKey(KeyCode key) => Down.Contains(key);
 
         internal static void NextFrame()
         {
@@ -51,7 +50,6 @@ namespace UnityEngine
     {
         public static string version { get; set; } = "0.0";
         public static string unityVersion { get; set; } = "2022.3";
-        public static bool isPlaying => true;
     }
 
     public static class Screen
@@ -63,7 +61,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static Action<string> Sink = Console.WriteLine;
-        public static void Log(object message) => Sink("[unity] " + message);
         public static void LogWarning(object message) => Sink("[unity warning] " + message);
         public static void LogError(object message) => Sink("[unity error] " + message);
         public static void LogException(Exception e) => Sink("[unity exception] " + e);
