@@ -38,11 +38,11 @@ public class SaveAndDiagnosticsTests
             // A level so big that a tick takes longer than 40 ms gets the warning.
             var heap = new GameObject("Clutter");
             heap.transform.SetParent(world.Level.transform);
-            for (int i = 0; i < 20000; i++)
+            for (int i = 0; i < 40000; i++)
             {
                 var clutter = new GameObject("Clutter");
                 clutter.transform.SetParent(heap.transform);
-                clutter.transform.position = new Vector3(200f + i % 100, 0f, 200f + i / 100);
+                clutter.transform.position = new Vector3(200f + i % 200, 0f, 200f + i / 200);
                 clutter.AddComponent<BoxCollider>();
             }
             float until = Time.realtimeSinceStartup + 12f;
