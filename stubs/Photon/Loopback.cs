@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace Photon.Pun
 {
-    internal enum Msg : byte { Join = 1, Welcome, PlayerJoined, Instantiate, Destroy, Rpc, Event }
+    internal enum Msg : byte { Join = 1, Welcome, PlayerJoined, Instantiate, Destroy, Rpc, Event, PlayerLeft }
 
     /// <summary>One connection: messages are object[] whose first value is the <see cref="Msg"/>.</summary>
     internal sealed class Peer
@@ -30,7 +30,7 @@ namespace Photon.Pun
             new Thread(() =>
             {
                 try { while (true) inbox.Enqueue((this, (object[])Wire.Read(new BinaryReader(new MemoryStream(reader.ReadBytes(reader.ReadInt32())))))); }
-                catch (Exception) { }
+                catch (Exception) { inbox.Enqueue((this, new object[] { (byte)Msg.PlayerLeft, Actor })); }
             }) { IsBackground = true }.Start();
         }
 
@@ -173,6 +173,17 @@ namespace Photon.Pun
                 case Msg.PlayerJoined:
                     CurrentRoom.Players[(int)m[1]] = new Realtime.Player((int)m[1], (string)m[2], false);
                     break;
+                case Msg.PlayerLeft:
+                {
+                    // A player who leaves takes what they instantiated along.
+                    int actor = (int)m[1];
+                    if (CurrentRoom == null || actor == 0 || !CurrentRoom.Players.Remove(actor)) break;
+                    lock (Peers) Peers.Remove(from);
+                    if (from != _host) Broadcast(m, from);
+                    Buffered.RemoveAll(b => (Msg)(byte)b[0] == Msg.Instantiate && ((int[])b[5])[0] / MaxViewIds == actor);
+                    foreach (var v in Views.Values.Where(v => v && v.OwnerActorNr == actor).ToList()) UnityEngine.Object.Destroy(v.gameObject);
+                    break;
+                }
                 case Msg.Instantiate:
                     if (from != _host) Broadcast(m, from, true);
                     Build((string)m[1], (Vector3)m[2], (Quaternion)m[3], (object[])m[4], 0, (int[])m[5]);
