@@ -18,7 +18,6 @@ public sealed class GameWorld
 
     /// <summary>Log lines, GUI labels and chat lines, in the order they happened.</summary>
     public readonly List<string> Lines = new List<string>();
-    public readonly bool Multiplayer;
     public PlayerAvatar Me { get; private set; }
     public GameObject Level { get; private set; }
     string _gui = "";
@@ -26,7 +25,6 @@ public sealed class GameWorld
     /// <param name="joinPort">Above zero: join the room another run serves on this port, as a client.</param>
     public GameWorld(bool multiplayer, string level = "level", int joinPort = 0)
     {
-        Multiplayer = multiplayer;
         ManualLogSource.Output = Lines.Add;
         UnityEngine.Debug.Sink = Lines.Add;
         PlayerAvatar.ChatLineSaid = (who, text) => Lines.Add($"[chat] {SemiFunc.PlayerGetName(who)}: {text}");
@@ -166,8 +164,8 @@ public sealed class GameWorld
         Level.AddComponent<RoundDirector>().haulGoal = 3000;
         Level.AddComponent<EnemyDirector>();
         var gen = Level.AddComponent<LevelGenerator>();
-        gen.PlayerDeathHeadPrefab = Prefab("PlayerDeathHead");
-        gen.PlayerTumblePrefab = Prefab("PlayerTumble");
+        gen.PlayerDeathHeadPrefab = Inactive("PlayerDeathHead");
+        gen.PlayerTumblePrefab = Inactive("PlayerTumble");
 
         var floor = Place("Floor", new Vector3(0f, -0.5f, 0f));
         floor.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 60f);
@@ -222,10 +220,10 @@ public sealed class GameWorld
             cart.inCart = Child(cart.gameObject, "Inside", Vector3.up * 0.3f);
             Networked(cart.gameObject, new Vector3(2f, 0.4f, -11f));
             Door(new Vector3(-1.5f, 1f, -12.5f), new Vector3(0.2f, 2f, 1.2f));
+            HandOutPurchases(truck.transform.position);
         }
         if (kind == "shop") Shop();
         if (kind == "arena") ArenaOrRace(race);
-        if (kind == "level") HandOutPurchases(truck.transform.position);
         gen.Generated = true;
 
         // The local player's avatar, as the game instantiates it each level.
@@ -245,13 +243,6 @@ public sealed class GameWorld
         var go = new GameObject(name);
         go.transform.SetParent(Level.transform, false);
         go.transform.position = position;
-        return go;
-    }
-
-    static GameObject Prefab(string name)
-    {
-        var go = new GameObject(name);
-        go.SetActive(false);
         return go;
     }
 

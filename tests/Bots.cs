@@ -32,6 +32,8 @@ internal static class Bots
         return condition();
     }
 
+    internal static void Run(this GameWorld world, string command) => Commands.Run(world, command);
+
     internal static void Say(this GameWorld world, string text) => Commands.Run(world, "say " + text);
 
     internal static bool Logged(this GameWorld world, string text) => world.Lines.Any(l => l.Contains(text));

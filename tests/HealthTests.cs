@@ -8,8 +8,6 @@ namespace RepoBots.Tests;
 [Collection("Game")]
 public class HealthTests
 {
-    static void Run(GameWorld world, string command) => Commands.Run(world, command);
-
     [Fact]
     public void MonstersLearnOfBotsAndAHuntedBotDropsItsLoadAndFlees()
     {
@@ -20,8 +18,8 @@ public class HealthTests
             Assert.True(world.WaitUntil(() => BotRegistry.Bots.Any(b => b.Avatar.physGrabber.grabbed), 60f));
             var bot = BotRegistry.Bots.First(b => b.Avatar.physGrabber.grabbed);
             var at = bot.Avatar.transform.position + Vector3.right * 1.5f;
-            Run(world, $"monster Huntsman {at.x} {at.z}");
-            Run(world, "hunt " + bot.Name);
+            world.Run($"monster Huntsman {at.x} {at.z}");
+            world.Run("hunt " + bot.Name);
             var monster = Object.FindObjectOfType<Enemy>();
             world.Wait(1.5f);
             Assert.Equal(BotRegistry.Bots.Select(b => b.ViewId).OrderBy(i => i), monster.GetComponent<EnemyVision>().playersAdded.OrderBy(i => i));
@@ -58,24 +56,24 @@ public class HealthTests
         var bot = BotRegistry.Bots.Single();
         var health = bot.Avatar.playerHealth;
 
-        Run(world, $"hit {bot.Name} 30");
+        world.Run($"hit {bot.Name} 30");
         Assert.Equal(70, health.health);
         Assert.Equal(70, StatsManager.instance.playerHealth[bot.SteamId]);
         Assert.Contains(world.Said(bot), l => BotLines.Hurt.Contains(l));
         Assert.False(bot.Avatar.isTumbling);
 
-        Run(world, $"hit {bot.Name} 45");
+        world.Run($"hit {bot.Name} 45");
         Assert.Equal(25, health.health);
         Assert.True(bot.Avatar.isTumbling);
         Assert.Contains(world.Said(bot), l => BotLines.HurtBad.Contains(l));
         Assert.True(world.WaitUntil(() => !bot.Avatar.isTumbling, 12f));
 
-        Run(world, $"hit {bot.Name} 200");
+        world.Run($"hit {bot.Name} 200");
         Assert.True(bot.Avatar.deadSet && bot.Avatar.isDisabled);
         Assert.False(bot.Alive);
         Assert.True(bot.Avatar.playerDeathHead.triggered);
 
-        Run(world, "revive " + bot.Name);
+        world.Run("revive " + bot.Name);
         Assert.True(bot.Alive);
         Assert.Equal(BotConfig.ReviveHealth.Value, health.health);
         Assert.Contains("I'm back! Thanks!", world.Said(bot));
@@ -86,7 +84,7 @@ public class HealthTests
     {
         var world = Bots.World(botCount: 2);
         world.Wait(40f);
-        Run(world, "hit me 200");
+        world.Run("hit me 200");
         Assert.True(world.Me.isDisabled);
         var head = world.Me.playerDeathHead;
         Assert.True(head.triggered);
@@ -98,7 +96,7 @@ public class HealthTests
     {
         var world = Bots.World(botCount: 2);
         world.Wait(8f);
-        Run(world, "hit me 60");
+        world.Run("hit me 60");
         Assert.Equal(40, world.Me.playerHealth.health);
         world.Say("heal me");
         var medic = BotRegistry.Bots.Single(b => b.Brain.IsHealing);

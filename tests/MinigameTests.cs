@@ -32,7 +32,7 @@ public class MinigameTests
         var world = Bots.World(botCount: 3, level: "arena");
         Assert.True(world.WaitUntil(() => BotRegistry.Bots.Count == 3, 10f));
         Assert.Equal(3, Arena.instance.numberOfPlayers);
-        Commands.Run(world, "hit me 200");
+        world.Run("hit me 200");
         Assert.True(world.WaitUntil(() => BotRegistry.Bots.Any(b => b.Avatar.physGrabber.grabbedPhysGrabObject && b.Avatar.physGrabber.grabbedPhysGrabObject.GetComponent<ItemMelee>()), 10f));
         Assert.True(world.WaitUntil(() => Arena.instance.winnerPlayer, 120f));
         var king = BotRegistry.Get(Arena.instance.winnerPlayer);
@@ -46,7 +46,7 @@ public class MinigameTests
     {
         var world = Bots.World(botCount: 4);
         world.Wait(7f);
-        Commands.Run(world, "level arena race");
+        world.Run("level arena race");
         var race = ArenaRace.instance;
         world.Wait(2f);
         Assert.Equal(ArenaRace.States.WaitForPlayers, race.currentState);   // held while the bots join, one by one

@@ -37,8 +37,8 @@ public class NetTests
         Assert.True(Vector3.Distance(at, bot.Avatar.transform.position) < 1f);
 
         // A player without the mod is named after the next roster fill.
-        Commands.Run(world, "join Sam");
-        Commands.Run(world, "level level");
+        world.Run("join Sam");
+        world.Run("level level");
         Assert.True(world.WaitUntil(() => world.Logged("These players don't seem to have RepoBots (bots will look frozen for them): Sam"), 10f));
     }
 }

@@ -14,7 +14,7 @@ public class SaveAndDiagnosticsTests
     {
         var world = Bots.World(botCount: 2);
         world.Wait(7f);
-        Commands.Run(world, "save");
+        world.Run("save");
         var saved = File.ReadAllLines(StatsManager.instance.saveFilePath);
         Assert.Equal(new[] { world.Me.steamID + "=" + world.Me.playerName }, saved);
         Assert.All(BotRegistry.Bots, b => Assert.Equal(b.Name, StatsManager.instance.playerNames[b.SteamId]));

@@ -21,8 +21,8 @@ public class ShopTests
         var world = Bots.World(botCount: 2);
         BotConfig.ChatCooldown.Value = 0f;
         world.Wait(7f);
-        Commands.Run(world, "money 20");
-        Commands.Run(world, "level shop");
+        world.Run("money 20");
+        world.Run("level shop");
         // Each bot's share is a third of the money (two bots and the human); now and then a bot doesn't shop.
         Assert.True(world.WaitUntil(() => BotRegistry.Bots.SelectMany(world.Said).Contains("Buying!"), 60f));
         BotConfig.ChatCooldown.Value = 7f;
@@ -34,7 +34,7 @@ public class ShopTests
         Assert.Equal(buyers.Count, StatsManager.instance.itemsPurchased.Count);
         Assert.True(SemiFunc.StatGetRunCurrency() <= 20 - 2 * buyers.Count);
 
-        Commands.Run(world, "level level");
+        world.Run("level level");
         Assert.True(world.WaitUntil(() => BotRegistry.Bots.Count == 2 && BotRegistry.Bots.All(b => Upgrades(b) == (buyers.Contains(b.SteamId) ? 1 : 0)), 60f));
         Assert.Empty(Object.FindObjectsOfType<ItemUpgrade>());
     }
@@ -43,7 +43,7 @@ public class ShopTests
     public void WithNoMoneyNoBotBuys()
     {
         var world = Bots.World(botCount: 2, level: "shop");
-        Commands.Run(world, "money 0");
+        world.Run("money 0");
         world.Wait(40f);
         Assert.Equal(2, BotRegistry.Bots.Count);
         Assert.DoesNotContain(BotRegistry.Bots.SelectMany(world.Said), l => l.StartsWith("Put a ") || l == "Buying!");

@@ -8,8 +8,6 @@ namespace RepoBots.Tests;
 [Collection("Game")]
 public class TruckTests
 {
-    static void Run(GameWorld world, string command) => Commands.Run(world, command);
-
     static bool InTruck(BotInfo b) => b.Avatar.RoomVolumeCheck.inTruck;
 
     [Fact]
@@ -21,8 +19,8 @@ public class TruckTests
         {
             world.Wait(8f);
             world.Me.transform.position = new Vector3(-9f, 0f, -9f);   // the human stays outside
-            Run(world, "extract");
-            Run(world, "extract");
+            world.Run("extract");
+            world.Run("extract");
             Assert.True(RoundDirector.instance.allExtractionPointsCompleted);
             Assert.True(world.WaitUntil(() => BotRegistry.Bots.All(InTruck), 40f));
             var first = BotRegistry.Bots.First();
@@ -38,14 +36,14 @@ public class TruckTests
     {
         var world = Bots.World(botCount: 2);
         world.Wait(8f);
-        Run(world, "extract");
-        Run(world, "extract");
+        world.Run("extract");
+        world.Run("extract");
         Assert.True(world.WaitUntil(() => BotRegistry.Bots.All(InTruck), 40f));
         var inside = BotRegistry.Bots[0];
         var outside = BotRegistry.Bots[1];
         outside.Avatar.Spawn(new Vector3(25f, 0f, 25f), Quaternion.identity);
         world.Wait(0.5f);
-        Run(world, "slackers");
+        world.Run("slackers");
         world.Wait(1f);
         Assert.Contains("I need to get to the truck in... ten...", world.Said(outside));
         Assert.Contains(TruckScreenText.instance.lines, l => l == outside.Name + ": I need to get to the truck in... ten...");
@@ -79,7 +77,7 @@ public class TruckTests
         try
         {
             world.Wait(8f);
-            Run(world, "hit me 200");
+            world.Run("hit me 200");
             world.Wait(9f);
             Assert.All(BotRegistry.Bots, b => Assert.True(b.Alive));
             Assert.True(world.WaitUntil(() => BotRegistry.Bots.All(b => !b.Alive), 20f));

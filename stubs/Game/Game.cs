@@ -109,7 +109,6 @@ public class EnemyDirector : MonoBehaviour
 public static class SemiFunc
 {
     public static bool IsMultiplayer() => GameManager.instance && GameManager.instance.gameMode == 1;
-    public static bool IsMasterClient() => IsMultiplayer() && PhotonNetwork.IsMasterClient;
     public static bool IsMasterClientOrSingleplayer() => !IsMultiplayer() || PhotonNetwork.IsMasterClient;
 
     static bool RunIs(string what) => RunManager.instance && RunManager.instance.levelCurrent == what;
@@ -309,8 +308,7 @@ public class PlayerAvatar : MonoBehaviour
 
     public void Spawn(Vector3 position, Quaternion rotation)
     {
-        if (photonView && SemiFunc.IsMultiplayer()) photonView.RPC("SpawnRPC", RpcTarget.All, position, rotation);
-        else SpawnRPC(position, rotation);
+        photonView.RPC("SpawnRPC", RpcTarget.All, position, rotation);
     }
 
     [PunRPC]
@@ -342,8 +340,7 @@ public class PlayerAvatar : MonoBehaviour
     {
         if (deadSet) return;
         deadSet = true;
-        if (photonView && SemiFunc.IsMultiplayer()) photonView.RPC("PlayerDeathRPC", RpcTarget.All, enemyIndex);
-        else PlayerDeathRPC(enemyIndex);
+        photonView.RPC("PlayerDeathRPC", RpcTarget.All, enemyIndex);
     }
 
     [PunRPC]
@@ -383,8 +380,7 @@ public class PlayerAvatar : MonoBehaviour
     /// <summary>The local player's chat line goes to everyone.</summary>
     public void ChatMessageSend(string message)
     {
-        if (photonView && SemiFunc.IsMultiplayer()) photonView.RPC("ChatMessageSendRPC", RpcTarget.All, message, false);
-        else ChatMessageSendRPC(message, false);
+        photonView.RPC("ChatMessageSendRPC", RpcTarget.All, message, false);
     }
 
     /// <summary>Called whenever a chat line is said, with who said it and what.</summary>
@@ -458,8 +454,7 @@ public class PlayerHealth : MonoBehaviour
 
     public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1)
     {
-        if (photonView && SemiFunc.IsMultiplayer()) photonView.RPC("HurtOtherRPC", RpcTarget.All, damage, hurtPosition, savingGrace, enemyIndex);
-        else HurtOtherRPC(damage, hurtPosition, savingGrace, enemyIndex);
+        photonView.RPC("HurtOtherRPC", RpcTarget.All, damage, hurtPosition, savingGrace, enemyIndex);
     }
 
     [PunRPC]
@@ -471,8 +466,7 @@ public class PlayerHealth : MonoBehaviour
 
     public void HealOther(int healAmount, bool effect)
     {
-        if (photonView && SemiFunc.IsMultiplayer()) photonView.RPC("HealOtherRPC", RpcTarget.All, healAmount, effect);
-        else HealOtherRPC(healAmount, effect);
+        photonView.RPC("HealOtherRPC", RpcTarget.All, healAmount, effect);
     }
 
     [PunRPC]

@@ -180,7 +180,7 @@ namespace Photon.Pun
                     if (CurrentRoom == null || actor == 0 || !CurrentRoom.Players.Remove(actor)) break;
                     lock (Peers) Peers.Remove(from);
                     if (from != _host) Broadcast(m, from);
-                    Buffered.RemoveAll(b => (Msg)(byte)b[0] == Msg.Instantiate && ((int[])b[5])[0] / MaxViewIds == actor);
+                    Unbuffer(ids => ids[0] / MaxViewIds == actor);
                     foreach (var v in Views.Values.Where(v => v && v.OwnerActorNr == actor).ToList()) UnityEngine.Object.Destroy(v.gameObject);
                     break;
                 }
@@ -190,7 +190,7 @@ namespace Photon.Pun
                     break;
                 case Msg.Destroy:
                     if (from != _host) Broadcast(m, from);
-                    Buffered.RemoveAll(b => (Msg)(byte)b[0] == Msg.Instantiate && ((int[])b[5]).Contains((int)m[1]));
+                    Unbuffer(ids => ids.Contains((int)m[1]));
                     var view = GetPhotonView((int)m[1]);
                     if (view) UnityEngine.Object.Destroy(view.gameObject);
                     break;
@@ -214,6 +214,9 @@ namespace Photon.Pun
                 }
             }
         }
+
+        /// <summary>Late joiners no longer get the instantiations whose view ids match.</summary>
+        static void Unbuffer(Predicate<int[]> views) => Buffered.RemoveAll(b => (Msg)(byte)b[0] == Msg.Instantiate && views((int[])b[5]));
 
         internal static string Describe(object o) => o is Array a ? "[" + string.Join(", ", a.Cast<object>().Select(Describe)) + "]" : o?.ToString() ?? "null";
     }

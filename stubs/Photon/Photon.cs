@@ -223,7 +223,7 @@ namespace Photon.Pun
             UnityEngine.Object.Destroy(target);
             if (view && Networked)
             {
-                Buffered.RemoveAll(b => (Msg)(byte)b[0] == Msg.Instantiate && ((int[])b[5]).Contains(view.ViewID));
+                Unbuffer(ids => ids.Contains(view.ViewID));
                 Broadcast(new object[] { (byte)Msg.Destroy, view.ViewID });
             }
         }
