@@ -394,15 +394,15 @@ namespace RepoBots
             Current = Task.Hold;
         }
 
-        // the first bot that has put something down (or finished) presses the buy button
+        // the first bot that has put something down and is still at the counter presses the buy button
         private bool IsShopButtonBot()
         {
             foreach (BotInfo b in BotRegistry.Bots)
             {
                 if (!b.Alive || b.Brain == null) continue;
-                // The first bot in registry order that has placed an item or finished shopping is
-                // the one allowed to press buy.
-                if ((b.Brain._shopStage == 3 || b.Brain._shopDone)) return b == Info;
+                // The first bot in registry order that has placed an item and not yet finished
+                // shopping is the one allowed to press buy; a bot that finished never presses.
+                if (b.Brain._shopping && b.Brain._shopStage == 3) return b == Info;
             }
             return false;
         }
@@ -1965,8 +1965,10 @@ namespace RepoBots
                 (ep.currentState == ExtractionPoint.State.Active || ep.currentState == ExtractionPoint.State.Warning);
             // Delivery starts once the cart holds the configured number of items, at least 5000 in
             // value, or anything at all while the extraction is already open; _cartDelivering
-            // keeps it from restarting every think.
-            if (ep != null && loaded > 0 && (loaded >= BotConfig.CartLoadTarget.Value || loadedValue >= 5000f || extractionOpen) && !_cartDelivering)
+            // keeps it from restarting every think. An extraction only heard of is explored to
+            // first, since the map has no route to it.
+            if (ep != null && loaded > 0 && (loaded >= BotConfig.CartLoadTarget.Value || loadedValue >= 5000f || extractionOpen) && !_cartDelivering
+                && Map.Knows(DropPosition(ep)))
             {
                 _cartDelivering = true; _dropPoint = ep; _dropNeedsActivation = needAct;
                 _route = null;   // the old destination was elsewhere; now it's the extraction

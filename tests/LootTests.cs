@@ -89,16 +89,23 @@ public class LootTests
     public void ABotFillsTheCartAndPushesItIntoExtraction()
     {
         var world = Bots.World(botCount: 2);
-        Object.Destroy(Valuable("Valuable Piano").gameObject);
-        BotConfig.CartLoadTarget.Value = 1;
+        BotConfig.BotNames.Value = "Ann, Bo";
+        BotConfig.CartLoadTarget.Value = 2;
         try
         {
             var cart = Object.FindObjectOfType<PhysGrabCart>();
             Assert.True(world.WaitUntil(() => BotCart.DriverOf(cart) != null, 20f));
-            Assert.True(world.WaitUntil(() => InExtraction(cart) && BotCart.LoadedCount(cart, out _) > 0, 240f));
+            var driver = BotCart.DriverOf(cart);
+            // Told of the extractions by a teammate before it has mapped them, the driver pushes the cart there all the same.
+            foreach (var ep in Object.FindObjectsOfType<ExtractionPoint>())
+                if (!driver.Brain.Map.Knows(ep.platform.position)) driver.Brain.LearnExtraction(ep);
+            Assert.True(world.WaitUntil(() => InExtraction(cart) && !driver.PushingCart, 240f));
             Assert.True(BotCart.LoadedCount(cart, out float value) >= BotConfig.CartLoadTarget.Value);
             Assert.True(value > 0f);
+            // The cart and its load stay in extraction: nobody walking by shoves it back out.
+            world.Wait(60f);
+            Assert.True(InExtraction(cart) && BotCart.LoadedCount(cart, out _) >= BotConfig.CartLoadTarget.Value);
         }
-        finally { BotConfig.CartLoadTarget.Value = 3; }
+        finally { BotConfig.BotNames.Value = ""; BotConfig.CartLoadTarget.Value = 3; }
     }
 }

@@ -20,12 +20,14 @@ public class ShopTests
     {
         var world = Bots.World(botCount: 2);
         BotConfig.ChatCooldown.Value = 0f;
-        world.Wait(7f);
+        BotConfig.BotNames.Value = "Ann, Bo";
+        world.Wait(5f);
         world.Run("money 20");
         world.Run("level shop");
-        // Each bot's share is a third of the money (two bots and the human); now and then a bot doesn't shop.
-        Assert.True(world.WaitUntil(() => BotRegistry.Bots.SelectMany(world.Said).Contains("Buying!"), 60f));
-        BotConfig.ChatCooldown.Value = 7f;
+        // Each bot's share is a third of the money (two bots and the human); now and then a bot doesn't shop,
+        // as Ann, the first, does on a first run of the game: Bo, at the counter, presses buy all the same.
+        try { Assert.True(world.WaitUntil(() => BotRegistry.Bots.SelectMany(world.Said).Contains("Buying!"), 60f)); }
+        finally { BotConfig.ChatCooldown.Value = 7f; BotConfig.BotNames.Value = ""; }
         var buyers = BotRegistry.Bots.Where(BotShop.HasPending).Select(b => b.SteamId).ToList();
         Assert.All(BotRegistry.Bots.Where(BotShop.HasPending), b => Assert.Contains(world.Said(b), l => l.StartsWith("Put a ")));
         Assert.NotEmpty(buyers);

@@ -324,8 +324,11 @@ public class PlayerAvatar : MonoBehaviour
     public void PlayerExpressionSet(int index, float percent) { if (playerExpression) playerExpression.active[index] = percent; }
     public void PlayerExpressionStop(int index) { if (playerExpression) playerExpression.active.Remove(index); }
 
-    /// <summary>The game's colour hook: the body colour from the asset manager's list.</summary>
-    public void PlayerAvatarSetColor(int colorID) => playerColorIndex = colorID;
+    /// <summary>The game's colour hook: the body colour from the asset manager's list, for every player, late joiners too.</summary>
+    public void PlayerAvatarSetColor(int colorID) => photonView.RPC("SetColorRPC", RpcTarget.AllBuffered, colorID);
+
+    [PunRPC]
+    public void SetColorRPC(int colorID) => playerColorIndex = colorID;
 
     [PunRPC]
     public void AddToStatsManagerRPC(string name, string steamID)
@@ -817,12 +820,12 @@ public class PhysGrabCart : MonoBehaviour
 
     void Start() { _last = transform.position; }
 
-    /// <summary>What lies in the cart rides along with it; a cart nobody holds rolls hard.</summary>
+    /// <summary>What lies in the cart rides along with it; a cart nobody holds is braked, a solid prop to whoever walks into it.</summary>
     void FixedUpdate()
     {
         var rb = GetComponent<Rigidbody>();
         var body = GetComponent<PhysGrabObject>();
-        if (rb && body && body.playerGrabbing.Count == 0) rb.velocity = new Vector3(rb.velocity.x * 0.5f, rb.velocity.y, rb.velocity.z * 0.5f);
+        if (rb && body && body.playerGrabbing.Count == 0) rb.velocity = new Vector3(0f, rb.velocity.y, 0f);
         var moved = transform.position - _last;
         _last = transform.position;
         if (moved.sqrMagnitude == 0f || !inCart) return;
