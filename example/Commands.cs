@@ -71,11 +71,14 @@ public static class Commands
             case "money":
                 StatsManager.instance.runStats["currency"] = int.Parse(arg);
                 break;
+            case "goal":
+                RoundDirector.instance.haulGoal = int.Parse(arg);
+                break;
             case "show":
                 world.Lines.AddRange(Show().Split('\n', StringSplitOptions.RemoveEmptyEntries));
                 break;
             default:
-                world.Lines.Add("unknown command: " + parts[0] + " (key, say, wait, level, show, monster, hunt, hit, revive, extract, slackers, money, join, save, quit)");
+                world.Lines.Add("unknown command: " + parts[0] + " (key, say, wait, level, show, monster, hunt, hit, revive, extract, slackers, money, goal, join, save, quit)");
                 break;
         }
     }

@@ -292,10 +292,9 @@ public sealed class GameWorld
         var ep = rd.extractionPointCurrent ? rd.extractionPointCurrent
             : UnityEngine.Object.FindObjectsOfType<ExtractionPoint>().FirstOrDefault(e => e.currentState == ExtractionPoint.State.Idle);
         if (!ep) return;
-        foreach (var v in UnityEngine.Object.FindObjectsOfType<ValuableObject>())
+        rd.currentHaul = 0;
+        foreach (var v in ep.Held())
         {
-            var at = v.transform.position - ep.platform.position;
-            if (Mathf.Abs(at.x) > 2.5f || Mathf.Abs(at.z) > 2.5f) continue;
             rd.currentHaul += Mathf.RoundToInt(v.dollarValueCurrent);
             UnityEngine.Object.Destroy(v.gameObject);
         }
@@ -303,7 +302,7 @@ public sealed class GameWorld
         rd.extractionPointActive = false;
         rd.extractionPointCurrent = null;
         rd.extractionPointsCompleted++;
-        rd.extractionPointSurplus = Mathf.Max(0, rd.currentHaul - rd.haulGoal);
+        rd.extractionPointSurplus += Mathf.Max(0, rd.currentHaul - rd.haulGoal / Mathf.Max(1, rd.extractionPoints));
         rd.allExtractionPointsCompleted = rd.extractionPointsCompleted >= rd.extractionPoints;
     }
 

@@ -70,6 +70,15 @@ public class TruckTests
     }
 
     [Fact]
+    public void AHaulHeldAtTheActiveExtractionKeepsTheBotsFromGivingUp()
+    {
+        var world = Bots.World(botCount: 2);
+        Assert.False(world.WaitUntil(() => BotMorale.GaveUp, 180f));
+        Assert.True(RoundDirector.instance.extractionPointActive);
+        Assert.True(RoundDirector.instance.currentHaul >= RoundDirector.instance.haulGoal);
+    }
+
+    [Fact]
     public void WithEveryHumanDeadBotsSayTheyCannotGoOnAndDestruct()
     {
         var world = Bots.World(botCount: 2);
@@ -97,8 +106,8 @@ public class TruckTests
         {
             Assert.True(world.WaitUntil(() => BotSquad.Split, 60f));
             Assert.Contains(BotRegistry.Bots.SelectMany(world.Said), l => BotLines.SplitCall.Contains(l));
-            Assert.True(world.WaitUntil(() => !BotSquad.Split, 220f));
-            Assert.Contains(BotRegistry.Bots.SelectMany(world.Said), l => BotLines.Regroup.Contains(l));
+            // The regroup call is awaited rather than the split's end: the next split may start in the same frame.
+            Assert.True(world.WaitUntil(() => BotRegistry.Bots.SelectMany(world.Said).Any(l => BotLines.Regroup.Contains(l)), 220f));
         }
         finally { BotConfig.SplitChance.Value = 0.5f; BotConfig.GiveUp.Value = true; }
     }

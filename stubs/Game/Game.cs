@@ -221,6 +221,19 @@ public class ExtractionPoint : MonoBehaviour
         currentState = State.Active;
         if (rd) { rd.extractionPointActive = true; rd.extractionPointCurrent = this; }
     }
+
+    /// <summary>The valuables lying on this point's platform.</summary>
+    public List<ValuableObject> Held() => new List<ValuableObject>(Array.FindAll(FindObjectsOfType<ValuableObject>(), v =>
+        Mathf.Abs(v.transform.position.x - platform.position.x) <= 2.5f && Mathf.Abs(v.transform.position.z - platform.position.z) <= 2.5f));
+
+    /// <summary>While this point is the active one, the haul is the worth of what lies on it.</summary>
+    void Update()
+    {
+        var rd = RoundDirector.instance;
+        if (!rd || rd.extractionPointCurrent != this || currentState != State.Active) return;
+        rd.currentHaul = 0;
+        foreach (var v in Held()) rd.currentHaul += Mathf.RoundToInt(v.dollarValueCurrent);
+    }
 }
 
 // ----- the player -----
