@@ -223,8 +223,8 @@ public class ExtractionPoint : MonoBehaviour
     }
 
     /// <summary>The valuables lying on this point's platform.</summary>
-    public List<ValuableObject> Held() => new List<ValuableObject>(Array.FindAll(FindObjectsOfType<ValuableObject>(), v =>
-        Mathf.Abs(v.transform.position.x - platform.position.x) <= 2.5f && Mathf.Abs(v.transform.position.z - platform.position.z) <= 2.5f));
+    public ValuableObject[] Held() => Array.FindAll(FindObjectsOfType<ValuableObject>(), v =>
+        Mathf.Abs(v.transform.position.x - platform.position.x) <= 2.5f && Mathf.Abs(v.transform.position.z - platform.position.z) <= 2.5f);
 
     /// <summary>While this point is the active one, the haul is the worth of what lies on it.</summary>
     void Update()
