@@ -1396,7 +1396,8 @@ namespace RepoBots
             }
             StaticGrabObject pack = BotHeal.Handle(w);
             Vector3 packPos = pack != null ? pack.transform.position : w.transform.position + Vector3.up * 1f;
-            if (_healGrab == null)
+            // Once healing by hand (the grab failed or didn't heal), the bot only walks back in reach.
+            if (_healGrab == null && (!_manualHeal || Vector3.Distance(Eye(), packPos) > 1.9f))
             {
                 if (Vector3.Distance(Eye(), packPos) > 1.9f) { WalkTo(w.transform.position, BotConfig.WalkSpeed.Value, dt, 1.3f); return; }
                 Stand(dt); LookAt(packPos, 0.4f);
@@ -1416,7 +1417,7 @@ namespace RepoBots
                     w.playerHealth.HealOther(10, true);
                     BotHealth.SetHealth(Info, myHP.health - 10, true);
                 }
-                if (Vector3.Distance(Eye(), packPos) > 2.6f) { ReleaseHealGrab(); }   // fell away - next frame's branch re-grabs
+                if (Vector3.Distance(Eye(), packPos) > 2.6f) { ReleaseHealGrab(); }   // fell away - next frame's branch walks back and re-grabs
             }
         }
 

@@ -156,9 +156,11 @@ namespace RepoBots
             foreach (var b in team)
             {
                 if (b == caller || !b.Alive || !b.Brain) continue;
-                // The 1.5–3 s delay staggers the replies. A bot may die while waiting, which the
-                // check above handles.
+                // The 1.5–3 s delay staggers the replies. An order in the meantime ends the
+                // announcement, and a bot that died or left while waiting is skipped.
                 yield return new WaitForSeconds(UnityEngine.Random.Range(1.5f, 3f));
+                if (!GaveUp) break;
+                if (!b.Alive || !b.Brain) continue;
                 if (b.Brain.Stubborn) BotSpeech.Say(b, BotLines.Pick(BotLines.Stubborn), true);
                 else
                 {
@@ -167,8 +169,8 @@ namespace RepoBots
                     if (BotConfig.GiveUpSelfDestruct.Value) BotSelfDestruct.Begin(b, UnityEngine.Random.Range(8f, 16f));
                 }
             }
-            // The caller self-destructs last, after everyone else has replied.
-            if (BotConfig.GiveUpSelfDestruct.Value && !caller.Brain.Stubborn)
+            // The caller self-destructs last, after everyone else has replied, unless an order came.
+            if (GaveUp && BotConfig.GiveUpSelfDestruct.Value && !caller.Brain.Stubborn)
                 BotSelfDestruct.Begin(caller, UnityEngine.Random.Range(10f, 18f));
             _announcing = false;
         }

@@ -38,6 +38,7 @@ internal sealed class BotPuppet : MonoBehaviour
             // The first snapshot is used as-is, so the bot doesn't glide in from a default state.
             _from = s;                      // nothing to interpolate from: start exactly here rather than gliding in from the origin
             _fromTime = Time.time;
+            State = s;                      // LateUpdate may pose the bot before this frame's Update runs
         }
         else
         {

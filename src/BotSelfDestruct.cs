@@ -22,8 +22,8 @@ namespace RepoBots
         /// </summary>
         private static readonly HashSet<BotInfo> Pending = new HashSet<BotInfo>();   // countdown already running
         /// <summary>
-        /// Run and Countdown remove a bot from here as they finish. Countdown never reads this set,
-        /// so a cancel does not stop it.
+        /// Run and Countdown remove a bot from here as they see the cancel and stop; until then no
+        /// new countdown starts for it.
         /// </summary>
         private static readonly HashSet<BotInfo> Cancelled = new HashSet<BotInfo>(); // "SELF DESTRUCT SEQUENCE CANCELLED!"
         private static float _nextSlackerCheck;
@@ -58,10 +58,10 @@ namespace RepoBots
         /// </summary>
         internal static void Begin(BotInfo bot, float windUp)
         {
-            if (bot == null || !bot.Alive || Pending.Contains(bot) || !BotManager.Instance) return;
+            // A bot whose cancelled run hasn't stopped yet is refused too, so that run still sees
+            // its cancel.
+            if (bot == null || !bot.Alive || Pending.Contains(bot) || Cancelled.Contains(bot) || !BotManager.Instance) return;
             Pending.Add(bot);
-            // Clears a cancel left over from earlier, so this new run isn't stopped by it.
-            Cancelled.Remove(bot);
             BotManager.Instance.StartCoroutine(Run(bot, windUp));
         }
 
@@ -93,7 +93,8 @@ namespace RepoBots
                 Cancelled.Add(bot);
                 if (bot.Alive) Announce(bot, "SELF DESTRUCT SEQUENCE CANCELLED!");
             }
-            // Clearing Pending lets Tick start a new left-behind countdown on its next check.
+            // Clearing Pending lets Tick start a new left-behind countdown once the cancelled one
+            // has stopped.
             Pending.Clear();
             return true;
         }
@@ -102,7 +103,7 @@ namespace RepoBots
 
         internal static void LeftBehind(BotInfo bot)
         {
-            if (bot == null || !bot.Alive || Pending.Contains(bot) || !BotManager.Instance) return;
+            if (bot == null || !bot.Alive || Pending.Contains(bot) || Cancelled.Contains(bot) || !BotManager.Instance) return;
             Pending.Add(bot);
             BotManager.Instance.StartCoroutine(Countdown(bot));
         }
@@ -118,9 +119,9 @@ namespace RepoBots
             while (Time.time < end)
             {
                 yield return new WaitForSeconds(0.5f);
-                // Leaves Pending for a bot that died during the countdown, so no kill is
-                // attempted.
-                if (!bot.Alive) { Pending.Remove(bot); yield break; }
+                // Leaves Pending for a bot that was cancelled or died during the countdown, so no
+                // kill is attempted.
+                if (Cancelled.Remove(bot) || !bot.Alive) { Pending.Remove(bot); yield break; }
                 if (Spared(bot)) break;
             }
 
@@ -134,9 +135,9 @@ namespace RepoBots
             // A random 0.2 to 3 s delay that gives a last chance to be spared.
             yield return new WaitForSeconds(UnityEngine.Random.Range(0.2f, 3f));
             Pending.Remove(bot);
-            // Checked once more after the delay because the bot may have died or been spared in
-            // the meantime.
-            if (bot.Alive && !Spared(bot))
+            // Checked once more after the delay because the bot may have died, been spared or been
+            // cancelled in the meantime.
+            if (!Cancelled.Remove(bot) && bot.Alive && !Spared(bot))
             {
                 Plugin.Log.LogInfo($"RepoBots: '{bot.Name}' didn't make it - self-destructed.");
                 BotHealth.Kill(bot);

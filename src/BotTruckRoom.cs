@@ -28,11 +28,12 @@ internal static class BotTruckRoom
                 foreach (UnityEngine.Object o in UnityEngine.Object.FindObjectsOfType(rooms))
                 {
                     Component room = o as Component;
-                    // Only RoomVolumes flagged Truck count; bounds of all their colliders,
-                    // inactive ones too, are merged into one box.
+                    // Only RoomVolumes flagged Truck count; bounds of their enabled, active
+                    // colliders are merged into one box (a disabled one's bounds sit at the origin).
                     if (room == null || !room || !Refl.Get<bool>(room, "Truck")) continue;
                     foreach (Collider c in room.GetComponentsInChildren<Collider>(true))
                     {
+                        if (!c.enabled || !c.gameObject.activeInHierarchy) continue;
                         if (!_bounds.HasValue) _bounds = c.bounds;
                         else { Bounds x = _bounds.Value; x.Encapsulate(c.bounds); _bounds = x; }
                     }

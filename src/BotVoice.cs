@@ -114,7 +114,7 @@ namespace RepoBots
                 PhotonView v = info != null ? info.VoiceView : null;
 
                 string voiceObj = v ? $"voice object alive (view {v.ViewID})"
-                    : info?.VoiceView == null ? "no voice object" : "voice object was destroyed";
+                    : info?.VoiceView is null ? "no voice object" : "voice object was destroyed";
                 bool linked = a && a.voiceChatFetched && a.voiceChat;
                 bool pointsRight = linked && v && a.voiceChat.gameObject == v.gameObject;
                 bool tts = linked && a.voiceChat.TTSinstantiated;

@@ -103,4 +103,15 @@ public class HealthTests
         Assert.True(world.WaitUntil(() => world.Me.playerHealth.health == world.Me.playerHealth.maxHealth, 20f));
         Assert.Equal(40, medic.Avatar.playerHealth.health);
     }
+
+    [Fact]
+    public void ABotThatCannotGrabTheHealthHandleHealsByHand()
+    {
+        var world = Bots.World(botCount: 1);
+        world.Wait(8f);
+        Object.Destroy(world.Me.healthGrab.GetComponent<Photon.Pun.PhotonView>());
+        world.Run("hit me 60");
+        world.Say("heal me");
+        Assert.True(world.WaitUntil(() => world.Me.playerHealth.health == world.Me.playerHealth.maxHealth, 20f));
+    }
 }

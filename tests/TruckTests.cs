@@ -47,6 +47,12 @@ public class TruckTests
         world.Wait(1f);
         Assert.Contains("I need to get to the truck in... ten...", world.Said(outside));
         Assert.Contains(TruckScreenText.instance.lines, l => l == outside.Name + ": I need to get to the truck in... ten...");
+        // A "no" stops that countdown; the truck, still destroying slackers, starts another one.
+        world.Say("no");
+        world.Wait(10.5f);
+        const string ten = "I need to get to the truck in... ten...";
+        Assert.Equal(new[] { ten, "SELF DESTRUCT SEQUENCE CANCELLED!", ten }, TruckScreenText.instance.lines.Where(l => l.StartsWith(outside.Name + ": ")).Select(l => l.Substring(outside.Name.Length + 2)));
+        Assert.True(outside.Alive);
         Assert.True(world.WaitUntil(() => !outside.Alive, 20f));
         Assert.True(world.Logged($"RepoBots: '{outside.Name}' didn't make it - self-destructed."));
         Assert.True(inside.Alive);
@@ -67,6 +73,18 @@ public class TruckTests
         world.Wait(25f);
         Assert.All(BotRegistry.Bots, b => Assert.True(b.Alive));
         Assert.Contains(BotRegistry.Bots.SelectMany(world.Said), l => l == "SELF DESTRUCT SEQUENCE CANCELLED!");
+    }
+
+    [Fact]
+    public void AnOrderWhileTheBotsAnnounceGivingUpKeepsTheOthersFromGivingUp()
+    {
+        var world = Bots.World(botCount: 3);
+        RoundDirector.instance.haulGoal = 100000;
+        Assert.True(world.WaitUntil(() => BotMorale.GaveUp, 240f));
+        world.Say("bots loot");
+        world.Wait(30f);
+        Assert.All(BotRegistry.Bots, b => Assert.True(b.Alive));
+        Assert.DoesNotContain(BotRegistry.Bots.SelectMany(world.Said), l => BotLines.GiveUpReply.Contains(l));
     }
 
     [Fact]

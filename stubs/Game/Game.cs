@@ -838,7 +838,7 @@ public class PhysGrabCart : MonoBehaviour
     {
         var rb = GetComponent<Rigidbody>();
         var body = GetComponent<PhysGrabObject>();
-        if (rb && body && body.playerGrabbing.Count == 0) rb.velocity = new Vector3(0f, rb.velocity.y, 0f);
+        if (rb && body && body.playerGrabbing.Count == 0) { rb.velocity = new Vector3(0f, rb.velocity.y, 0f); rb.angularVelocity = Vector3.zero; }
         var moved = transform.position - _last;
         _last = transform.position;
         if (moved.sqrMagnitude == 0f || !inCart) return;
