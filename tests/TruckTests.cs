@@ -45,12 +45,12 @@ public class TruckTests
         world.Wait(0.5f);
         world.Run("slackers");
         world.Wait(1f);
-        Assert.Contains("I need to get to the truck in... ten...", world.Said(outside));
-        Assert.Contains(TruckScreenText.instance.lines, l => l == outside.Name + ": I need to get to the truck in... ten...");
+        const string ten = "I need to get to the truck in... ten...";
+        Assert.Contains(ten, world.Said(outside));
+        Assert.Contains(TruckScreenText.instance.lines, l => l == outside.Name + ": " + ten);
         // A "no" stops that countdown; the truck, still destroying slackers, starts another one.
         world.Say("no");
         world.Wait(10.5f);
-        const string ten = "I need to get to the truck in... ten...";
         Assert.Equal(new[] { ten, "SELF DESTRUCT SEQUENCE CANCELLED!", ten }, TruckScreenText.instance.lines.Where(l => l.StartsWith(outside.Name + ": ")).Select(l => l.Substring(outside.Name.Length + 2)));
         Assert.True(outside.Alive);
         Assert.True(world.WaitUntil(() => !outside.Alive, 20f));
