@@ -291,9 +291,9 @@ internal sealed class BotBodyCollider : MonoBehaviour
     {
         // The avatar's own collision component is checked first; failing that, a non-body collider
         // on the avatar, then another human player, then the "Player" layer, then layer 0.
-        Component podComponent = Refl.Get<Component>(info.Avatar, "playerAvatarCollision");
-        Collider podCollider = Refl.Get<Collider>(podComponent, "Collider");
-        if (podCollider) return podCollider.gameObject.layer;
+        Component avatarCollision = Refl.Get<Component>(info.Avatar, "playerAvatarCollision");
+        Collider avatarCollider = Refl.Get<Collider>(avatarCollision, "Collider");
+        if (avatarCollider) return avatarCollider.gameObject.layer;
         if (info.Avatar)
             foreach (Collider c in info.Avatar.GetComponentsInChildren<Collider>(true))
                 if (!c.isTrigger && !IsBody(c)) return c.gameObject.layer;

@@ -799,7 +799,7 @@ namespace RepoBots
                 if (Time.time >= _nextShot && FacingError(op) < 12f)
                 {
                     _nextShot = Time.time + UnityEngine.Random.Range(0.8f, 1.4f);
-                    BotShopToggle(_weapon);
+                    ToggleItem(_weapon);
                 }
             }
             else
@@ -929,7 +929,7 @@ namespace RepoBots
         }
 
         // flip the item's own toggle, as a player's use key does
-        private void BotShopToggle(PhysGrabObject item)
+        private void ToggleItem(PhysGrabObject item)
         {
             Type toggleType = Refl.GameType("ItemToggle");
             Component toggle = toggleType != null && item ? item.GetComponent(toggleType) : null;
@@ -1276,10 +1276,10 @@ namespace RepoBots
             // skipped for two minutes.
             if (Time.time - _needHelpStart > 35f)     // nobody came - drop it and leave it alone for a while
             {
-                PhysGrabObject washeld = _held;
+                PhysGrabObject wasHeld = _held;
                 BotHelp.DoneBy(Info);
                 ReleaseHeld();
-                Blacklist(washeld, 120f);
+                Blacklist(wasHeld, 120f);
                 BotSpeech.Say(Info, BotLines.Pick(BotLines.HelpGiveUp), false);
                 Current = Task.Idle;
             }
@@ -2172,10 +2172,10 @@ namespace RepoBots
                 if (_knownExtractions.Contains(ep)) continue;
                 Vector3 at = DropPosition(ep) + Vector3.up;
                 float d = Vector3.Distance(at, eye);
-                bool aroused = ep.currentState == ExtractionPoint.State.Active || ep.currentState == ExtractionPoint.State.Warning;
+                bool litUp = ep.currentState == ExtractionPoint.State.Active || ep.currentState == ExtractionPoint.State.Warning;
                 // An extraction is learned when seen within 22 m, or within 30 m while it is lit
                 // up even without a clear line of sight, and every other bot learns it at once.
-                if ((d < 22f && BotSenses.CanSee(eye, at, ep.transform)) || (aroused && d < 30f))
+                if ((d < 22f && BotSenses.CanSee(eye, at, ep.transform)) || (litUp && d < 30f))
                 {
                     _knownExtractions.Add(ep);
                     // every other bot learns about it too

@@ -66,19 +66,19 @@ namespace RepoBots
                 // The scooter spawns 1.3 m below the avatar, under the bot rather than beside it.
                 Vector3 pos = bot.Avatar.transform.position + Vector3.down * 1.3f;
                 var go = PhotonNetwork.InstantiateRoomObject(ScooterPrefab, pos, Quaternion.identity);
-                var vView = go ? go.GetComponent<PhotonView>() : null;
+                var scooterView = go ? go.GetComponent<PhotonView>() : null;
                 var raceView = race.GetComponent<PhotonView>();
                 // Throws into the catch below, so any failure to spawn the scooter removes the bot
                 // instead of leaving it stranded.
-                if (!vView || !raceView) throw new Exception("no scooter / race view");
+                if (!scooterView || !raceView) throw new Exception("no scooter / race view");
                 // hand the scooter to the bot
                 SafeRpc.Send(raceView, race.GetType(), "AssignVehiclesRPC",
-                    RpcTarget.All, new object[] { new[] { vView.ViewID }, new[] { bot.ViewId } });
+                    RpcTarget.All, new object[] { new[] { scooterView.ViewID }, new[] { bot.ViewId } });
                 // make sure the game waits for this one
                 Refl.Set(race, "numberOfPlayers", Refl.Get<int>(race, "numberOfPlayers", 0) + 1);
                 // Added only after the RPC and the count bump have both run.
                 Joined.Add(bot);
-                Plugin.Log.LogInfo($"RepoBots: '{bot.Name}' joined the race (scooter {vView.ViewID}).");
+                Plugin.Log.LogInfo($"RepoBots: '{bot.Name}' joined the race (scooter {scooterView.ViewID}).");
             }
             catch (Exception e)
             {

@@ -114,8 +114,8 @@ namespace RepoBots
             {
                 // Loot counts if the game marks it discovered or any bot has seen it.
                 if (!v || !(v.discovered || known.Contains(v))) continue;
-                var opg = BotSenses.GrabObjectOf(v);
-                if (!opg || opg.dead) continue;
+                var pgo = BotSenses.GrabObjectOf(v);
+                if (!pgo || pgo.dead) continue;
                 var rvc = v.roomVolumeCheck ? v.roomVolumeCheck : v.GetComponent<RoomVolumeCheck>();
                 if (rvc && rvc.inExtractionPoint) continue; // already banked
                 val += BotSenses.Value(v);

@@ -489,23 +489,23 @@ namespace RepoBots
             if (BotRegistry.Bots.Count == 0 || obj == null) return true;
             try
             {
-                GameObject addedGo = obj as GameObject;
-                if (addedGo == null)
+                GameObject go = obj as GameObject;
+                if (go == null)
                 {
                     var c = obj as Component;
-                    if (c != null) addedGo = c.gameObject;
+                    if (c != null) go = c.gameObject;
                 }
-                if (addedGo == null) return true;
+                if (go == null) return true;
 
                 // Objects BotVoice protects are never destroyed.
-                if (addedGo == obj && BotVoice.BlockDestroy(addedGo)) return false;
+                if (go == obj && BotVoice.BlockDestroy(go)) return false;
 
                 foreach (var bot in BotRegistry.Bots)
                 {
                     if (bot.Avatar == null) continue;            // Unity null check - a destroyed bot stays in the list
                     bool mine = ReferenceEquals(obj, bot.Avatar) ||
-                                ReferenceEquals(addedGo, bot.Avatar.gameObject) ||
-                                bot.Avatar.transform.IsChildOf(addedGo.transform);
+                                ReferenceEquals(go, bot.Avatar.gameObject) ||
+                                bot.Avatar.transform.IsChildOf(go.transform);
                     if (!mine) continue;
 
                     // The game removing a bot during its setup: flag it and keep the bot.
@@ -631,10 +631,10 @@ namespace RepoBots
             try
             {
                 // Missing arguments give zero damage and enemy -1 rather than an exception.
-                int dmg = __args.Length > 0 && __args[0] is int di ? di : 0;
-                bool sg = __args.Length > 1 && __args[1] is bool gb && gb;
-                int enemyIndex = __args.Length > 2 && __args[2] is int ei ? ei : -1;
-                Hurt(info, dmg, sg, enemyIndex);
+                int dmg = __args.Length > 0 && __args[0] is int d ? d : 0;
+                bool savingGrace = __args.Length > 1 && __args[1] is bool b && b;
+                int enemyIndex = __args.Length > 2 && __args[2] is int i ? i : -1;
+                Hurt(info, dmg, savingGrace, enemyIndex);
                 return false;
             }
             catch (Exception e) { Safe.Report("PlayerHealth.Hurt", e); return true; }

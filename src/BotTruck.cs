@@ -55,10 +55,10 @@ namespace RepoBots
                 _hasInterior     = false;
                 var truckCentre  = LevelGenerator.Instance && LevelGenerator.Instance.LevelPathTruck
                     ? LevelGenerator.Instance.LevelPathTruck.transform.position : Vector3.zero;
-                var s0 = Screen();
+                var screen = Screen();
                 // The screen's position, when there is one, takes precedence over the truck path
                 // point as the reference.
-                if (s0) truckCentre = s0.transform.position;
+                if (screen) truckCentre = screen.transform.position;
                 var best = float.MaxValue;
                 foreach (var v in UnityEngine.Object.FindObjectsOfType<RoomVolume>())
                 {
@@ -126,10 +126,10 @@ namespace RepoBots
             var s = Screen();
             if (!s) return false;
             if (Refl.Get(s, "selfDestructingPlayers", false)) return true;
-            var statev = Refl.Get<object>(s, "playerChatBoxState", null);
+            var state = Refl.Get<object>(s, "playerChatBoxState", null);
             // The chat box state is compared by its name, so it is read without referring to its
             // type directly.
-            return statev != null && statev.ToString() == "LockedDestroySlackers";
+            return state != null && state.ToString() == "LockedDestroySlackers";
         }
 
         /// <summary>

@@ -278,9 +278,9 @@ namespace RepoBots
 
             int id = go.GetInstanceID();
             // The protection window counts from the first time this object was seen.
-            if (!FirstSeen.TryGetValue(id, out float now)) FirstSeen[id] = now = Time.time;
+            if (!FirstSeen.TryGetValue(id, out float firstSeen)) FirstSeen[id] = firstSeen = Time.time;
             // Outside a room nothing is blocked, so leaving the game tears voices down as usual.
-            bool block = Time.time - now < 15f && PhotonNetwork.InRoom;
+            bool block = Time.time - firstSeen < 15f && PhotonNetwork.InRoom;
 
             // HashSet.Add returns false for an id already there, which limits the stack trace to
             // once per object.
