@@ -298,8 +298,7 @@ namespace RepoBots
         internal static void Dump(string reason)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            // The mod version is written here as a literal.
-            sb.AppendLine($"RepoBots diagnostics ({reason}) - mod {"0.7.2"}, game {Application.version}, host {BotNet.IsHost}, multiplayer {SafeMultiplayer()}");
+            sb.AppendLine($"RepoBots diagnostics ({reason}) - mod {Plugin.Version}, game {Application.version}, host {BotNet.IsHost}, multiplayer {SafeMultiplayer()}");
             sb.AppendLine("  PlayerAvatar.instance = " + Describe(PlayerAvatar.instance));
             PlayerController controller = PlayerController.instance;
             sb.AppendLine("  PlayerController.instance = " + (controller ? "ok" : "NULL") + ", its avatar = " + (controller ? Describe(controller.playerAvatarScript) : "-"));

@@ -103,8 +103,8 @@ namespace RepoBots
             if (!BotNet.IsHost || !BotConfig.PlayMinigames.Value || !BotConfig.Enabled.Value || !BotConfig.AutoSpawn.Value) return false;
             CheckLevel();
             if (LevelAge > 12f) return false;
-            // At most 6 bots are awaited, however large the roster.
-            int cap = Mathf.Min(BotSpawner.Roster.Count, 6);
+            // At most MaxBots bots are awaited, however large the roster.
+            int cap = Mathf.Min(BotSpawner.Roster.Count, BotSpawner.MaxBots);
             return Joined.Count < cap;
         }
 

@@ -9,10 +9,9 @@ namespace RepoBots;
 internal sealed class BotNet : MonoBehaviour, IOnEventCallback
 {
     /// <summary>
-    /// BotPuppet.ReceiveSnapshot assumes this 0.05 s spacing when it sets its interpolation target
-    /// time.
+    /// BotPuppet.ReceiveSnapshot takes this spacing when it sets its interpolation target time.
     /// </summary>
-    private const float SendInterval = 0.05f; // 20 Hz
+    internal const float SendInterval = 0.05f; // 20 Hz
     private float _nextSend;
     private bool _registered;
 
@@ -81,7 +80,7 @@ internal sealed class BotNet : MonoBehaviour, IOnEventCallback
     internal static void SendHello()
     {
         if (!GameIsMultiplayer || !PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient) return;
-        PhotonNetwork.RaiseEvent(CodeHello, new object[] { "0.7.2" }, ToMaster, SendOptions.SendReliable);
+        PhotonNetwork.RaiseEvent(CodeHello, new object[] { Plugin.Version }, ToMaster, SendOptions.SendReliable);
     }
 
     public void OnEvent(EventData photonEvent)

@@ -48,7 +48,7 @@ internal sealed class BotPuppet : MonoBehaviour
             _fromTime = Time.time;
         }
         _to = s;
-        _toTime = Time.time + 0.05f;        // sent at 20 Hz (BotNet.SendInterval)
+        _toTime = Time.time + BotNet.SendInterval;
         _snapshots++;
         HasState = true;
     }

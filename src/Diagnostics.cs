@@ -247,7 +247,7 @@ namespace RepoBots
 
             if (_style == null) { _style = new GUIStyle(GUI.skin.label) { fontSize = 15, wordWrap = true }; _style.normal.textColor = new Color(1f, 0.45f, 0.4f); }
             GUI.Label(new Rect(16, 12, Mathf.Min(Screen.width - 32, 900), 60),
-                $"RepoBots 0.7.2 is OFF: it doesn't match this game version ({Compat.Problems.Count} changed). "
+                $"RepoBots {Plugin.Version} is OFF: it doesn't match this game version ({Compat.Problems.Count} changed). "
                 + "The game is unaffected. Details are in BepInEx/LogOutput.log.", _style);
         }
     }
