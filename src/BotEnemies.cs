@@ -65,7 +65,7 @@ namespace RepoBots
             // Different builds put it on a child behaviour.
             bool any = false;
             foreach (MonoBehaviour mb in enemy.GetComponentsInChildren<MonoBehaviour>(true))
-                if (mb && mb != (UnityEngine.Object)enemy && Refl.Call(mb, mb.GetType(), "PlayerAdded", out _, viewId))
+                if (mb && mb != enemy && Refl.Call(mb, mb.GetType(), "PlayerAdded", out _, viewId))
                     any = true;
             return any;
         }

@@ -190,7 +190,7 @@ namespace RepoBots
                 Type t = ps[i].ParameterType;
                 if (t == typeof(float)) args[i] = 100f;
                 else if (ps[i].HasDefaultValue) args[i] = ps[i].DefaultValue;
-                else args[i] = t.IsValueType ? (object)Activator.CreateInstance(t) : null;
+                else args[i] = t.IsValueType ? Activator.CreateInstance(t) : null;
             }
             m.Invoke(a, args);
         }

@@ -95,7 +95,7 @@ internal static class BotGrab
                 SafeRpc.Send(target.photonView, typeof(PhysGrabObject), "GrabEndedRPC", RpcTarget.MasterClient, new object[] { pv.ViewID });
             }
             // Beam RPC only while the avatar object is active.
-            if (pv && ((Component)avatar).gameObject.activeInHierarchy)
+            if (pv && avatar.gameObject.activeInHierarchy)
             {
                 SafeRpc.Send(pv, typeof(PhysGrabber), "PhysGrabBeamDeactivateRPC", RpcTarget.All);
             }
@@ -121,7 +121,7 @@ internal static class BotGrab
         if (!avatar || !target || !avatar.physGrabber) return false;
 
         PhotonView pv = avatar.photonView;
-        PhotonView targetPv = ((Component)target).GetComponent<PhotonView>();
+        PhotonView targetPv = target.GetComponent<PhotonView>();
         if (!targetPv) return false;
 
         try
@@ -148,10 +148,10 @@ internal static class BotGrab
         PhotonView pv = avatar.photonView;
         try
         {
-            PhotonView targetPv = target ? ((Component)target).GetComponent<PhotonView>() : null;
+            PhotonView targetPv = target ? target.GetComponent<PhotonView>() : null;
             if (targetPv) SafeRpc.Send(targetPv, typeof(StaticGrabObject), "GrabEndedRPC", RpcTarget.MasterClient, new object[] { pv.ViewID });
 
-            if (((Component)avatar).gameObject.activeInHierarchy)
+            if (avatar.gameObject.activeInHierarchy)
                 SafeRpc.Send(pv, typeof(PhysGrabber), "PhysGrabBeamDeactivateRPC", RpcTarget.All);
         }
         catch (System.Exception e)

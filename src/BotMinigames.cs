@@ -168,8 +168,7 @@ namespace RepoBots
                 if (states != null)
                 {
                     // Enum.Parse throws if the game has no "Winner" state.
-                    object[] a = { Enum.Parse(states, "Winner") };
-                    Refl.Call(race, race.GetType(), "StateSet", out _, a);
+                    Refl.Call(race, race.GetType(), "StateSet", out _, Enum.Parse(states, "Winner"));
                 }
             }
         }

@@ -142,8 +142,7 @@ internal sealed class BotPuppet : MonoBehaviour
         a.Interact = false;
 
         // The game derives rbVelocity from the unity rigidbody velocity, which nothing drives here; do it ourselves.
-        Quaternion inv = Quaternion.Inverse(s.Rotation);
-        Vector3 localVel = inv * s.VelocityWorld;
+        Vector3 localVel = Quaternion.Inverse(s.Rotation) * s.VelocityWorld;
         a.rbVelocity = localVel;
         a.rbVelocityRaw = s.VelocityWorld;
         // The direction is normalised, so its length is 1 while moving or 0 when not.

@@ -33,7 +33,7 @@ internal static class BotRace
     /// Unity's bool conversion of a Component, so a missing or destroyed race instance reads as
     /// inactive.
     /// </summary>
-    internal static bool Active => (bool)Instance();
+    internal static bool Active => Instance();
 
     internal static string State()
     {

@@ -82,7 +82,7 @@ namespace RepoBots
             var p = Field(ShopInstance(), "extractionPoint") as Transform;
             // Unity's overloaded bool is false for destroyed objects, so a stale transform falls
             // through to the scene search.
-            if (p && p) return p;
+            if (p) return p;
             var ex = UnityEngine.Object.FindObjectOfType<ExtractionPoint>();
             // Prefers the extraction point's platform and falls back to its own transform.
             return ex ? (ex.platform ? ex.platform : ex.transform) : null;
