@@ -5,8 +5,8 @@ using UnityEngine;
 namespace RepoBots;
 
 /// <summary>
-/// Key correctness gate.  Forces a JIT of members the Harmony patches and
-/// DEDICATED mode rely on; a missing member throws MissingMemberException here
+/// Startup gate.  Forces a JIT of members the Harmony patches rely on; a
+/// missing member throws MissingMemberException here
 /// instead of deep inside game flow and corrupting unrelated systems.
 /// </summary>
 internal static class AccessProbe

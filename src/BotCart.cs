@@ -6,8 +6,8 @@ using UnityEngine;
 namespace RepoBots
 {
     /// <summary>
-    /// Knowledge about the game's cart, centralised so the driving, the looting and the
-    /// usercode bridge all agree on where it is and what it is doing.
+    /// Knowledge about the game's cart, centralised so the driving and the looting
+    /// agree on where it is and what it is doing.
     /// </summary>
     internal static class BotCart
     {
@@ -303,7 +303,7 @@ namespace RepoBots
             catch (Exception) { /* cleanup only */ }
         }
 
-        // ---- the door --------------------------------------------------------------------
+        // ---- extraction -------------------------------------------------------------------
 
         /// <summary>
         /// Whether the cart itself is in an extraction point - the game's own flag

@@ -32,7 +32,7 @@ namespace RepoBots
 
         internal static bool Split { get { return _split; } }
 
-        /// <summary>Once a frame, from the brain loop. Host-only side.</summary>
+        /// <summary>Once a frame, from the manager's tick. Host-only side.</summary>
         internal static void Tick(MonoBehaviour host)
         {
             // Bots live only on the host, so clients never coordinate and never announce a split.

@@ -260,7 +260,7 @@ namespace RepoBots
             finally { BotRegistry.AllowDestroy = false; }
         }
 
-        // ---- native sub-handlers ----------------------------------------------------------
+        // ---- called from the patches ------------------------------------------------------
 
         /// <summary>
         /// Decides whether the game may destroy this object. A bot voice is protected for
@@ -269,7 +269,7 @@ namespace RepoBots
         /// </summary>
         internal static bool BlockDestroy(GameObject go)
         {
-            // Let our own Remove() through, always.
+            // Let our own DestroyVoice through, always.
             if (BotRegistry.AllowDestroy || !go) return false;
 
             PhotonView view = go.GetComponent<PhotonView>();
