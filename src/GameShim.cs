@@ -547,17 +547,17 @@ namespace RepoBots
                     var t = typeof(PlayerAvatar).Assembly.GetType(tn);
                     if (t == null) continue;
                     object inst = null;
-                    var inf = t.GetField("instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-                    if (inf != null) inst = inf.GetValue(null);
+                    var instanceField = t.GetField("instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                    if (instanceField != null) inst = instanceField.GetValue(null);
                     foreach (var f in t.GetFields(Inst | BindingFlags.Static))
                     {
                         string n = f.Name.ToLowerInvariant();
                         if (!typeof(IList).IsAssignableFrom(f.FieldType)) continue;
                         var et = f.FieldType.IsArray ? f.FieldType.GetElementType()
                             : f.FieldType.IsGenericType ? f.FieldType.GetGenericArguments()[0] : null;
-                        bool name = n.Contains("color") || (et != null && et.Name.ToLowerInvariant().Contains("color"));
+                        bool mentionsColor = n.Contains("color") || (et != null && et.Name.ToLowerInvariant().Contains("color"));
                         // Integer lists are skipped because they hold indices, not colours.
-                        if (!name || n.Contains("equipped") || n.Contains("material") || et == typeof(int)) continue;
+                        if (!mentionsColor || n.Contains("equipped") || n.Contains("material") || et == typeof(int)) continue;
                         object target = f.IsStatic ? null : inst;
                         // Instance fields are skipped when the type has no readable static
                         // instance.
